@@ -1,0 +1,237 @@
+using System.Linq;
+using UnityEngine;
+
+namespace TorbeDor.Workshop
+{
+  /// <summary>
+  /// attackAge is -1 when idle. During an attack it counts seconds from 0.
+  /// </summary>
+  internal sealed class WorkshopBeaverBrain
+  {
+    private const float WalkingSpeed = 1.78f;
+    private const float AttackRange = 1.17f;
+    private const float StrikeTime = 0.49f;
+    private const float AttackDuration = 0.96f;
+    /// <summary>
+    /// Headings are tried in this order. A later angle replaces the best only on a strictly higher
+    /// score, so ties keep the smaller turn.
+    /// </summary>
+    private static readonly float[] SteeringAngles = new float[7]{ 0.0f, -34f, 34f, -66f, 66f, -101f, 101f };
+    private readonly Transform owner;
+    private readonly CapsuleCollider capsule;
+    private readonly Transform chest;
+    private readonly Transform head;
+    private readonly Transform leftArm;
+    private readonly Transform rightArm;
+    private readonly Quaternion leftRest;
+    private readonly Quaternion rightRest;
+    private WorkshopPlayer player;
+    private float steer;
+    private readonly RaycastHit[] obstacles = new RaycastHit[12];
+    private float attackAge = -1f;
+    private float cooldown = 0.64f;
+
+    internal bool IsAttacking => (double) this.attackAge >= 0.0;
+
+    /// <summary>
+    /// Reaches 1 at strike time, 0.49, not at the end of the attack.
+    /// </summary>
+    internal float AttackProgress => Mathf.Clamp01(this.attackAge / 0.49f);
+
+    /// <summary>
+    /// The pose uses the full 0.96 duration. Focus aims 1.4 above the player's origin.
+    /// </summary>
+    internal WorkshopAttackMotion AttackMotion => !this.IsAttacking || (Object) this.player == (Object) null ? new WorkshopAttackMotion() : WorkshopAttackMotion.Sample(this.attackAge / 0.96f, WorkshopAttackMotion.FocusOn(this.owner, this.head, this.player.transform.position + Vector3.up * 1.4f));
+
+    internal WorkshopBeaverBrain(
+      Transform owner,
+      WorkshopModelView model,
+      CapsuleCollider capsule)
+    {
+      this.owner = owner;
+      this.capsule = capsule;
+      // Single throws unless each bone name occurs exactly once in the model.
+      ILookup<string, Transform> lookup = ((Component) model).GetComponentsInChildren<Transform>(true).ToLookup<Transform, string>((System.Func<Transform, string>) (bone => ((Object) bone).name));
+      this.chest = lookup["Spine2"].Single<Transform>();
+      this.head = lookup["Head"].Single<Transform>();
+      this.leftArm = lookup["LeftArm"].Single<Transform>();
+      this.rightArm = lookup["RightArm"].Single<Transform>();
+      this.leftRest = this.leftArm.localRotation;
+      this.rightRest = this.rightArm.localRotation;
+    }
+
+    /// <summary>
+    /// Returns the world displacement applied this frame. It is zero whenever the enemy does not
+    /// walk.
+    /// </summary>
+    internal Vector3 Tick(float dt, bool staggered, WorkshopBeaverImpact effects)
+    {
+      if ((Object) this.player == (Object) null)
+        this.player = Object.FindAnyObjectByType<WorkshopPlayer>();
+      // While this returns early, the attack timer and cooldown do not advance.
+      if ((Object) this.player == (Object) null || !((Behaviour) this.player).isActiveAndEnabled || !this.player.HasControl || (Object) this.player.Dayi == (Object) null || staggered)
+        return Vector3.zero;
+      // Defeat cancels the attack but leaves cooldown untouched.
+      if (this.player.Dayi.IsDefeated)
+      {
+        this.attackAge = -1f;
+        return Vector3.zero;
+      }
+      Vector3 vector3 = this.player.transform.position - this.owner.position;
+      Vector3 a = Vector3.ProjectOnPlane(vector3, Vector3.up);
+      float distance = a.magnitude;
+      // Too close to define a horizontal direction.
+      if (distance <= 0.01f)
+        return Vector3.zero;
+      Vector3 direction = a / distance;
+      this.cooldown = Mathf.Max(0.0f, this.cooldown - dt);
+      if (this.IsAttacking)
+      {
+        float age = this.attackAge + dt;
+        // The hit is tested once, on the frame the age crosses 0.49. Range, height, facing and
+        // line of sight must all still hold, and TakeBeaverHit must accept the hit.
+        if ((double) this.attackAge < 0.48999999165535 && (double) age >= 0.48999999165535 && this.CanStrike(distance, vector3.y, direction) && this.player.Dayi.TakeBeaverHit())
+          effects.EnemyContact(this.player.transform.position + Vector3.up * 0.9f);
+        this.attackAge = (double) age < 0.959999978542328 ? age : -1f;
+        if (!this.IsAttacking)
+          this.cooldown = 0.84f;
+        return Vector3.zero;
+      }
+      // An attack starts within 1.17, but CanStrike still accepts up to 1.25.
+      if ((double) distance <= 1.1699999570846558 && this.ClearLine())
+      {
+        this.Face(direction, 540f * dt);
+        if ((double) this.cooldown <= 0.0 && this.CanStrike(distance, vector3.y, direction))
+          this.attackAge = 0.0f;
+        return Vector3.zero;
+      }
+      // Walking stops 0.89 from the player, inside attack range, and never overshoots in one
+      // frame.
+      float travel = Mathf.Min(1.78f * dt, Mathf.Max(0.0f, distance - 0.89f));
+      Vector3 motion = this.Step(direction, travel);
+      this.Face(motion.sqrMagnitude > 1E-05f ? motion.normalized : direction, 480f * dt);
+      this.owner.position += motion;
+      // Syncs so that physics queries later this frame see the new position.
+      if (motion.sqrMagnitude > 1E-06f)
+        Physics.SyncTransforms();
+      return motion;
+    }
+
+    internal void ApplyAttackPose()
+    {
+      // Arms reset to rest first, so the twists below do not build up across frames.
+      this.leftArm.localRotation = this.leftRest;
+      this.rightArm.localRotation = this.rightRest;
+      if (!this.IsAttacking)
+        return;
+      // Wind-up runs to 0.3, the swing from 0.32 to 0.49, and recovery from 0.58 to 0.96. Chest
+      // yaw goes from -27 to 34 degrees at the strike.
+      float num1 = this.Ease(0.0f, 0.3f);
+      float t = this.Ease(0.32f, 0.49f);
+      float num2 = 1f - this.Ease(0.58f, 0.96f);
+      float num3 = Mathf.Lerp(-27f * num1, 34f, t) * num2;
+      float degrees = (19f * num1 - 28f * t) * num2;
+      WorkshopBeaverBrain.Twist(this.chest, this.owner.up, num3);
+      WorkshopBeaverBrain.Twist(this.chest, this.owner.right, degrees * 0.45f);
+      WorkshopBeaverBrain.Twist(this.leftArm, this.owner.right, -degrees);
+      WorkshopBeaverBrain.Twist(this.rightArm, this.owner.right, -degrees * 0.72f);
+    }
+
+    internal void Interrupt()
+    {
+      this.attackAge = -1f;
+      this.cooldown = 0.48f;
+      this.leftArm.localRotation = this.leftRest;
+      this.rightArm.localRotation = this.rightRest;
+    }
+
+    /// <summary>
+    /// Like Interrupt, but with a longer cooldown and steering memory cleared.
+    /// </summary>
+    internal void Reset()
+    {
+      this.Interrupt();
+      this.cooldown = 0.64f;
+      this.steer = 0.0f;
+    }
+
+    /// <summary>
+    /// Range up to 1.25, height gap under 0.64, and a facing dot of at least 0.64, which is within
+    /// about 50 degrees.
+    /// </summary>
+    private bool CanStrike(float distance, float height, Vector3 direction)
+    {
+      return (double) distance <= 1.25 && (double) Mathf.Abs(height) < 0.639999985694885 && (double) Vector3.Dot(this.owner.forward, direction) >= 0.639999985694885 && this.ClearLine();
+    }
+
+    private bool ClearLine()
+    {
+      Vector3 point0 = this.owner.position + Vector3.up * 0.84f;
+      Vector3 point1 = this.player.transform.position + Vector3.up * 0.84f;
+      RaycastHit hitInfo;
+      // Mask -5 covers every layer but 2. Any first hit that is not part of this player blocks.
+      return !Physics.Linecast(point0, point1, out hitInfo, -5, QueryTriggerInteraction.Ignore) || (Object) ((Component) hitInfo.collider).GetComponentInParent<WorkshopPlayer>() == (Object) this.player;
+    }
+
+    /// <summary>
+    /// Casts a slightly shrunk capsule along each angle for travel plus 0.34. A clear straight path
+    /// scores 1 + 0.3 × 2.8 = 1.84, and a clear 34-degree path scores about 1.67, minus 0.0034 per
+    /// degree away from the last steer. Returns zero if every direction is blocked within 0.003.
+    /// </summary>
+    private Vector3 Step(Vector3 heading, float travel)
+    {
+      if ((double) travel <= 0.0)
+        return Vector3.zero;
+      Vector3 start = this.owner.TransformPoint(this.capsule.center);
+      float r = this.capsule.radius - 0.027f;
+      Vector3 vector3 = Vector3.up * (this.capsule.height * 0.5f - this.capsule.radius - 0.022f);
+      float num1 = float.NegativeInfinity;
+      float num2 = 0.0f;
+      Vector3 vector3_1 = Vector3.zero;
+      foreach (float num3 in WorkshopBeaverBrain.SteeringAngles)
+      {
+        Vector3 vector3_2 = Quaternion.AngleAxis(num3, Vector3.up) * heading;
+        float d = travel + 0.34f;
+        int length = Physics.CapsuleCastNonAlloc(start - vector3, start + vector3, r, vector3_2, this.obstacles, d, -5, QueryTriggerInteraction.Ignore);
+        int index = 0;
+        for (; index < length; ++index)
+        {
+          RaycastHit obstacle = this.obstacles[index];
+          // Ignores hits on its own capsule and stops 0.037 short of any other.
+          if (!((Object) obstacle.collider == (Object) this.capsule))
+            d = Mathf.Min(d, Mathf.Max(0.0f, obstacle.distance - 0.037f));
+        }
+        if (d >= 0.00300000002607703)
+        {
+          float num4 = Vector3.Dot(heading, vector3_2) + Mathf.Min(0.3f, d) * 2.8f - Mathf.Abs(this.steer - num3) * 0.0034f;
+          if ((double) num4 > (double) num1)
+          {
+            num1 = num4;
+            // The probe looks further ahead, but the step never exceeds travel.
+            vector3_1 = vector3_2 * Mathf.Min(d, travel);
+            num2 = num3;
+          }
+        }
+      }
+      // Steering memory moves 18% toward the chosen angle each step, which damps switching between
+      // sides.
+      this.steer = Mathf.Lerp(this.steer, num2, 0.18f);
+      return vector3_1;
+    }
+
+    private void Face(Vector3 direction, float turn)
+    {
+      this.owner.rotation = Quaternion.RotateTowards(this.owner.rotation, Quaternion.LookRotation(direction, Vector3.up), turn);
+    }
+
+        private float Ease(float from, float to)
+    {
+      return Mathf.SmoothStep(0.0f, 1f, Mathf.InverseLerp(from, to, this.attackAge));
+    }
+
+        private static void Twist(Transform bone, Vector3 axis, float degrees)
+    {
+      bone.localRotation = Quaternion.AngleAxis(degrees, bone.parent.InverseTransformDirection(axis)) * bone.localRotation;
+    }
+  }
+}
