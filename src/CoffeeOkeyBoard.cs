@@ -359,6 +359,89 @@ namespace TorbeDor.Workshop
         }
 
         /// <summary>
+        /// Lays the table out from the game each frame. The dragged tile and tiles still flying
+        /// are left to the carried and flight tiles.
+        /// </summary>
+        internal void Sync(CoffeeOkeySession game, int[] rack, int selected, Spot over, int dragged, Ray pointerRay)
+        {
+            int joker = game.Joker;
+            for (int slot = 0; slot < Slots; slot++)
+            {
+                int tile = rack[slot];
+                bool shown = tile >= 0 && tile != dragged && !ApproachingRack(tile);
+                hand[slot].Active(shown);
+                if (shown)
+                {
+                    // The selected or hovered tile stands a little proud of the rack.
+                    bool raised = tile == selected || over.Zone == Zone.Slot && over.Slot == slot;
+                    hand[slot].Place(RackPosition(slot) + Vector3.up * (raised ? .012f : 0), Tilt, 1);
+                    hand[slot].Face(tile, joker, tile == selected);
+                }
+            }
+            float distance = 0;
+            bool carrying = dragged >= 0 && dragPlane.Raycast(pointerRay, out distance);
+            carried.Active(carrying);
+            if (carrying)
+            {
+                carried.Place(root.InverseTransformPoint(pointerRay.GetPoint(distance)), Flat, 1);
+                carried.Face(dragged, joker, true);
+            }
+            for (int side = 1; side < 4; side++)
+            {
+                int count = game.Count((ownSeat + side) % 4);
+                for (int item = 0; item < concealed[side].Length; item++)
+                {
+                    concealed[side][item].Active(item < count);
+                }
+            }
+            int prior = RelativePrior(game);
+            for (int side = 0; side < 4; side++)
+            {
+                int seat = (ownSeat + side) % 4;
+                int tile = game.LastDiscard(seat);
+                // A discard still on its way shows only once its motion has landed.
+                bool shown = tile >= 0 && !ApproachingDiscard(seat, tile);
+                discards[side].Active(shown);
+                if (shown)
+                {
+                    discards[side].Face(tile, joker, false);
+                }
+                Paint(discardRims[side], side == prior && over.Zone == Zone.Previous);
+            }
+            Paint(discardArea, over.Zone == Zone.Discard);
+            Paint(stockArea, over.Zone == Zone.Stock);
+            Paint(finishArea, over.Zone == Zone.Finish);
+            Paint(indicatorArea, over.Zone == Zone.Indicator);
+            // AL marks the previous discard while the viewer may take it.
+            bool take = game.Turn == ownSeat && game.AvailableDiscard >= 0 &&
+                !ApproachingDiscard((game.Turn + 3) % 4, game.AvailableDiscard);
+            takeMarker.gameObject.SetActive(take);
+            if (take)
+            {
+                takeMarker.transform.localPosition = DropPosition(prior) + new Vector3(.061f, -.002f, 0);
+            }
+            bool finishing = HasFinish;
+            // Once the hand is over, the centre clears for the winner's tiles.
+            bool open = !game.Ended || finishing;
+            indicator.Active(open);
+            indicator.Face(game.Indicator, joker, false);
+            stockShell.gameObject.SetActive(open);
+            finishShell.gameObject.SetActive(open);
+            stockNumber.text = StockLabels[game.StockCount];
+            for (int item = 0; item < stacks.Length; item++)
+            {
+                // Each stack stands for twelve of the 48 tiles left after the deal.
+                stacks[item].SetActive(game.StockCount > item * 12);
+            }
+            Reveal(game, finishing);
+
+            void Paint(MeshRenderer area, bool lit)
+            {
+                area.sharedMaterial = lit ? hovered : felt;
+            }
+        }
+
+        /// <summary>
         /// Shows the winner's melds only once the game has ended and no finish animation is
         /// running. Otherwise every reveal tile is hidden.
         /// </summary>

@@ -24,6 +24,8 @@ namespace TorbeDor.Workshop
         private readonly Vector3 palmContact;
         private readonly Finger[] fingers;
         private static readonly string[] Digits = { "Thumb", "Index", "Middle", "Ring", "Little" };
+        /// <summary>False when no middle finger root was found, so the hand has no measured frame.</summary>
+        internal bool Valid => fingers.Length > 0;
 
         private readonly struct Finger
         {

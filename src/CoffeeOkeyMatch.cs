@@ -139,7 +139,7 @@ namespace TorbeDor.Workshop
                 tile = stock.Pop();
             }
             firstAction[seat] = false; hands[seat].Add(tile);
-            Record(fromDiscard ? CoffeeOkeyMoveKind.DrawDiscard : CoffeeOkeyMoveKind.DrawStock, seat, tile, fromDiscard ? PriorSeat : -1);
+            Record(fromDiscard ? CoffeeOkeyMoveKind.Take : CoffeeOkeyMoveKind.Draw, seat, tile, fromDiscard ? PriorSeat : -1);
             return true;
         }
 
@@ -160,7 +160,7 @@ namespace TorbeDor.Workshop
             }
             // The closing tile still lands on the discard pile, and Turn stays on the winner.
             source.RemoveAt(index); drops[seat].Add(tile);
-            Record(finish ? CoffeeOkeyMoveKind.CloseWin : CoffeeOkeyMoveKind.Discard, seat, tile);
+            Record(finish ? CoffeeOkeyMoveKind.Finish : CoffeeOkeyMoveKind.Discard, seat, tile);
             firstAction[seat] = false;
             if (!Ended) Turn = (Turn + 1) % Seats;
             return true;

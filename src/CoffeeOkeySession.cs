@@ -98,7 +98,7 @@ namespace TorbeDor.Workshop
             return JsonUtility.ToJson(state);
         }
 
-        internal void PlayRelayBot() => match.PlayBotTurn(drawFromDiscard: true);
+        internal void PlayRelayBot() => match.PlayBotTurn(includeFirst: true);
 
         internal bool ApplyRelay(int seat, string command)
         {
@@ -125,7 +125,7 @@ namespace TorbeDor.Workshop
             if (remote != null || match.Ended || match.Turn == 0) return;
             botWait -= dt;
             if (botWait > 0f) return;
-            match.PlayBotTurn(drawFromDiscard: false);
+            match.PlayBotTurn(includeFirst: false);
             botWait = 0.58f;
         }
 

@@ -92,6 +92,7 @@ namespace TorbeDor.Workshop
             }
             float cellWidth = (cardW - 28f - 7f * (columns - 1)) / columns;
             int index = 0;
+            void Cell(ArmoryTool tool, string label) => DrawToolSlot(tool, label, card, ref index, columns, cellWidth, cellHeight);
             Cell(ArmoryTool.Fists, "Yumruk"); if (starter.HasValue) Cell(starter.Value, ArmoryWeapon.All[(int)starter.Value].Name);
             else if (user.HasSignatureGear) Cell(ArmoryTool.Signature, user.Signature.Gear.Name);
             if (user.HasFamilyGear) { Cell(ArmoryTool.RollingPin, "Oklava"); Cell(ArmoryTool.Slipper, "Uçan terlik"); }
@@ -292,13 +293,13 @@ namespace TorbeDor.Workshop
 
         /// <summary>
         /// Picks sixteen navmesh start points for the Misafirli deathmatch, written to index team *
-        /// 8 + slot, so OnlinePickup must be at least 16. Returns false, and the caller falls back
+        /// 8 + slot, so PlayerCount must be at least 16. Returns false, and the caller falls back
         /// to formation spawns, as soon as any slot finds no candidate.
         /// </summary>
         static bool TryVillageStarts(Vector3 village, Vector3 forest, WorkshopVillageTeamPlan.Station[] stations,
             List<WorkshopArmoryPickup> loot, int round, out Vector3[] positions)
         {
-            Vector3[] chosen = new Vector3[OnlinePickup]; positions = chosen;
+            Vector3[] chosen = new Vector3[PlayerCount]; positions = chosen;
             Vector3 center = Vector3.Lerp(village, forest, .5f), forward =
                 Vector3.ProjectOnPlane(forest - village, Vector3.up).normalized;
             // Village and forest anchors at the same horizontal spot normalize to zero, and no

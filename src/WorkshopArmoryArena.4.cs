@@ -574,7 +574,7 @@ namespace TorbeDor.Workshop
             // An online guest has no session yet, so the seat comes from the round state, clamped
             // to the four seats.
             if (coffeeSession == null && OnlineLive && !OnlineHost &&
-                OnlineRoundState?.actors?.Length == OnlinePickup && onlineSlot >= 0)
+                OnlineRoundState?.actors?.Length == PlayerCount && onlineSlot >= 0)
             {
                 localSeat = Mathf.Clamp(OnlineRoundState.actors[onlineSlot].coffee_seat, 0, 3);
             }

@@ -99,7 +99,7 @@ namespace TorbeDor.Workshop
                 GUI.color = new Color(.41f, .74f, 1);
                 WorkshopHudIcons.Draw(new Rect(power.x + 4, power.y + 5, 23, 23), "bolt");
                 GUI.color = original;
-                Meter(new Rect(power.x + 30, power.y + 14, 74, 7), user.Mana / 100, new Color(.41f, .74f, 1));
+                Meter(new Rect(power.x + 30, power.y + 14, 74, 7), user.Mana / 100f, new Color(.41f, .74f, 1));
             }
 
             // Touch mode keeps the equipment panel 10 px higher, clear of the on-screen controls.
@@ -339,7 +339,7 @@ namespace TorbeDor.Workshop
         {
             // Per-slot arrays are indexed by actor, so a state with a different actor count is
             // ignored entirely.
-            if (OnlineHost || state?.actors?.Length != OnlinePickup || onlineSlot < 0) return;
+            if (OnlineHost || state?.actors?.Length != PlayerCount || onlineSlot < 0) return;
             // The pending command is kept and resent until the host's ack reaches its id. Only
             // then can SubmitOnlineAction accept a new one.
             if (onlineCoffeeCommand != null && state.actors[onlineSlot].coffee_ack >= coffeeInputId) onlineCoffeeCommand = null;
@@ -516,7 +516,7 @@ namespace TorbeDor.Workshop
                     OnlineLobby response = ReadLobby(request);
                     // Only a lobby with the full slot count is accepted. A 403 clears the host
                     // slot, so OnlineHost turns false and this client stops simulating.
-                    if (response?.slots?.Length == OnlinePickup) AcceptOnline(response);
+                    if (response?.slots?.Length == PlayerCount) AcceptOnline(response);
                     else if (request.responseCode == 403 && onlineLobby != null) onlineLobby.host_slot = -1;
                     else if (Time.realtimeSinceStartup - lastOnlineReply > 12 || request.responseCode is 401 or 404)
                     {

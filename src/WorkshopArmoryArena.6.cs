@@ -281,7 +281,7 @@ namespace TorbeDor.Workshop
 
         private void ReadOnlineScores(OnlineRound round)
         {
-            if (round?.actors == null || round.actors.Length != OnlinePickup) { return; }
+            if (round?.actors == null || round.actors.Length != PlayerCount) { return; }
             matchRemaining = round.match_remaining;
             matchWinner = round.winner;
             for (int seat = 0; seat < matchScores.Length; seat++)

@@ -354,7 +354,7 @@ namespace TorbeDor.Workshop
 
         string CoffeeGuestName(int seat) => coffeeGuests[seat]?.Name;
 
-        void AddTouchButton(TouchAction action, float x, float y, string icon, float diameter = 61f,
+        void Button(TouchAction action, float x, float y, string icon, float diameter = 61f,
             bool accent = false)
             => touchButtons.Add(new WorkshopTouchControls.Button(action,
                 new Rect(x - diameter * 0.5f, y - diameter * 0.5f, diameter, diameter),
@@ -418,7 +418,9 @@ namespace TorbeDor.Workshop
         sealed class AccountReply
         {
             public bool google_enabled;
-            public string ticket, url, token, nickname, detail;
+            public string ticket, url, token, nickname, detail, status;
+            public bool onboarded;
+            public AccountProfile profile;
         }
 
         [Serializable]
@@ -428,7 +430,7 @@ namespace TorbeDor.Workshop
         }
 
         [Serializable]
-        sealed class NicknameChoice
+        sealed class NicknamePayload
         {
             public string nickname;
         }

@@ -123,7 +123,7 @@ namespace TorbeDor.Workshop
             onlinePulses = onlineHeld = onlineSequence = onlineTick = 0;
             onlineEquip = -1;
         }
-        IEnumerator LeaveOnlineRoom(string id, string token) { using var r = Request(ResourceUrl("Leave"), Encoding.UTF8.GetBytes(JsonUtility.ToJson(new RoomMessage { id = id, token = token }))); yield return r.SendWebRequest(); if (Http == HttpResult.Unsupported) { yield return SafariBridge(ResourceUrl("Leave"), new RoomMessage { id = id, token = token }.Json(), 5, null); } }
+        IEnumerator LeaveOnlineRoom(string id, string token) { using var r = Request("/" + id, null, token); yield return r.SendWebRequest(); }
         bool TickOnlineClient(Keyboard keys, Mouse mouse, float dt)
         {
             // False tells the caller to run the local simulation. That is the case outside warmup

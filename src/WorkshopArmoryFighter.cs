@@ -1532,7 +1532,7 @@ namespace TorbeDor.Workshop
             arena.NearbyUsefulStone(this, out goal);
 
         internal bool TryUseSignatureAbility(
-            bool tacticalTargetVisible,
+            bool tacticalTargetVisible = false,
             bool bot = false
         )
         {

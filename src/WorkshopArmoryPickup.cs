@@ -18,6 +18,7 @@ namespace TorbeDor.Workshop
 		/// </summary>
 		internal bool Available => gameObject.activeInHierarchy && (!IsDrop || landed);
 		internal Vector3 Point => IsDrop ? dropCollider.bounds.center : transform.position;
+		internal Vector3 Center => Point;
 		internal Vector3 Approach => IsDrop ? Point : transform.TransformPoint(villagePlacement ? villageApproach : new Vector3(0f, -0.88f, -1.08f));
 		internal string ItemName => IsDrop ? DroppedWeapon.Name : ArmoryWeapon.All[(int)tool].Name;
 		internal ArmoryWeapon DroppedWeapon { get; private set; }
@@ -175,6 +176,7 @@ namespace TorbeDor.Workshop
 	internal readonly partial struct WorkshopHandFrame
 	{
 		private readonly Quaternion basis; internal readonly Vector3 Contact;
+		internal bool Valid => Contact.sqrMagnitude > 0f;
 		private WorkshopHandFrame(Vector3 length, Vector3 palm) { basis = Quaternion.LookRotation(length, palm); Contact = length * 0.78f + palm * (length.magnitude * 0.32f); }
 		internal static WorkshopHandFrame Measure(Transform wrist, Transform middle, Transform ring, Transform index, Transform little, Vector3 palmHint)
 		{

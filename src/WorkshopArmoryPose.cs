@@ -112,8 +112,8 @@ namespace TorbeDor.Workshop
             ClearCoffeeLean();
             if (weapon == null) return;
             Transform item = weapon.transform;
-            bool swordAttack = slot == ArmoryTool.ShortSword || slot == ArmoryTool.LongSword || slot == ArmoryTool.NgazHadoum;
             bool kattiAttack = slot == ArmoryTool.Signature && spec.Name == "Çoban değneği";
+            bool swordAttack = slot == ArmoryTool.Knife || slot == ArmoryTool.Signature && !kattiAttack;
             bool blade = RuralArmory.IsTool(slot) && spec.Melee;
             bool thrustAttack = RuralArmory.IsThrust(slot);
             bool overheadTool = RuralArmory.IsOverhead(slot);
@@ -121,7 +121,7 @@ namespace TorbeDor.Workshop
             // for other slots.
             float thrust = thrustAttack || overheadTool
                 ? WorkshopAttackMotion.Ease(0f, .23f, phase) * (1f - WorkshopAttackMotion.Ease(.65f, 1f, phase)) : 0f;
-            float activeEffort = WorkshopAttackMotion.Sample(phase).Effort;
+            float activeEffort = WorkshopAttackMotion.Sample(phase, default).Effort;
             bool shaft = RuralArmory.IsLongMelee(slot);
             bool rifle = RuralArmory.IsRifle(slot);
             // Pointing happens only for rifles with a target and no reload in progress. A shot
@@ -543,7 +543,7 @@ namespace TorbeDor.Workshop
             }
             // The rifle fitting search blends in from point .68 to .98, so it has no effect below
             // .68.
-            if (point > .68f) fit(rifleTarget.Value, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.68f, .98f, point)));
+            if (point > .68f) fitRifle(rifleTarget.Value, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.68f, .98f, point)));
             // The arms are re-solved only if a later step moved a hand by more than 1 mm (1e-6
             // squared).
             if ((hand - oldHand).sqrMagnitude > 1.0000001e-06f)
@@ -571,7 +571,7 @@ namespace TorbeDor.Workshop
             // This tries a tiered set of stock offsets and fore-hand points with the rifle aimed
             // at the target each time. It keeps the lowest score and blends toward it by blend.
             // The later tiers run only while the best score stays above .014 and then .036.
-            void fit(Vector3 target, float blend)
+            void fitRifle(Vector3 target, float blend)
             {
                 Quaternion initial = item.rotation;
                 Vector3 initialPosition = item.position, initialScale = item.localScale, stock = item.TransformPoint(spec.Stock),

@@ -124,12 +124,12 @@ namespace TorbeDor.Workshop
             // Active ends Update early, so this runs once.
             if (reactionAge < GripRelease) return;
 
-            var handOffset = transform.TransformDirection(
+            var velocity = transform.TransformDirection(
                 new Vector3(-fallSide * 0.22f, -0.29f, 0.34f));
-            var hurledVelocity = transform.TransformDirection(
+            var spin = transform.TransformDirection(
                 new Vector3(0.72f, fallSide * 0.63f, -fallSide * 0.96f));
             droppedSaw = WorkshopDroppedSaw.Spawn(
-                heldSaw, transform, handOffset, hurledVelocity, effects);
+                heldSaw, transform, velocity, spin, effects);
             ragdoll.Start(fallDirection,
                 droppedSaw.GetComponent<Collider>(),
                 Land);

@@ -94,7 +94,7 @@ namespace TorbeDor.Workshop
             // The light lasts 0.063 s. It is also listed as transient so Cancel can remove it
             // sooner.
             GameObject light = Transient("Namlu ışığı"); Light flashLight = light.AddComponent<Light>(); flashLight.transform.position = flash; flashLight.color = new Color(1f, 0.57f, 0.25f); flashLight.intensity = rocket ? 9.2f : 4.8f; flashLight.range = rocket ? 1.8f : 1.2f; Object.Destroy(flashLight.gameObject, 0.063f);
-            if (spatialAudio != null) spatialAudio.Shot(style ?? (rocket ? ArmoryTool.RocketLauncher : ArmoryTool.Pistol), origin);
+            if (spatialAudio != null) spatialAudio.Shot(style ?? (rocket ? ArmoryTool.Launcher : ArmoryTool.Blaster), origin);
             else audio.PlayOneShot(rocket ? rocketSound : rifleSound, rocket ? 0.73f : 0.44f);
         }
 

@@ -723,6 +723,7 @@ namespace TorbeDor.Workshop
             internal readonly Quaternion Frame;
             internal readonly Vector3 Offset;
             private readonly Vector3 palmSide;
+            internal bool Valid => Offset.sqrMagnitude > 0f;
             private StaffHand(Quaternion frame, Vector3 offset, Vector3 palmSide)
                 => (Frame, Offset, this.palmSide) = (frame, offset, palmSide);
 
@@ -780,6 +781,7 @@ namespace TorbeDor.Workshop
             private readonly bool calibratedGrip;
             internal readonly bool IsLeft;
             internal bool CalibratedGrip => calibratedGrip;
+            internal bool HasGrip => GripOffset(false).sqrMagnitude > 0f;
             /// <summary>
             /// The pivot is the hand position relative to the shoulder at grip orientation. The
             /// radius is the world arm length times the extension, minus 12 mm. Example: 0.30 +
@@ -881,13 +883,13 @@ namespace TorbeDor.Workshop
                 if (calibratedGrip)
                 {
                     Vector3 wrist = (point - lower.position).normalized;
-                    Vector3 gravity = Vector3.ProjectOnPlane(normal, handleAxis).normalized;
-                    Vector3 across = Vector3.Cross(handleAxis, gravity).normalized;
+                    Vector3 facing = Vector3.ProjectOnPlane(normal, handleAxis).normalized;
+                    Vector3 across = Vector3.Cross(handleAxis, facing).normalized;
                     if (Vector3.Dot(across, wrist) < 0f) across = -across;
                     // Tilts the palm 57% of the way from the handle's cross axis toward the
                     // forearm line.
                     across = Vector3.Slerp(across, wrist, .57f);
-                    return handFrame.Orient(across, gravity);
+                    return handFrame.Orient(across, facing);
                 }
                 if (staff && staffHand.Valid)
                 {

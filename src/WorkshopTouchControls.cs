@@ -80,5 +80,15 @@ fingers.Remove(id);if(stick==id){stick=-1;Move=Vector2.zero;}if(look==id)look=-1
 ended.Clear();
 }
 internal Vector2 Origin(Rect area)=>stick<0?Center(area):stickOrigin;
+/// <summary>
+/// A finger on a button presses its action. Otherwise, in play, the first finger on the left half drives the stick from where it lands and the first on the right half looks; out of play every finger is a menu tap.
+/// </summary>
+Finger Capture(int id,Vector2 point,Rect area,bool playing,List<Button> buttons)
+{
+foreach(Button button in buttons)if(button.Bounds.Contains(point))return new Finger{Role=Role.Button,Action=button.Action,Start=point,Last=point};
+Role role=!playing?Role.Menu:point.x<area.center.x?stick<0?Role.Stick:Role.Ignored:look<0?Role.Camera:Role.Ignored;
+if(role==Role.Stick){stick=id;stickOrigin=point;}else if(role==Role.Camera)look=id;
+return new Finger{Role=role,Start=point,Last=point};
+}
 }
 }

@@ -300,9 +300,9 @@ namespace TorbeDor.Workshop
                 // kind, so having no previous station passes these checks.
                 bool holdPosition = (Role == WorkshopVillageBotRole.Sentry && team.Time < 76f &&
                                             (!known || targetDistance > 7.5f) &&
-                                            (previousStation?.Kind != default(WorkshopVillageStationKind) || known)) ||
+                                            (previousStation?.Kind != default(WorkshopVillagePointKind) || known)) ||
                                          (Role == WorkshopVillageBotRole.Support && shot && known && !canSee && targetDistance > 7.5f &&
-                                            previousStation?.Kind != default(WorkshopVillageStationKind));
+                                            previousStation?.Kind != default(WorkshopVillagePointKind));
                 var preferredOrder = holdPosition ? WorkshopVillageBotOrder.Hold : WorkshopVillageBotOrder.SeekCover;
                 float roleWait = holdPosition && Role == WorkshopVillageBotRole.Sentry ? 2.7f + scanOffset * .28f :
                                  holdPosition && Role == WorkshopVillageBotRole.Support ? 1.65f : .55f;

@@ -4,7 +4,7 @@ using UnityEngine.AI;
 
 namespace TorbeDor.Workshop
 {
-    internal enum WorkshopVillageBotOrder { Loot, Advance, Hold, Flank, Search, Regroup, Engage }
+    internal enum WorkshopVillageBotOrder { Loot, Advance, Hold, Flank, Search, Regroup, Engage, SeekCover }
     internal enum WorkshopVillageBotRole { Scout, Sentry, Flanker, Support }
 
     /// <summary>

@@ -19,6 +19,6 @@ namespace TorbeDor
         public int from;
         public CoffeeOkeyMoveKind kind;
     }
-    internal enum CoffeeOkeyMoveKind { Stock, Take, Discard, Finish, Show }
+    internal enum CoffeeOkeyMoveKind { Draw, Take, Discard, Finish, Show }
     internal enum OkeyFinish { None, Sets, Pairs }
 }

@@ -1,0 +1,4 @@
+namespace TorbeDor.Workshop
+{
+    internal enum Posture { Standing, Crouching, Crawling }
+}
