@@ -45,7 +45,7 @@ namespace TorbeDor.Player
             var root = Root(name);
             root.transform.position = position;
             var motor = root.AddComponent<CharacterController>();
-            (motor.height, motor.radius, motor.center) = (1.8f, .28f, new Vector3(0, .9f, 0));
+            (motor.height, motor.radius, motor.center, motor.minMoveDistance) = (1.8f, .28f, new Vector3(0, .9f, 0), 0);
             var model = Child(root.transform, name + " · Model");
             var b = new Dictionary<string, Transform>();
             Transform B(string bone, string parent, float x, float y, float z) =>
