@@ -358,7 +358,7 @@ namespace TorbeDor.Workshop
                 string name = CoffeePatronName(patron);
                 if (Array.Exists(guests, candidate => candidate != null && candidate.Patron == patron) ||
                     (people != null
-                        ? Array.Exists(people, person => person.Label == name)
+                        ? Array.Exists(people, person => person != null && person.Label == name)
                         : name == user.Label))
                 {
                     continue;

@@ -438,7 +438,12 @@ namespace TorbeDor.Workshop
 
         private static string MatchApi()
         {
-            return "https://arena-server.example";
+            // "-torbedor-server URL" replaces the built-in address; one that is not absolute
+            // HTTP(S) gives null.
+            string[] args = Environment.GetCommandLineArgs();
+            int at = Array.IndexOf(args, "-torbedor-server");
+            string url = at < 0 ? "https://arena-server.example" : at + 1 < args.Length ? args[at + 1] : null;
+            return Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp) ? url.TrimEnd('/') : null;
         }
 
         private IEnumerator Matchmaking(int preferredSlot)

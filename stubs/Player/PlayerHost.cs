@@ -77,7 +77,17 @@ namespace TorbeDor.Player
                         int steps = Math.Max(1, N(4));
                         for (int i = 0; i <= steps; i++) Finger(Vector2.Lerp(from, to, (float)i / steps), true);
                         Finger(to, false); return "";
-                    case "tap": case "drag": return "error: " + command + " needs --touch";
+                    case "pinch" when touch:
+                        Vector2 centre = new Vector2(F(0), F(1));
+                        int frames = Math.Max(1, N(4));
+                        for (int i = 0; i <= frames + 1; i++)
+                        {
+                            Vector2 half = new Vector2(Mathf.Lerp(F(2), F(3), (float)Math.Min(i, frames) / frames) / 2, 0);
+                            Finger(centre - half, i <= frames, 1, false);
+                            Finger(centre + half, i <= frames);
+                        }
+                        return "";
+                    case "tap": case "drag": case "pinch": return "error: " + command + " needs --touch";
                     case "screen": return Screen();
                     case "find":
                         var found = EngineLoop.Objects.FirstOrDefault(o => o.name == rest && o.activeInHierarchy)
@@ -124,17 +134,21 @@ namespace TorbeDor.Player
             InputState.SetMouseButton(button, false);
         }
 
+        /// <summary>A mouse click: the left button goes down in the frame of the GUI's MouseDown/MouseUp and up in the next one.</summary>
         void Click(Vector2 gui)
         {
             InputState.SetMousePosition(new Vector2(gui.x, UnityEngine.Screen.height - gui.y));
+            InputState.SetMouseButton(0, true);
             GUIHost.QueueClick(gui);
+            EngineLoop.Frame();
+            InputState.SetMouseButton(0, false);
             EngineLoop.Frame();
         }
 
-        void Finger(Vector2 gui, bool down)
+        void Finger(Vector2 gui, bool down, int id = 0, bool frame = true)
         {
-            InputState.SetTouch(0, new Vector2(gui.x, UnityEngine.Screen.height - gui.y), down);
-            EngineLoop.Frame();
+            InputState.SetTouch(id, new Vector2(gui.x, UnityEngine.Screen.height - gui.y), down);
+            if (frame) EngineLoop.Frame();
         }
     }
 }

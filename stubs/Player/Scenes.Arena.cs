@@ -12,16 +12,22 @@ namespace TorbeDor.Player
 
         static partial void ArenaParts(Camera view)
         {
-            for (int i = 11; i < ArmoryWeapon.All.Length; i++) Asset("RuralArmory/" + (ArmoryTool)i);
-            Asset("SuppliedModels/Ghost/RiggedGhost", new[] { "GhostFront", "Ghost_Body", "Ghost_Head" }
-                .Concat(new[] { "L", "R", "F", "B" }.SelectMany(s => new[] { "Ghost_Drape_" + s, "Ghost_Hem_" + s })).ToArray())
-                .transform.GetChild(0).localPosition = Vector3.forward * .3f;
             var yard = Root("Saha").transform;
             foreach (var (x, z, w, d) in new[] { (-12f, -4f, .4f, 24f), (12f, -4f, .4f, 24f), (0f, -16f, 24f, .4f), (0f, 8f, 24f, .4f) })
                 Primitive(PrimitiveType.Cube, "Saha sınırı", new Vector3(x, 1.5f, z), new Vector3(w, 3, d), yard);
             var crates = Root("Sandıklar").transform;
             foreach (var (x, z) in new[] { (-3f, -6f), (3.2f, -5.4f), (-1.6f, -3f), (2f, -2.2f) })
                 Primitive(PrimitiveType.Cube, "Sandık", new Vector3(x, .3f, z), Vector3.one * .6f, crates).AddComponent<WorkshopCutTarget>();
+            ArmoryArena(view, new Vector3(-.8f, 0, -7.5f), new Vector3(.8f, 0, -7.5f));
+        }
+
+        /// <summary>The arena component (shared by the workshop and the villages) with its fighters, rack and placeholder assets.</summary>
+        static WorkshopArmoryArena ArmoryArena(Camera view, Vector3 dayiAt, Vector3 beaverAt)
+        {
+            for (int i = 11; i < ArmoryWeapon.All.Length; i++) Asset("RuralArmory/" + (ArmoryTool)i);
+            Asset("SuppliedModels/Ghost/RiggedGhost", new[] { "GhostFront", "Ghost_Body", "Ghost_Head" }
+                .Concat(new[] { "L", "R", "F", "B" }.SelectMany(s => new[] { "Ghost_Drape_" + s, "Ghost_Hem_" + s })).ToArray())
+                .transform.GetChild(0).localPosition = Vector3.forward * .3f;
             var rack = Root("Alet rafı").transform;
             rack.position = new Vector3(3.4f, 0, -9);
             var tools = new[] { ArmoryTool.Knife, ArmoryTool.Saw }.Select((tool, i) =>
@@ -31,8 +37,8 @@ namespace TorbeDor.Player
                 return weapon.AddComponent<WorkshopArmoryWeapon>();
             }).ToArray();
             Material Paint(string name) => new Material(Shader.Find("Standard")) { name = name };
-            Set(Root("Atölye düellosu").AddComponent<WorkshopArmoryArena>(),
-                ("dayi", Fighter("Dayı", true, new Vector3(-.8f, 0, -7.5f))), ("beaver", Fighter("Kunduz", false, new Vector3(.8f, 0, -7.5f))),
+            return Set(Root("Atölye düellosu").AddComponent<WorkshopArmoryArena>(),
+                ("dayi", Fighter("Dayı", true, dayiAt)), ("beaver", Fighter("Kunduz", false, beaverAt)),
                 ("view", view), ("rack", tools), ("effectMaterial", Paint("Efekt")), ("muzzleFire", Paint("Namlu alevi")),
                 ("bulletModel", new Mesh { name = "Mermi" }), ("rocketModel", new Mesh { name = "Roket" }),
                 ("bulletMaterial", Paint("Mermi")), ("rocketMaterial", Paint("Roket")));

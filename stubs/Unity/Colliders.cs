@@ -99,7 +99,7 @@ namespace UnityEngine
         {
             if (motion.magnitude < minMoveDistance) return default;
             var others = new List<Bounds>();
-            foreach (var c in Object.FindObjectsByType<Collider>())
+            foreach (var c in Physics.Colliders())
                 if (c.Live && !c.isTrigger && !c.transform.IsChildOf(transform) && !Physics.Ignored(this, c)) others.Add(c.bounds);
             Bounds b = bounds; Vector3 mn = b.min, mx = b.max, moved = Vector3.zero;
             CollisionFlags flags = default;

@@ -68,8 +68,17 @@ namespace UnityEngine
         internal static IReadOnlyList<MonoBehaviour> Behaviours(string message) =>
             behaviours.Where(b => b.isActiveAndEnabled && Method(b.GetType(), message, 0) != null).ToList();
 
-        internal static IEnumerable<T> Found<T>() where T : Object =>
-            objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.Cast<Object>().Prepend(g)).OfType<T>();
+        // Each object, then its components, in order; the active check (a walk up the parents) only for objects that hold a T.
+        internal static IEnumerable<T> Found<T>() where T : Object
+        {
+            foreach (var g in objects)
+            {
+                bool? active = null;
+                if (g is T self && (active ??= g.activeInHierarchy)) yield return self;
+                foreach (var c in g.components)
+                    if (c is T found && (active ??= g.activeInHierarchy)) yield return found;
+            }
+        }
 
         internal static MethodInfo Method(Type type, string message, int args)
         {
@@ -123,6 +132,8 @@ namespace UnityEngine
 
         internal static void Reset()
         {
+            // The old world goes as an unloaded scene does (OnDisable, OnDestroy), so the registries the game keeps in step empty too.
+            foreach (var g in objects.ToList()) if (g && g.transform.parent is null) DestroyNow(g);
             foreach (var g in objects) { g.destroyed = true; foreach (var c in g.components) c.destroyed = true; }
             objects.Clear(); behaviours.Clear(); coroutines.Clear(); doomed.Clear();
             Resources.Clear(); Debug.Errors.Clear();

@@ -130,6 +130,7 @@ namespace UnityEngine
         static readonly Queue<Vector2> clicks = new();
         static string typed;
         static int owner, next, hot = -1, focus = -1;
+        const EventType KeyDown = (EventType)4;
 
         internal static IReadOnlyList<GUIEntry> Screen => screen;
         internal static void QueueClick(Vector2 guiPoint) => clicks.Enqueue(guiPoint);
@@ -146,6 +147,8 @@ namespace UnityEngine
                 Pass(guiBehaviours, EventType.MouseUp, p);
                 hot = -1;
             }
+            // Typing is its own event pass (Unity's KeyDown), so the focused field is met in the same control order as the click.
+            if (typed != null) Pass(guiBehaviours, KeyDown, new Vector2(-1, -1));
             screen.Clear();
             Vector2 m = InputState.MousePosition;
             Pass(guiBehaviours, EventType.Repaint, new Vector2(m.x, UnityEngine.Screen.height - m.y));
@@ -203,7 +206,7 @@ namespace UnityEngine
             int id = Id();
             Event e = Event.current;
             if (e.type == EventType.MouseDown && Hit(r)) { focus = id; e.type = EventType.Used; }
-            if (focus == id && typed != null) { text += typed; typed = null; }
+            if (focus == id && typed != null && e.type == KeyDown) { text += typed; typed = null; e.type = EventType.Used; }
             if (maxLength >= 0 && text.Length > maxLength) text = text[..maxLength];
             Record("field", new GUIContent(text), r);
             return text;

@@ -128,6 +128,7 @@ namespace UnityEngine
             c.gameObject = this;
             components.Add(c);
             if (c is MonoBehaviour m) EngineLoop.behaviours.Add(m);
+            if (c is Collider collider) Physics.Register(collider);
             return c;
         }
         internal Component AddComponent(Type type)

@@ -64,8 +64,9 @@ namespace UnityEngine
             => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+        // As in Unity, SphereCast does not detect colliders that the sphere overlaps at its start (the NonAlloc casts report them at distance 0).
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => First(Sweep(origin, direction, maxDistance, Vector3.one * radius, layerMask, queryTriggerInteraction, true), out hitInfo);
+            => First(Sweep(origin, direction, maxDistance, Vector3.one * radius, layerMask, queryTriggerInteraction, false), out hitInfo);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Fill(Sweep(origin, direction, maxDistance, Vector3.one * radius, layerMask, queryTriggerInteraction, true), results);
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -99,9 +100,26 @@ namespace UnityEngine
             return new Bounds(c, 2f * new Vector3(Mathf.Abs(a.x) + Mathf.Abs(b.x) + Mathf.Abs(d.x), Mathf.Abs(a.y) + Mathf.Abs(b.y) + Mathf.Abs(d.y), Mathf.Abs(a.z) + Mathf.Abs(b.z) + Mathf.Abs(d.z)));
         }
 
+        // Every attached collider, in the order FindObjectsByType lists them (by object, then by component), so a query
+        // walks the colliders instead of every object in the scene.
+        static readonly List<Collider> colliders = new();
+        internal static void Register(Collider c)
+        {
+            int i = colliders.Count;
+            while (i > 0 && (colliders[i - 1].gameObject.id > c.gameObject.id || colliders[i - 1].gameObject.id == c.gameObject.id && colliders[i - 1].id > c.id)) i--;
+            colliders.Insert(i, c);
+        }
+        internal static List<Collider> Colliders()
+        {
+            colliders.RemoveAll(c => !c);
+            var active = new List<Collider>(colliders.Count);
+            foreach (var c in colliders) if (c.gameObject.activeInHierarchy) active.Add(c);
+            return active;
+        }
+
         static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction q)
         {
-            foreach (var c in Object.FindObjectsByType<Collider>())
+            foreach (var c in Colliders())
                 if (c.Live && (mask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore)) yield return c;
         }
 

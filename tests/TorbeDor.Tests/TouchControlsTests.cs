@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TorbeDor.Player;
 using TorbeDor.Workshop;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -85,6 +86,25 @@ namespace TorbeDor.Tests
             Frame(false);
             Assert.Equal(Vector2.zero, touch.Move);
             Assert.True(touch.TakeTap(new Rect(250, 350, 100, 100)));
+        }
+
+        // Job 16 through the Player: the arena's buttons sit where its layout puts them (scale 720/700).
+        [Fact]
+        public void InTheArenaStickMovesLookTurnsAndButtonsDoWhatTheirKeysDo()
+        {
+            var host = PlayerHost.Start("TorbeDorArena", true);
+            string Play(params string[] script) { foreach (string line in script) host.Run(line); return host.Screen(); }
+            var arena = UnityEngine.Object.FindAnyObjectByType<WorkshopArmoryArena>();
+            Play("tap 459 587", "wait 10");
+            Vector3 start = arena.Player.transform.position;
+            Play("drag 200 500 200 380 30", "drag 800 300 1000 300 10");
+            Assert.True(arena.Player.transform.position.z > start.z + .5f);
+            Assert.InRange(Camera.main.transform.eulerAngles.y, 5f, 90f);
+            Play("tap 1062 670", "tap 417 384", "tap 1008 211");
+            Assert.True(arena.Player.Slot == ArmoryTool.Sapan && !arena.InventoryOpen);
+            Assert.Contains("\"0 / 13\"", Play("tap 1204 563", "wait 30"));
+            Assert.Contains("VILLAGE FORCES", Play("tap 258 49", "wait 2"));
+            Assert.Empty(Debug.Errors);
         }
     }
 }
