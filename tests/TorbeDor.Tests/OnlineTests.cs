@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using TorbeDor.MatchServer;
 using TorbeDor.Player;
 using TorbeDor.Workshop;
@@ -114,12 +115,14 @@ namespace TorbeDor.Tests
         public void NicknameUnderThreeIsNotSentAndTheFieldStopsAtEighteen()
         {
             Start();
+            using var other = new Recorder();
+            host = PlayerHost.Start("TorbeDorMisafirli", false, "-torbedor-server", other.Url);
+            host.Run("wait 3");
             SignInThroughPage();
-            ClickOn("field");
-            // A sent request shows "Bağlanıyor…" in the frame of the click.
-            Assert.DoesNotContain("Bağlanıyor", Play("type Al", "click Onayla"));
-            Assert.Contains("field \"Al\"", Play("wait 3"));
+            Assert.Contains("field \"Al\"", Nickname("Al"));
+            Assert.DoesNotContain(other.Seen, seen => seen.Contains("/nickname"));
             Assert.Contains("label \"Ali Rıza Bey Efend\"", Nickname("i Rıza Bey Efendi Hazretleri"));
+            Assert.Contains("PATCH /v1/auth/nickname Bearer t {\"nickname\":{\"nickname\":\"Ali Rıza Bey Efend\"}}", other.Seen);
         }
 
         [Fact]
@@ -129,7 +132,15 @@ namespace TorbeDor.Tests
             SignInThroughPage();
             Nickname("Kemal");
             string issuer = Url;
-            foreach (string other in new[] { issuer.Replace("127.0.0.1", "localhost"), issuer.Replace("127.0.0.1", Dns.GetHostName()) })
+            using (var another = new Recorder())
+            {
+                host = PlayerHost.Start("TorbeDorMisafirli", false, "-torbedor-server", another.Url);
+                Play("wait 3", "click Çevrimiçi maç", "wait 3");
+                Assert.Contains("POST /v1/matches/queue  {\"queue_id\"", string.Join("\n", another.Seen));
+                Assert.DoesNotContain(another.Seen, seen => seen.Contains("Bearer"));
+            }
+            // The same server under the machine's name: plain http to a non-loopback host (where that name reaches it).
+            foreach (string other in new[] { Dns.GetHostName() }.Where(name => Dns.GetHostAddresses(name).Contains(IPAddress.Loopback)).Select(name => issuer.Replace("127.0.0.1", name)))
             {
                 host = PlayerHost.Start("TorbeDorMisafirli", false, "-torbedor-server", other);
                 // Without the token the server's sign-in status is asked, and the game asks for sign-in again.
@@ -158,7 +169,7 @@ namespace TorbeDor.Tests
         }
 
         [Fact]
-        public void AddressNotHttpAndLostServerEndWithTheirMessages()
+        public async Task AddressNotHttpAndLostServerEndWithTheirMessages()
         {
             Start("--google", "false", "--join-seconds", "30");
             foreach (string bad in new[] { "ftp://127.0.0.1/", "127.0.0.1:80" })
@@ -170,7 +181,7 @@ namespace TorbeDor.Tests
             host.Run("wait 3");
             host.Run("click Çevrimiçi maç");
             Assert.Contains("label \"1/16\"", Until("/16\""));
-            server.StopAsync().Wait();
+            await server.StopAsync();
             // The game gives up after 12 s without an accepted reply.
             Assert.Contains("label \"1/16\"", Play("wait 600"));
             string lost = Play("wait 150");
@@ -252,6 +263,48 @@ namespace TorbeDor.Tests
             Send("{\"op\":\"discard\",\"tile\":" + tile + ",\"option\":false}", () => (int)Table()["throws"][1] == tile);
             Assert.Equal(tile, match.LastDiscard(1));
             Assert.Equal(14, match.Hand(1).Count);
+        }
+
+        /// <summary>Another server, for the account rules: records each request ("METHOD path bearer body") and answers the
+        /// sign-in steps (a fixed ticket, page code and token; nickname accepted as sent), anything else with {}.</summary>
+        sealed class Recorder : IDisposable
+        {
+            readonly HttpListener listener = new();
+            internal readonly System.Collections.Concurrent.ConcurrentQueue<string> Seen = new();
+            internal readonly string Url;
+
+            internal Recorder()
+            {
+                var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                listener.Prefixes.Add(Url + "/");
+                listener.Start();
+                Task.Run(async () =>
+                {
+                    while (listener.IsListening)
+                    {
+                        HttpListenerContext call;
+                        try { call = await listener.GetContextAsync(); } catch (Exception) { return; }
+                        string body = new StreamReader(call.Request.InputStream).ReadToEnd(), path = call.Request.Url.AbsolutePath;
+                        Seen.Enqueue($"{call.Request.HttpMethod} {path} {call.Request.Headers["Authorization"]} {body}");
+                        string reply = path switch
+                        {
+                            "/v1/auth/google/start" => "{\"ticket\":\"" + new string('k', 32) + "\",\"url\":\"" + Url + "/page\"}",
+                            "/page" => "<code id=\"code\">123456789012</code>",
+                            "/v1/auth/google/finish" => "{\"token\":\"t\",\"profile\":{\"nickname\":\"\"},\"onboarded\":false}",
+                            "/v1/auth/nickname" => "{\"profile\":" + body[12..^1] + "}",
+                            _ => "{}",
+                        };
+                        byte[] bytes = Encoding.UTF8.GetBytes(reply);
+                        await call.Response.OutputStream.WriteAsync(bytes);
+                        call.Response.Close();
+                    }
+                });
+            }
+
+            public void Dispose() => listener.Close();
         }
 
         /// <summary>A second player: a plain HTTP client of the match server.</summary>
