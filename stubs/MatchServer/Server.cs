@@ -34,7 +34,7 @@ namespace TorbeDor.MatchServer
 
         /// <summary>Starts the server and returns once it listens (app.Urls then holds the bound addresses, port 0 resolved).
         /// Switches: --urls "http://127.0.0.1:5080;https://127.0.0.1:5443" (127.0.0.1 only), --google true|false (sign-in on),
-        /// --join-seconds N (waiting phase, 20), --match-seconds N (running phase, 300).</summary>
+        /// --join-seconds N (waiting phase, 20). The running phase's clock is the host's `match_remaining`.</summary>
         internal static WebApplication Start(params string[] args)
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args });
@@ -51,8 +51,7 @@ namespace TorbeDor.MatchServer
             }
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             var state = new State(builder.Configuration.GetValue("google", true),
-                TimeSpan.FromSeconds(builder.Configuration.GetValue("join-seconds", 20.0)),
-                TimeSpan.FromSeconds(builder.Configuration.GetValue("match-seconds", 300.0)));
+                TimeSpan.FromSeconds(builder.Configuration.GetValue("join-seconds", 20.0)));
             var app = builder.Build();
             app.MapGet("/health/ready", () => Results.Json(new JsonObject { ["status"] = "ready" }));
             app.MapGet("/v1/auth/status", () => Results.Json(new JsonObject { ["google_enabled"] = state.Google }));
@@ -103,7 +102,7 @@ namespace TorbeDor.MatchServer
         {
             internal string Id, Phase = "waiting";
             internal int Seed, Host = -1;
-            internal DateTime Opens, Ends, Finished;
+            internal DateTime Opens;
             internal readonly Seat[] Seats = new Seat[Slots];
             internal JsonObject Round;
         }
@@ -111,13 +110,13 @@ namespace TorbeDor.MatchServer
         sealed class State
         {
             internal readonly bool Google;
-            readonly TimeSpan join, length, silence = TimeSpan.FromSeconds(12);
+            readonly TimeSpan join, silence = TimeSpan.FromSeconds(12);
             readonly object gate = new();
             readonly Dictionary<string, Ticket> tickets = new();
             readonly Dictionary<string, Account> byGoogle = new(), byToken = new();
             readonly Dictionary<string, Match> matches = new();
 
-            internal State(bool google, TimeSpan join, TimeSpan length) { Google = google; this.join = join; this.length = length; }
+            internal State(bool google, TimeSpan join) { Google = google; this.join = join; }
 
             internal IResult StartSignIn(string page)
             {
@@ -198,7 +197,6 @@ namespace TorbeDor.MatchServer
                     if (match == null && body["create"]?.GetValueKind() == JsonValueKind.True)
                     {
                         match = new Match { Id = Token(6), Seed = Random.Shared.Next(), Opens = now + join };
-                        match.Ends = match.Opens + length;
                         matches[match.Id] = match;
                     }
                     if (match == null) return Reply(200, new JsonObject());
@@ -227,7 +225,8 @@ namespace TorbeDor.MatchServer
                     {
                         if (slot != match.Host) return Error(403, "detail", "not_host");
                         match.Round = (JsonObject)round.DeepClone();
-                        if (match.Phase == "running" && Number(round["winner"]) >= 0) Finish(match, now);
+                        // The host runs the match clock: a winner, or its clock at 0, ends the match.
+                        if (match.Phase == "running" && (Number(round["winner"]) >= 0 || round["match_remaining"] is JsonValue left && left.TryGetValue(out double seconds) && seconds <= 0)) match.Phase = "finished";
                     }
                     return Reply(200, Lobby(match, slot));
                 }
@@ -261,19 +260,12 @@ namespace TorbeDor.MatchServer
                 if (match.Host < 0) matches.Remove(match.Id);
             }
 
-            static void Finish(Match match, DateTime now)
-            {
-                match.Phase = "finished";
-                match.Finished = now;
-            }
-
             /// <summary>Moves each match's clock on, frees seats silent for 12 s (the client's own give-up time); a finished match stays while its players still follow the standings and goes with its last seat.</summary>
             void Tidy(DateTime now)
             {
                 foreach (var match in matches.Values.ToArray())
                 {
                     if (match.Phase == "waiting" && now >= match.Opens) match.Phase = "running";
-                    if (match.Phase == "running" && now >= match.Ends) Finish(match, now);
                     for (int i = 0; i < Slots; i++)
                         if (match.Seats[i] != null && now - match.Seats[i].Seen > silence) Vacate(match, i);
                 }
@@ -282,7 +274,7 @@ namespace TorbeDor.MatchServer
             JsonObject Lobby(Match match, int slot)
             {
                 var now = DateTime.UtcNow;
-                var until = match.Phase == "waiting" ? match.Opens : match.Phase == "running" ? match.Ends : now;
+                var until = match.Phase == "waiting" ? match.Opens : now;
                 var seats = new JsonArray();
                 for (int i = 0; i < Slots; i++)
                 {

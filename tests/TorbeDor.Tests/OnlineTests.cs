@@ -153,7 +153,7 @@ namespace TorbeDor.Tests
         [Fact]
         public void OnlineMatchCancelQueueWarmupRunningFinishedStandings()
         {
-            Start("--google", "false", "--join-seconds", "1", "--match-seconds", "3");
+            Start("--google", "false", "--join-seconds", "1");
             Assert.Contains("(Maç aramasını iptal et)", Play("click Çevrimiçi maç", "wait 30"));
             Assert.Contains("(Çevrimiçi maç)", Play("click Maç aramasını iptal et", "wait 2"));
             // Join-only for 10 s, then the ticket creates the match: the warmup shows its countdown and the humans.
@@ -162,8 +162,13 @@ namespace TorbeDor.Tests
             Assert.Contains("label \"1/16\"", warmup);
             Assert.Matches("label \"0[0-9]\"", warmup);
             Assert.Contains("label \"05:00\"", Until("label \"05:00\""));
+            // The host's match clock runs out (the server finishes the match on it), with the standings' winner.
+            var arena = UnityEngine.Object.FindAnyObjectByType<WorkshopArmoryArena>();
+            typeof(WorkshopArmoryArena).GetField("matchRemaining", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(arena, .5f);
             string standings = Until("(Karakter seç)");
-            Assert.Matches("(berabere|kazandı)   ·   [0-9]+ – [0-9]+", standings);
+            var score = System.Text.RegularExpressions.Regex.Match(standings, "(Mahalleliler kazandı|Orman kazandı|Takımlar berabere)   ·   ([0-9]+) – ([0-9]+)");
+            int settlers = int.Parse(score.Groups[2].Value), forest = int.Parse(score.Groups[3].Value);
+            Assert.Equal(settlers > forest ? "Mahalleliler kazandı" : settlers < forest ? "Orman kazandı" : "Takımlar berabere", score.Groups[1].Value);
             Assert.Contains("label \" 1   ", standings);
             Assert.Contains("(Çevrimiçi maç)", Play("click Karakter seç", "wait 2"));
         }
