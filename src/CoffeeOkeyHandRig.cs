@@ -45,7 +45,7 @@ namespace TorbeDor.Workshop
             Vector3 Local(Transform point) => point == null ? Vector3.zero : wrist.InverseTransformPoint(point.position);
             Transform Phalanx(string name, int joint) => find($"{name}.{joint:00}.{side}");
             var middleRoot = Local(Phalanx("Middle", 1));
-            if (middleRoot.sqrMagnitude < 0.000001f) { fingers = Array.Empty<Finger>(); return; }
+            if (middleRoot.sqrMagnitude < 0.000001f) { fingers = Array.Empty<Finger>(); frame = Quaternion.identity; return; }
             var span = middleRoot;
             var spread = Vector3.ProjectOnPlane(Local(Phalanx("Index", 1)) - Local(Phalanx("Little", 1)), span);
             if (spread.sqrMagnitude < 0.000001f) spread = Vector3.ProjectOnPlane(Vector3.right, span);

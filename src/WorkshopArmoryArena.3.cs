@@ -372,15 +372,16 @@ namespace TorbeDor.Workshop
                 candidates.Add((hit.position, score));
             }
 
-            // A start is valid only if every pickup has a complete path from it. Pickups on the
-            // fighter's own half must also be at least 28 m away for the leader, 21 m for slots
-            // 1–2 and 13.5 m for the rest.
+            // A start is valid only if every pickup left in the scene has a complete path from it.
+            // Pickups on the fighter's own half must also be at least 28 m away for the leader,
+            // 21 m for slots 1–2 and 13.5 m for the rest.
             bool Reachable(Vector3 desired, int team, int slot)
             {
                 NavMeshHit hit; if (!NavMesh.SamplePosition(desired, out hit, .5f, NavMesh.AllAreas)) return false;
                 foreach (WorkshopArmoryPickup item in loot)
                 {
-                    if (!item || !NavMesh.CalculatePath(hit.position, item.Center, NavMesh.AllAreas, path) ||
+                    if (!item) continue;
+                    if (!NavMesh.CalculatePath(hit.position, item.Center, NavMesh.AllAreas, path) ||
                         path.status != NavMeshPathStatus.PathComplete) return false;
                     bool home = Vector3.Dot(item.Center - (team == 0 ? village : forest), forward * (team == 0 ? 1f : -1f)) >= 0f;
                     if (home && LineLength(path) < (slot == 0 ? 28f : slot < 3 ? 21f : 13.5f)) return false;

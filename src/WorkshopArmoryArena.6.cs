@@ -486,7 +486,7 @@ namespace TorbeDor.Workshop
                 numeral.font = lettering;
                 numeral.anchor = TextAnchor.MiddleCenter;
                 numeral.fontStyle = FontStyle.Bold;
-                numeral.fontSize = OnlineDucked;
+                numeral.fontSize = 64;
                 numeral.characterSize = .054f;
                 numeral.color = color;
                 numeral.GetComponent<MeshRenderer>().sharedMaterial = lettering.material;
@@ -504,7 +504,7 @@ namespace TorbeDor.Workshop
             // First place is in the centre and tallest, second is on the right and third is on the
             // left; each rank poses the fighter at that position in matchOrder.
             Place(0, 0f, .81f, new Color(.99f, .78f, .38f));
-            Place(1, 1.56f, ControlOpacity, new Color(.82f, .88f, .87f));
+            Place(1, 1.56f, .56f, new Color(.82f, .88f, .87f));
             Place(2, -1.56f, .37f, new Color(.92f, .61f, .41f));
             gameplayFieldOfView = view.fieldOfView;
             view.fieldOfView = 42f;

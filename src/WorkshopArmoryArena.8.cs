@@ -149,7 +149,7 @@ namespace TorbeDor.Workshop
             bool rocket = style == ArmoryTool.Launcher, slipper = style == ArmoryTool.Slipper;
             Vector3 muzzle = fighter.Held != null ? fighter.Held.transform.TransformPoint(weapon.Muzzle) : fighter.AimPoint;
             // Shots fly under full gravity here, so the aim is raised by the expected drop.
-            Vector3 direction = (shots.AimAboveDrop(muzzle, target, rocket, slipper) - muzzle).normalized;
+            Vector3 direction = (shots.AimAboveDrop(muzzle, target, rocket, slipper, style == ArmoryTool.Sapan) - muzzle).normalized;
             float damage = fighter.SignatureDamage(weapon.Damage);
             LoseSpawnGrace(fighter);
             if (slipper) shots.ThrowSlipper(muzzle, direction, damage, fighter.Signature.Tint);

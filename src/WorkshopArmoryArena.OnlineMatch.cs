@@ -71,7 +71,7 @@ namespace TorbeDor.Workshop
             EnsureTeamBots();
             // All peers derive the same round from the shared seed. The live stage uses the value
             // one above warmup's.
-            tacticalRound = onlineLobby.seed % OnlineSawSide + (OnlineWarmup ? 0 : 1);
+            tacticalRound = onlineLobby.seed % 1024 + (OnlineWarmup ? 0 : 1);
             BeginRound(teamFighters[slot]);
             onlineTransition = false;
             foreach (var fighter in teamFighters) fighter.Equip(ArmoryTool.Fists);

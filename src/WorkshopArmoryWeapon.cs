@@ -81,9 +81,9 @@ namespace TorbeDor.Workshop
     {
             get
       {
-        // Computed once on first use. Later mesh changes are ignored until BindRuralParts runs
-        // again.
-        return this.gripClearancePoints ?? (this.gripClearancePoints = this.MeasureClearance());
+        // Computed once on first use (a loaded weapon holds an empty array, not null). Later mesh
+        // changes are ignored until BindRuralParts runs again.
+        return this.gripClearancePoints is { Length: > 0 } ? this.gripClearancePoints : (this.gripClearancePoints = this.MeasureClearance());
       }
     }
 
@@ -190,7 +190,7 @@ namespace TorbeDor.Workshop
     /// </summary>
     internal void Apply(float spin, float reload)
     {
-      if ((Object) this.disc != (Object) null)
+      if ((Object) this.disc != (Object) null && (Object) this.axle != (Object) null)
         this.disc.localRotation = Quaternion.AngleAxis(spin, this.spinAxis) * this.discHome;
       if ((Object) this.magazine == (Object) null)
         return;

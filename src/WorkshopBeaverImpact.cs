@@ -20,6 +20,7 @@ namespace TorbeDor.Workshop
         private readonly AudioClip hitSound, groundSound, toolSound;
         private uint nextSeed;
         private readonly Queue<MeshFilter> stains = new(StainLimit);
+        private int stainCount;
         private readonly ParticleSystem.Particle[] droplets = new ParticleSystem.Particle[DropLimit];
         private readonly RaycastHit[] landingHits = new RaycastHit[16];
         /// <summary>
@@ -277,7 +278,7 @@ namespace TorbeDor.Workshop
             // The lift cycles through four heights, 0.004 to 0.0058, so overlapping stains don't
             // flicker.
             patch.transform.SetPositionAndRotation(surface.point + surface.normal
-                * (.004f + stains.Count % 4 * .0006f),
+                * (.004f + stainCount++ % 4 * .0006f),
                 Quaternion.FromToRotation(Vector3.up, surface.normal));
             var outline = new Mesh { name = "Kan lekesinin dış hatları" };
             outline.SetVertices(vertices);

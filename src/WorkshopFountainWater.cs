@@ -14,8 +14,9 @@ namespace TorbeDor.Workshop
         Material water;
         LineRenderer stream;
         readonly LineRenderer[] ripples = new LineRenderer[3];
+        AudioSource sound;
 
-        public void Configure(Vector3 start, Vector3 end) { outlet = start; pool = end; }
+        public void Configure(Vector3 start, Vector3 end) { outlet = start; pool = end; if (sound) sound.transform.localPosition = (outlet + pool) * 0.5f; }
 
         void Awake()
         {
@@ -43,7 +44,7 @@ namespace TorbeDor.Workshop
             }
 
             // Looping, spatially placed flow sound at the midpoint between spout and basin.
-            var sound = new GameObject("Akan çeşme sesi").AddComponent<AudioSource>();
+            sound = new GameObject("Akan çeşme sesi").AddComponent<AudioSource>();
             sound.transform.SetParent(transform, false);
             sound.transform.localPosition = (outlet + pool) * 0.5f;
             sound.clip = Resources.Load<AudioClip>("MovementAudio/fountain_stream");

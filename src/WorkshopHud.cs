@@ -98,8 +98,8 @@ namespace TorbeDor.Workshop
         {
             Texture face = player.IsJumping ? jumpFace : saw.Cutting ? workFace : idleFace;
             // Places the 109-high box 12 units above the controls panel. 209 = 65 + 23 + 12 + 109,
-            // and 232 = 88 + 23 + 12 + 109.
-            float portraitHeight = player.HasFacePoses ? 232f : 209f;
+            // and 232 = 88 + 23 + 12 + 109; the armed rows add 48, as in DrawControls.
+            float portraitHeight = (player.HasFacePoses ? 232f : 209f) + (player.Loadout != null ? 48f : 0f);
             Rect box = new Rect(24, height - portraitHeight, 115, 109);
             Fill(box, new Color(.051f, .076f, .072f, .94f));
             if (player.IsJumping) Fill(new Rect(box.x, box.y, 3, box.height), Accent);

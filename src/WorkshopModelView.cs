@@ -144,7 +144,7 @@ namespace TorbeDor.Workshop
             // A zero target means the leg is left as it is.
             if (leftTarget != Vector3.zero) left.Solve(transform, leftTarget, -8f, transform.forward - transform.right * 0.19f, 0f);
             if (rightTarget != Vector3.zero) right.Solve(transform, rightTarget, -11f, transform.forward + transform.right * 0.24f, 0f);
-            if (kneel > 0f) right.Kneel(transform, knee, rightTarget, kneel);
+            if (kneel > 0f && rightTarget != Vector3.zero) right.Kneel(transform, knee, rightTarget, kneel);
         }
 
         void Awake()

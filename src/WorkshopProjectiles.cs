@@ -58,6 +58,7 @@ namespace TorbeDor.Workshop
         private static readonly Color Hot = new Color(1f, 0.39f, 0.13f);
         private static readonly Color SlipperFlash = new Color(0.95f, 0.51f, 0.77f);
         private const float SlipperSpeed = 17f;
+        private const float StoneSpeed = 23f;
         private const float RocketThrust = 12f;
         public WorkshopProjectiles(Transform owner, Mesh bulletMesh, Mesh rocketMesh, Material bulletMaterial, Material rocketMaterial, Material material, Material muzzleFire, WorkshopComic comic, WorkshopArenaWind wind = null, WorkshopWeaponAudio spatialAudio = null)
         {
@@ -115,7 +116,7 @@ namespace TorbeDor.Workshop
         /// block this frame's casts.
         /// </summary>
         internal void FireStone(Vector3 origin, Vector3 direction, float damage, string label)
-        { GameObject stone = GameObject.CreatePrimitive(PrimitiveType.Sphere); stone.name = "Sapan taşı"; stone.transform.SetPositionAndRotation(origin, Quaternion.LookRotation(direction)); stone.transform.localScale = new Vector3(0.064f,0.049f,0.069f); Collider c = stone.GetComponent<Collider>(); c.enabled = false; Object.Destroy(c); stone.GetComponent<MeshRenderer>().sharedMaterial = material; active.Add(new Projectile(stone, origin, direction * 23f, false, null, damage, label, false)); spatialAudio?.Slipper(origin); }
+        { GameObject stone = GameObject.CreatePrimitive(PrimitiveType.Sphere); stone.name = "Sapan taşı"; stone.transform.SetPositionAndRotation(origin, Quaternion.LookRotation(direction)); stone.transform.localScale = new Vector3(0.064f,0.049f,0.069f); Collider c = stone.GetComponent<Collider>(); c.enabled = false; Object.Destroy(c); stone.GetComponent<MeshRenderer>().sharedMaterial = material; active.Add(new Projectile(stone, origin, direction * StoneSpeed, false, null, damage, label, false)); spatialAudio?.Slipper(origin); }
         internal void ThrowSlipper(Vector3 origin, Vector3 direction, float damage, Color32 tint)
         {
             GameObject slipper = WorkshopSignatureEquipment.CreateSlipperVisual(null, tint);
@@ -125,15 +126,15 @@ namespace TorbeDor.Workshop
             spatialAudio?.Slipper(origin);
             comic.Pop("VİYY!", origin + Vector3.up * .35f, SlipperFlash, spatialAudio == null);
         }
-        internal Vector3 AimAboveDrop(Vector3 origin, Vector3 target, bool rocket, bool slipper = false)
+        internal Vector3 AimAboveDrop(Vector3 origin, Vector3 target, bool rocket, bool slipper = false, bool stone = false)
         {
-            float speed = slipper ? SlipperSpeed : LaunchSpeed(rocket); Vector3 delta = target - origin; Vector3 gravity = Physics.gravity; float time = delta.magnitude / speed;
+            float speed = slipper ? SlipperSpeed : stone ? StoneSpeed : LaunchSpeed(rocket); Vector3 delta = target - origin; Vector3 gravity = wind == null ? Vector3.down * (rocket ? 0.52f : 2.35f) : Physics.gravity; float time = delta.magnitude / speed;
             // Rocket flight time solves d = v·t + ½·12·t² with the thrust of 12, giving t = 2d /
             // (v + √(v² + 24d)); the 24 is 2 × RocketThrust, so the two must change together.
             // Three passes refine the time against the distance that remains after gravity drop.
             for (int i = 0; i < 3; i++) { float distance = (delta - gravity * (0.5f * time * time)).magnitude; time = rocket ? 2f * distance / (speed + Mathf.Sqrt(speed * speed + 24f * distance)) : distance / speed; }
-            // The aim point is raised by the expected drop. With gravity (0, -9.81, 0) and t = 0.5
-            // s it sits 1.23 units above the target.
+            // The aim point is raised by the expected drop under the gravity Tick applies. With
+            // gravity (0, -9.81, 0) and t = 0.5 s it sits 1.23 units above the target.
             return target - gravity * (0.5f * time * time);
         }
 
@@ -210,10 +211,10 @@ namespace TorbeDor.Workshop
 
         public void Release()
         {
-            // Release cancels first, then destroys the clips, material and texture this instance
-            // created.
+            // Release cancels first, then destroys the sound source, clips, material and texture
+            // this instance created.
             Cancel();
-            Object.Destroy(rifleSound); Object.Destroy(rocketSound); Object.Destroy(impactSound); Object.Destroy(reloadSound);
+            Object.Destroy(audio); Object.Destroy(rifleSound); Object.Destroy(rocketSound); Object.Destroy(impactSound); Object.Destroy(reloadSound);
             Object.Destroy(smokeMaterial); Object.Destroy(smokeTexture);
         }
 

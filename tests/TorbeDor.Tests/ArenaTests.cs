@@ -103,6 +103,19 @@ namespace TorbeDor.Tests
         }
 
         [Fact]
+        public void SapanStoneIsAimedForItsOwnSpeedAndReachesARivalAtRange()
+        {
+            Play("press digit1", "wait 2");
+            User.Equip(ArmoryTool.Sapan);
+            User.transform.position = new Vector3(0f, 0f, -14.5f);
+            Rival.transform.position = new Vector3(0f, 0f, 2.5f);
+            Play("wait 1");
+            Arena.Fire(User, Rival.AimPoint);
+            for (int frame = 0; frame < 60; frame++) { Rival.transform.position = new Vector3(0f, 0f, 2.5f); Play("wait 1"); }
+            Assert.True(Rival.Health < 100f);
+        }
+
+        [Fact]
         public void ScopePickupGoesToTheBagAndMountsOnARifle()
         {
             Play("press digit1", "wait 2");
