@@ -99,9 +99,10 @@ namespace TorbeDor.Workshop
         }
 
         /// <summary>
-        /// The generated clip is not an asset and must be destroyed explicitly.
+        /// The generated clip is not an asset and must be destroyed explicitly, with the sound
+        /// source added to the owner.
         /// </summary>
-        public void Release() => Object.Destroy(boing);
+        public void Release() { Object.Destroy(boing); Object.Destroy(spring); }
         internal void Reset()
         {
             captions.Clear();
