@@ -31,30 +31,30 @@ namespace TorbeDor.Workshop
         {
             // Seats without a chair fall back to the actor's rotation.
             Quaternion yaw = seat >= 0 && seat < chairs.Length ? chairs[seat].rotation : actor.rotation;
-            Vector3 out_ = yaw * Vector3.forward, across = yaw * Vector3.right;
+            Vector3 outward = yaw * Vector3.forward, across = yaw * Vector3.right;
             // The table-edge anchor sits 0.453 back along the seat's forward from the table centre
             // and 0.794 up. weight 0 keeps the actor's own pose, and 1 puts the hands at this
             // anchor.
-            Vector3 down = -Vector3.up, middle = transform.position - out_ * .453f + Vector3.up * .794f;
+            Vector3 down = -Vector3.up, middle = transform.position - outward * .453f + Vector3.up * .794f;
             Vector3 restingLeft = Vector3.Lerp(actor.TransformPoint(-.23f, .855f, .18f),
                     middle - across * .304f, weight);
             Vector3 restingRight = Vector3.Lerp(actor.TransformPoint(.23f, .855f, .18f),
-                    middle + across * .311f + out_ * .009f, weight);
-            left = new CoffeeOkeyHand(restingLeft, (out_ - across * .19f + down * .09f).normalized,
+                    middle + across * .311f + outward * .009f, weight);
+            left = new CoffeeOkeyHand(restingLeft, (outward - across * .19f + down * .09f).normalized,
                     down, weight);
-            right = new CoffeeOkeyHand(restingRight, (out_ + across * .16f + down * .10f).normalized,
+            right = new CoffeeOkeyHand(restingRight, (outward + across * .16f + down * .10f).normalized,
                     down, weight);
             // Reaching starts only above weight 0.92 and ramps to full at 1, so weight 0.96 with
             // blend 1 gives 0.5.
             if (weight < .92f || seat is < 0 or >= 4 || handTargets[seat].blend <= 0f) return;
             float blend = handTargets[seat].blend * Mathf.InverseLerp(.92f, 1f, weight);
-            Vector3 order = Vector3.ProjectOnPlane(handTargets[seat].point - restingRight, Vector3.up);
+            Vector3 offset = Vector3.ProjectOnPlane(handTargets[seat].point - restingRight, Vector3.up);
             // Below about 7.7 cm of horizontal offset the angle is unstable, so the hand points
             // straight ahead. Otherwise the bearing is clamped to -44..29 degrees, and the hand
             // turns by 79% of it.
-            float bearing = order.sqrMagnitude < .006f
-                    ? 0f : Mathf.Clamp(Vector3.SignedAngle(out_, order, Vector3.up), -44f, 29f);
-            Vector3 fingers = (Quaternion.AngleAxis(bearing * .79f, Vector3.up) * out_
+            float bearing = offset.sqrMagnitude < .006f
+                    ? 0f : Mathf.Clamp(Vector3.SignedAngle(outward, offset, Vector3.up), -44f, 29f);
+            Vector3 fingers = (Quaternion.AngleAxis(bearing * .79f, Vector3.up) * outward
                     + down * .23f).normalized;
             // The hand stops 3 cm short along the fingers and arcs up, peaking at 7.3 cm when
             // blend is 0.5.
