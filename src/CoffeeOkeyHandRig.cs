@@ -70,19 +70,19 @@ namespace TorbeDor.Workshop
                     // The last joint has no next bone, so it takes its direction from its parent.
                     var primary = (next != null ? next.position - bone.position : bone.position - bone.parent.position).normalized;
                     if (primary.sqrMagnitude < 0.1f) primary = wrist.TransformDirection(span.normalized);
-                    var movingSpan = closeAxis;
+                    var grabDirection = closeAxis;
                     // The thumb closes toward the index tip and the index toward the thumb tip,
                     // which gives the grab its pinch.
                     if (f == 0 && indexTip != null)
-                        movingSpan = closeAxis * 0.34f + (indexTip.position - bone.position).normalized;
+                        grabDirection = closeAxis * 0.34f + (indexTip.position - bone.position).normalized;
                     else if (f == 1 && thumbTip != null)
-                        movingSpan = closeAxis + (thumbTip.position - bone.position).normalized * 0.2f;
-                    var positiveBend = Vector3.Cross(primary, closeAxis).normalized;
-                    var negativeBend = Vector3.Cross(primary, movingSpan).normalized;
+                        grabDirection = closeAxis + (thumbTip.position - bone.position).normalized * 0.2f;
+                    var relaxAxis = Vector3.Cross(primary, closeAxis).normalized;
+                    var grabAxis = Vector3.Cross(primary, grabDirection).normalized;
                     // The relaxed bend grows toward the little finger, e.g. middle finger joint 2:
                     // 10 × (0.68 + 0.24) = 9.2°, thumb joint 1: 5 × 0.38 = 1.9°.
-                    float angle = (j == 2 ? 10f : 5f) * (f == 0 ? 0.38f : 0.68f + f * 0.12f);
-                    float subtle = f switch
+                    float relaxAngle = (j == 2 ? 10f : 5f) * (f == 0 ? 0.38f : 0.68f + f * 0.12f);
+                    float grabAngle = f switch
                     {
                         0 => j == 1 ? 21f : j == 2 ? 23f : 12f,
                         1 => j == 1 ? 14f : j == 2 ? 33f : 16f,
@@ -90,8 +90,8 @@ namespace TorbeDor.Workshop
                     };
                     var rest = bone.localRotation;
                     fingers[f * 3 + j - 1] = new Finger(bone,
-                        rest * Quaternion.AngleAxis(angle, bone.InverseTransformDirection(positiveBend)),
-                        rest * Quaternion.AngleAxis(subtle, bone.InverseTransformDirection(negativeBend)));
+                        rest * Quaternion.AngleAxis(relaxAngle, bone.InverseTransformDirection(relaxAxis)),
+                        rest * Quaternion.AngleAxis(grabAngle, bone.InverseTransformDirection(grabAxis)));
                 }
         }
 
