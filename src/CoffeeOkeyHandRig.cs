@@ -110,8 +110,7 @@ namespace TorbeDor.Workshop
         /// </summary>
         internal Vector3 Wrist(CoffeeOkeyHand hand, Quaternion rotation, Vector3 scale)
         {
-            var scaled = Vector3.Scale(palmContact, scale);
-            return hand.Contact - rotation * scaled;
+            return hand.Contact - rotation * Vector3.Scale(palmContact, scale);
         }
 
         /// <summary>

@@ -194,8 +194,7 @@ namespace TorbeDor.Workshop
         /// </summary>
         internal void MoveTile(int tile, int destination)
         {
-            int seat = 0;
-            var rack = hands[seat];
+            var rack = hands[0];
             int index = rack.IndexOf(tile);
             if (index < 0 || destination < 0 || destination >= rack.Count) return;
             rack.RemoveAt(index); rack.Insert(destination, tile);
