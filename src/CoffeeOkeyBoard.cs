@@ -109,7 +109,7 @@ namespace TorbeDor.Workshop
                 }
 
                 int value = CoffeeOkeyRules.Face(tile, joker);
-                bool leftover = CoffeeOkeyRules.Kind(tile) == 52;
+                bool leftover = CoffeeOkeyRules.Kind(tile) == CoffeeOkeyRules.FalseOkey;
                 bool wild = CoffeeOkeyRules.IsJoker(tile, joker);
                 // ColorOf must return 0 to 3, the length of Inks.
                 Color ink = Inks[CoffeeOkeyRules.ColorOf(value)];
@@ -750,8 +750,7 @@ namespace TorbeDor.Workshop
                 samples[item] = (clack + glaze + dust) * Mathf.Min(1, item / 19f) *
                     Mathf.Clamp01((duration - time) / .020f);
             }
-            // This sample rate must match rate above, or the clip plays at the wrong speed.
-            var clip = AudioClip.Create(label, samples.Length, 1, 24000, false);
+            var clip = AudioClip.Create(label, samples.Length, 1, rate, false);
             clip.SetData(samples, 0);
             return clip;
         }

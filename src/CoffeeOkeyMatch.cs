@@ -13,7 +13,7 @@ namespace TorbeDor.Workshop
         internal const int Seats = 4;
         private const int OpeningPoints = 20;
         private readonly List<int>[] hands = new List<int>[Seats];
-        private readonly Stack<int> stock = new(106);
+        private readonly Stack<int> stock = new(CoffeeOkeyRules.TileCount);
         private readonly List<int>[] drops = new List<int>[Seats];
         private readonly bool[] firstAction = new bool[Seats];
         private readonly int[] scores = new int[Seats];
@@ -80,15 +80,15 @@ namespace TorbeDor.Workshop
             Finish = OkeyFinish.None; ShownHand = null; moves.Clear();
             openingSeat = (openingSeat + 1) % Seats;
             Turn = openingSeat;
-            var tiles = new List<int>(106);
-            for (int id = 0; id < 106; id++) tiles.Add(id);
+            var tiles = new List<int>(CoffeeOkeyRules.TileCount);
+            for (int id = 0; id < CoffeeOkeyRules.TileCount; id++) tiles.Add(id);
             // Fisher–Yates shuffle over all 106 tile ids.
             for (int i = tiles.Count - 1; i > 0; i--)
             {
                 int j = random.Next(i + 1); (tiles[i], tiles[j]) = (tiles[j], tiles[i]);
             }
             // Tiles whose Kind is 52 are never chosen as the indicator.
-            int indicatorIndex = tiles.FindIndex(tile => CoffeeOkeyRules.Kind(tile) != 52);
+            int indicatorIndex = tiles.FindIndex(tile => CoffeeOkeyRules.Kind(tile) != CoffeeOkeyRules.FalseOkey);
             Indicator = tiles[indicatorIndex]; Joker = CoffeeOkeyRules.JokerFor(Indicator);
             tiles.RemoveAt(indicatorIndex);
             stock.Clear();
