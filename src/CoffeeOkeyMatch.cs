@@ -151,9 +151,9 @@ namespace TorbeDor.Workshop
             if (index < 0) return false;
             if (finish)
             {
-                var finish2 = CoffeeOkeyRules.Arrange(source, index, Joker, out var shown);
-                if (finish2 == OkeyFinish.None) return false;
-                Finish = finish2; ShownHand = shown; ClosingTile = tile; Winner = seat;
+                var result = CoffeeOkeyRules.Arrange(source, index, Joker, out var shown);
+                if (result == OkeyFinish.None) return false;
+                Finish = result; ShownHand = shown; ClosingTile = tile; Winner = seat;
                 // Each other seat loses 2, or 4 for a pairs finish, doubled when the closing tile
                 // is a joker: e.g. pairs closed with a joker costs everyone else 8.
                 Ended = true; PenalizeOthers(seat, (Finish == OkeyFinish.Pairs ? 4 : 2) * (CoffeeOkeyRules.IsJoker(tile, Joker) ? 2 : 1));
@@ -223,10 +223,10 @@ namespace TorbeDor.Workshop
                     // empty.
                     float before = Potential(rack, -1);
                     rack.Add(available);
-                    var afterReject = ChooseDiscard(rack, available);
+                    var withOffer = ChooseDiscard(rack, available);
                     rack.RemoveAt(rack.Count - 1);
-                    takeDiscard = afterReject.close ||
-                        (stock.Count > 0 && afterReject.potential > before + 0.05f);
+                    takeDiscard = withOffer.close ||
+                        (stock.Count > 0 && withOffer.potential > before + 0.05f);
                 }
                 Draw(seat, takeDiscard);
             }
