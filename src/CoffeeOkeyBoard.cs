@@ -109,16 +109,16 @@ namespace TorbeDor.Workshop
                 }
 
                 int value = CoffeeOkeyRules.Face(tile, joker);
-                bool leftover = CoffeeOkeyRules.Kind(tile) == CoffeeOkeyRules.FalseOkey;
+                bool falseOkey = CoffeeOkeyRules.Kind(tile) == CoffeeOkeyRules.FalseOkey;
                 bool wild = CoffeeOkeyRules.IsJoker(tile, joker);
                 // ColorOf must return 0 to 3, the length of Inks.
                 Color ink = Inks[CoffeeOkeyRules.ColorOf(value)];
                 number.color = ink;
-                // For non-leftover tiles, Number must return 1 to 13, or the Numbers lookup goes
+                // Except for the false Okey, Number must return 1 to 13, or the Numbers lookup goes
                 // out of range.
-                number.text = leftover ? "★" : Numbers[CoffeeOkeyRules.Number(value) - 1];
+                number.text = falseOkey ? "★" : Numbers[CoffeeOkeyRules.Number(value) - 1];
                 mark.color = ink;
-                mark.text = wild ? "OKEY" : leftover ? "SAHTE" : "•";
+                mark.text = wild ? "OKEY" : falseOkey ? "SAHTE" : "•";
             }
 
             internal void Active(bool active)
@@ -693,22 +693,22 @@ namespace TorbeDor.Workshop
             return (area, material, source, clips);
         }
 
-        private void SettleContact(Motion move)
+        private void SettleContact(Motion motion)
         {
             // Clip 0 for draws, 2 for finish, 1 for everything else.
-            int sound = move.Draw ? 0 : move.Move.kind == CoffeeOkeyMoveKind.Finish ? 2 : 1;
-            contactSound.transform.localPosition = move.To;
+            int sound = motion.Draw ? 0 : motion.Move.kind == CoffeeOkeyMoveKind.Finish ? 2 : 1;
+            contactSound.transform.localPosition = motion.To;
             // id % 7 gives pitches .94 to 1.06 in steps of .02, the same for a given move every
             // time.
-            contactSound.pitch = .94f + move.Move.id % 7 * .02f;
-            contactSound.PlayOneShot(contactClips[sound], move.Draw ? .19f : .27f);
+            contactSound.pitch = .94f + motion.Move.id % 7 * .02f;
+            contactSound.PlayOneShot(contactClips[sound], motion.Draw ? .19f : .27f);
             // Draws and shows make a sound but no glow.
-            if (move.Draw || move.Move.kind == CoffeeOkeyMoveKind.Show)
+            if (motion.Draw || motion.Move.kind == CoffeeOkeyMoveKind.Show)
             {
                 return;
             }
             contactAge = 0;
-            contactCue.SetLocalPositionAndRotation(move.To + Vector3.down * .012f, SeatRotation((move.Move.seat - ownSeat + 4) % 4));
+            contactCue.SetLocalPositionAndRotation(motion.To + Vector3.down * .012f, SeatRotation((motion.Move.seat - ownSeat + 4) % 4));
             contactCue.localScale = Vector3.one;
             contactCue.gameObject.SetActive(true);
             // Applies the starting scale and colour at once.
@@ -997,14 +997,14 @@ namespace TorbeDor.Workshop
                 int next = (item + 1) % corners.Length;
                 Vector3 lowerA = At(item, .33f);
                 Vector3 lowerB = At(next, .33f);
-                Vector3 lowerScaledA = At(item, -.43f);
-                Vector3 lowerScaledB = At(next, -.43f);
+                Vector3 bottomA = At(item, -.43f);
+                Vector3 bottomB = At(next, -.43f);
                 Vector3 upperA = At(item, .5f, .92f);
                 Vector3 upperB = At(next, .5f, .92f);
-                Quad(lowerScaledA, lowerA, lowerB, lowerScaledB);
+                Quad(bottomA, lowerA, lowerB, bottomB);
                 Quad(lowerA, upperA, upperB, lowerB);
                 Triangle(Vector3.up * .5f, upperB, upperA);
-                Triangle(Vector3.down * .43f, lowerScaledA, lowerScaledB);
+                Triangle(Vector3.down * .43f, bottomA, bottomB);
             }
             var mesh = new Mesh();
             mesh.name = "Pahlı Okey taşı ve ıstaka";
@@ -1034,9 +1034,9 @@ namespace TorbeDor.Workshop
             renderer.characterSize = size;
             renderer.text = text;
             renderer.color = color;
-            Renderer vector = part.GetComponent<MeshRenderer>();
-            vector.sharedMaterial = lettering.material;
-            vector.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            Renderer meshRenderer = part.GetComponent<MeshRenderer>();
+            meshRenderer.sharedMaterial = lettering.material;
+            meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             return renderer;
         }
     }
