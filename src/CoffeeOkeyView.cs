@@ -88,8 +88,8 @@ namespace TorbeDor.Workshop
         {
             if (board == null) return false;
             noticeTime -= dt;
-            string event_ = game.TakeNotice();
-            if (event_ != null) ShowNotice(event_);
+            string incoming = game.TakeNotice();
+            if (incoming != null) ShowNotice(incoming);
             // A new round or a seat change gives a different hand. Animations, selection and
             // pointer state from the old hand would point at the wrong tiles.
             if (round != game.Round || displayedSeat != game.LocalSeat)
@@ -252,9 +252,9 @@ namespace TorbeDor.Workshop
             {
                 // Small screenshot/test automation clicks spend both edges inside one
                 // rendering frame. Treat that complete sequence as a single pointer.
-                Vector2 pressed = screen.primaryTouch.position.ReadValue();
-                PointerDown(pressed, true);
-                return PointerUp(pressed);
+                Vector2 tap = screen.primaryTouch.position.ReadValue();
+                PointerDown(tap, true);
+                return PointerUp(tap);
             }
             Mouse mouse = Mouse.current;
             if (mouse == null) return false;
