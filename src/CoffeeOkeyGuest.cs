@@ -124,18 +124,18 @@ namespace TorbeDor.Workshop
             view.SetMotion(seatedWeight > 0 ? Vector3.zero : motion, false, 0f, 0f, dt, 0f,
                 default, false, default, default, default, phase == Phase.Approaching ? 0.88f : 0.12f);
 
-            CoffeeOkeyHand primary = default, secondary = default;
+            CoffeeOkeyHand left = default, right = default;
             if (seatedWeight > 0)
             {
                 view.SitAtCoffee(seatedWeight);
-                table.PlaceHands(root, seat, seatedWeight, out primary, out secondary);
-                pose.PlaceCoffeeHands(primary, secondary);
+                table.PlaceHands(root, seat, seatedWeight, out left, out right);
+                pose.PlaceCoffeeHands(left, right);
             }
             else pose.PlaceFists(0f, 0f, 0.82f, 0.72f, 0f);
             // The dt floor of 0.001 keeps a zero-length frame from dividing by zero.
             model?.UpdatePose(true, false, false, false, motion.magnitude / Mathf.Max(dt, 0.001f),
                 default, seatedWeight <= 0f, view.GaitWeight, view.FootSupport);
-            if (seatedWeight > 0) model?.PlaceCoffeeHands(primary, secondary);
+            if (seatedWeight > 0) model?.PlaceCoffeeHands(left, right);
         }
 
         private bool Travel(float dt, bool leaving)
