@@ -70,10 +70,10 @@ namespace TorbeDor.Workshop
             float cardW = Mathf.Min(780f, safe.width - 40f);
             ArmoryTool? starter = PersonalStartingTool(user);
             string looted = user.LootedName;
-            // Row count is computed from OnlinePickup plus the optional cells (starter or
+            // Row count is computed from the 16 fixed cells plus the optional cells (starter or
             // signature, two family items, loot), so it has to stay in step with the Cell calls
             // below.
-            int columns = cardW >= 600f ? 7 : 5, extraItems = OnlinePickup + (starter.HasValue || user.HasSignatureGear ? 1 : 0) +
+            int columns = cardW >= 600f ? 7 : 5, extraItems = 16 + (starter.HasValue || user.HasSignatureGear ? 1 : 0) +
                 (user.HasFamilyGear ? 2 : 0) + (looted == null ? 0 : 1);
             // With 7 columns and 19 items, 3 rows.
             int rows = Mathf.CeilToInt(extraItems / (float)columns);

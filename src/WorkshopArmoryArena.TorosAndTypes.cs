@@ -301,7 +301,7 @@ namespace TorbeDor.Workshop
             bool available = scope? user.HasScope : user.Owns(tool);
             GUI.DrawTexture(rect, user.Slot == tool || (scope && user.ScopeMounted) ? active :  inactive);
             Color color = GUI.color;
-            if (!available) GUI.color = new Color(ControlOpacity, 0.7f, 0.65f, 0.36f);
+            if (!available) GUI.color = new Color(0.56f, 0.7f, 0.65f, 0.36f);
             WorkshopHudIcons.Draw(new Rect(rect.x + 6f, rect.y + 3f, rect.width - 12f, rect.height - 12f), WorkshopHudIcons.ForTool(tool, label));
             GUI.color = color;
             if (!available || !MenuButton(rect, new GUIContent("", label), GUIStyle.none)) return;

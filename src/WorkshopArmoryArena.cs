@@ -695,7 +695,7 @@ namespace TorbeDor.Workshop
                     return true;
                 }
                 // The heading turns toward the target by up to 4.6 radians per second.
-                genie.Heading = Vector3.RotateTowards(genie.Heading, toward.normalized, dt * SignatureSupportRadius, 0f);
+                genie.Heading = Vector3.RotateTowards(genie.Heading, toward.normalized, dt * 4.6f, 0f);
             }
             // The genie flies at 5.7 units per second. Hitting non-fighter geometry ends it; a
             // fighter in the path does not stop it here.
