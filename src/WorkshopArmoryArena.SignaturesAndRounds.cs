@@ -34,7 +34,7 @@ namespace TorbeDor.Workshop
 
         internal bool HasSpaceForSignatureTea(WorkshopDayiTea tea) => tea.HasRoom(teaGround);
         internal bool SignatureHasNearbyEnemy(WorkshopArmoryFighter actor) =>
-            FindSignatureFighter(actor, false, 3f) != null;
+            FindSignatureFighter(actor, false, SignaturePulseRadius) != null;
         internal bool SignatureAllyNeedsHealing(WorkshopArmoryFighter actor)
         {
             if (!TeamRoundActive) return false;
@@ -56,13 +56,13 @@ namespace TorbeDor.Workshop
                     break;
                     case SignatureStyle.EvilEye:
                     case SignatureStyle.Log:
-                    ApplySignatureNearby(actor, false, 3f);
+                    ApplySignatureNearby(actor, false, SignaturePulseRadius);
                     if (actor.Signature.Style == SignatureStyle.Log)
-                        NewArcana(3 + (int)actor.Signature.Style, actor.transform.position, 0.63f).Radius = 3f;
+                        NewArcana(Pulse + (int)actor.Signature.Style, actor.transform.position, 0.63f).Radius = SignaturePulseRadius;
                     break;
                 case SignatureStyle.Bark:
                     actor.GrantSignatureShield();
-                    ApplySignatureNearby(actor, false, 3f);
+                    ApplySignatureNearby(actor, false, SignaturePulseRadius);
                     break;
                 case SignatureStyle.LowGear: break;
             }
@@ -111,7 +111,7 @@ namespace TorbeDor.Workshop
                 fighter.Hit(stats.Item3, fighter.Center, direction, false, actor,
                     actor.Signature.Name);
             }
-            NewArcana(3 + (int)actor.Signature.Style,
+            NewArcana(Pulse + (int)actor.Signature.Style,
                 actor.transform.position + actor.transform.forward *
                     (stats.Item2 > 0 ? stats.Item1 * .32f : 0), .58f).Radius =
                 stats.Item2 > 0 ? stats.Item1 * .63f : stats.Item1;
