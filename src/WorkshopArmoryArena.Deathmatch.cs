@@ -314,7 +314,7 @@ namespace TorbeDor.Workshop
         {
             // An entry stays in the feed for 5 seconds of match time after the death. Entries with
             // a negative timestamp are never shown.
-            return entry.remaining >= 0f && entry.remaining - matchRemaining < 5f;
+            return entry.remaining >= 0f && entry.remaining - matchRemaining < KillFeedSeconds;
         }
 
         private void DrawTeamLiveHud(float width)
@@ -341,7 +341,7 @@ namespace TorbeDor.Workshop
                 if (!KillFeedVisible(entry)) { break; }
                 // The entry fades out over its last .75 s: with 4.5 s elapsed, alpha is .5 / .75 ≈
                 // .67.
-                float alpha = Mathf.Clamp01((5f - (entry.remaining - matchRemaining)) / .75f);
+                float alpha = Mathf.Clamp01((KillFeedSeconds - (entry.remaining - matchRemaining)) / .75f);
                 Rect row = new Rect(safe.xMax - feedWidth - 18f, safe.yMin + 17f + shown++ * 36f, feedWidth, 31f);
                 GUI.color = new Color(1f, 1f, 1f, alpha);
                 GUI.DrawTexture(row, panel);
