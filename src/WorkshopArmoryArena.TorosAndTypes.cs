@@ -248,7 +248,7 @@ namespace TorbeDor.Workshop
         }
 
         readonly Dictionary<WorkshopArmoryFighter, TeamBot> teamBots = new Dictionary<WorkshopArmoryFighter, TeamBot>();
-        readonly WorkshopArmoryFighter[] teamFighters = new WorkshopArmoryFighter[16];
+        readonly WorkshopArmoryFighter[] teamFighters = new WorkshopArmoryFighter[PlayerCount];
         readonly GameObject[] rosterModels = new GameObject[14];
         readonly CoffeeOkeyGuest[] coffeeGuests = new CoffeeOkeyGuest[4];
         readonly RaycastHit[] coffeeCameraHits = new RaycastHit[12];
@@ -259,14 +259,14 @@ namespace TorbeDor.Workshop
         /// <summary>
         /// -1 marks a slot with no reported table.
         /// </summary>
-        readonly int[] reportedCoffeeTables = Enumerable.Repeat(-1, 16).ToArray();
-        readonly int[] receivedCoffeeInput = new int[16];
+        readonly int[] reportedCoffeeTables = Enumerable.Repeat(-1, PlayerCount).ToArray();
+        readonly int[] receivedCoffeeInput = new int[PlayerCount];
         int onlineSlot = -1;
         int onlineEquip = -1;
-        readonly int[] remoteLastAction = new int[16];
+        readonly int[] remoteLastAction = new int[PlayerCount];
         readonly Dictionary<string, Material> ruralMaterials = new Dictionary<string, Material>();
-        readonly MatchScore[] matchScores = new MatchScore[16];
-        readonly int[] matchOrder = new int[16];
+        readonly MatchScore[] matchScores = new MatchScore[PlayerCount];
+        readonly int[] matchOrder = new int[PlayerCount];
         readonly List<Vector3> respawnSites = new List<Vector3>();
         readonly List<TeamDeath> recentDeaths = new List<TeamDeath>();
         readonly List<(Vector3 site, float clear)> spawnChoices = new List<(Vector3, float)>();
