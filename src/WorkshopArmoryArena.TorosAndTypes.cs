@@ -546,7 +546,7 @@ namespace TorbeDor.Workshop
             public OnlineArcana[] arcana;
             public OnlineTorosState[] vehicles;
             public int winner = -1;
-            public float match_remaining = 300f;
+            public float match_remaining = TeamMatchSeconds;
         }
 
         [Serializable]
