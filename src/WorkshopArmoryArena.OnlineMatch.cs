@@ -149,7 +149,7 @@ namespace TorbeDor.Workshop
             var dash = aiming && (keys?.spaceKey.wasPressedThisFrame == true || Tap(TouchAction.Jump)) && posture == Posture.Standing;
             // Bit layout shared with TickRemoteCombat: 2 is sprint, 4 is aim, 8 is fire. In the
             // pulse word, 1 is dash.
-            onlineHeld = (sprint ? 2 : 0) | (posture == Posture.Crouching ? OnlineDucked : 0) | (posture == Posture.Crawling ? OnlineProne : 0);
+            onlineHeld = (sprint ? OnlineSprint : 0) | (posture == Posture.Crouching ? OnlineDucked : 0) | (posture == Posture.Crawling ? OnlineProne : 0);
             if (OnlineWarmup)
             {
                 var warmupInput = Vector3.ClampMagnitude(heading * new Vector3(onlineMouseX, 0f, onlineMouseZ), 1f);
@@ -168,12 +168,12 @@ namespace TorbeDor.Workshop
                 Physics.SyncTransforms();
                 return true;
             }
-            if (aiming && FireHeld) onlineHeld |= 8;
-            if (aiming && AimHeld) onlineHeld |= 4;
+            if (aiming && FireHeld) onlineHeld |= OnlineFire;
+            if (aiming && AimHeld) onlineHeld |= OnlineAim;
             // A touch fire tap goes out as a pulse, so a single tap still reaches the host even
             // though it is never held.
-            if (aiming && Tap(TouchAction.Fire)) onlinePulses |= 8;
-            if (dash) onlinePulses |= 1;
+            if (aiming && Tap(TouchAction.Fire)) onlinePulses |= OnlineFire;
+            if (dash) onlinePulses |= OnlineJump;
             if (aiming && (keys?.fKey.wasPressedThisFrame == true || Tap(TouchAction.Vehicle))) SubmitOnlineAction("toros", false);
             // Space is both a dash pulse on press and a held brake for a driven vehicle.
             if (aiming && (keys?.spaceKey.isPressed == true || Hold(TouchAction.Jump))) onlineHeld |= OnlineBrake;
@@ -240,13 +240,13 @@ namespace TorbeDor.Workshop
             var heading = Quaternion.Euler(0, command.yaw, 0) * Vector3.ClampMagnitude(new Vector3(command.x, 0, command.z), 1f);
             var ducked = (command.flags & OnlineDucked) != 0;
             var prone = (command.flags & OnlineProne) != 0;
-            var aiming = (command.flags & 4) != 0;
-            var burst = !result && (command.flags & 8) != 0;
-            var dash = fresh && (command.flags & 1) != 0;
+            var aiming = (command.flags & OnlineAim) != 0;
+            var burst = !result && (command.flags & OnlineFire) != 0;
+            var dash = fresh && (command.flags & OnlineJump) != 0;
             var coverProtected = !result && !fighter.IsTraversing && fighter.UpdateWallCover(fresh && (command.flags & OnlineCover) != 0, dash || prone || aiming || burst, forward, ref heading, ref ducked);
             // Speeds: cover 0.95, prone 0.72, ducked 1.22. Sprint 5.7 applies only when not
             // aiming, firing or reloading, otherwise 3.6, the same speeds the warmup uses.
-            var speed = coverProtected ? 0.95f : prone ? 0.72f : ducked ? 1.22f : !aiming && !burst && !fighter.Reloading && (command.flags & 2) != 0 ? 5.7f : 3.6f;
+            var speed = coverProtected ? 0.95f : prone ? 0.72f : ducked ? 1.22f : !aiming && !burst && !fighter.Reloading && (command.flags & OnlineSprint) != 0 ? 5.7f : 3.6f;
             var facing = coverProtected ? fighter.WallCoverFacing : aiming || burst || heading.sqrMagnitude < 0.01f ? forward : heading;
             var aim = Quaternion.Euler(command.pitch, command.yaw, 0);
             // Default target is 30 units along the aim. It is replaced below when aiming or
