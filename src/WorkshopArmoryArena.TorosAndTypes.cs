@@ -70,7 +70,7 @@ namespace TorbeDor.Workshop
             WorkshopToros best = null;
             // This is a squared distance: 8.41 = 2.9², so cars more than 2.9 m away are ignored.
             // It shrinks to each accepted car's distance, so the closest car wins.
-            float reach = 8.410001f;
+            float reach = 2.9f * 2.9f;
             foreach (WorkshopToros car in toros)
             {
                 if (car.Driver != null) continue;
