@@ -70,7 +70,7 @@ namespace TorbeDor.Workshop
         private int TeamKills(int team)
         {
             int kills = 0;
-            for (int seat = team * 8; seat < team * 8 + 8; seat++) { kills += matchScores[seat].Kills; }
+            for (int seat = team * TeamSize; seat < team * TeamSize + TeamSize; seat++) { kills += matchScores[seat].Kills; }
             return kills;
         }
 
@@ -102,7 +102,7 @@ namespace TorbeDor.Workshop
             int killer = attacker == null ? -1 : Array.IndexOf(teamFighters, attacker);
             // A kill on a teammate earns no credit: the killer seat becomes -1, so the feed shows
             // it as a knockout with no method and no stones drop.
-            if (killer >= 0 && killer / 8 == victimSeat / 8) { killer = -1; }
+            if (killer >= 0 && killer / TeamSize == victimSeat / TeamSize) { killer = -1; }
             matchScores[victimSeat].Deaths++;
             matchScores[victimSeat].RespawnIn = RespawnDelay;
             matchScores[victimSeat].ProtectedFor = 0f;
@@ -247,7 +247,7 @@ namespace TorbeDor.Workshop
             WorkshopVillageTeamPlan plan = fighter.IsDayi ? villagePlan : forestPlan;
             // Seat within its team, 0 to 7. Seats 0 to 7 are settlers and 8 to 15 are defenders,
             // as in TeamKills and the feed colours.
-            int teamSeat = slot % 8;
+            int teamSeat = slot % TeamSize;
             bot.Brain.ResetTactics(plan, bot.Brain.Role, bot.Brain.Lane, teamSeat + tacticalRound, teamSeat);
             // Face toward the midpoint of the two team origins. If the spawn sits on that point,
             // fall back to the plan's forward and then to world forward, because LookRotation
@@ -353,8 +353,8 @@ namespace TorbeDor.Workshop
                     continue;
                 }
                 float side = (row.width - 41f) * .5f;
-                Color killerColor = entry.killer < 8 ? SettlerColor : DefenderColor;
-                Color victimColor = entry.victim < 8 ? SettlerColor : DefenderColor;
+                Color killerColor = entry.killer < TeamSize ? SettlerColor : DefenderColor;
+                Color victimColor = entry.victim < TeamSize ? SettlerColor : DefenderColor;
                 GUI.color = new Color(killerColor.r, killerColor.g, killerColor.b, alpha);
                 GUI.Label(new Rect(row.x + 4f, row.y, side - 6f, row.height), DisplayName(teamFighters[entry.killer]), feed);
                 GUI.color = new Color(1f, 1f, 1f, alpha);
@@ -425,7 +425,7 @@ namespace TorbeDor.Workshop
                         GUI.color = new Color(.69f, .86f, .76f, .23f);
                         GUI.DrawTexture(rowRect, Texture2D.whiteTexture);
                     }
-                    GUI.color = seat < 8 ? SettlerColor : DefenderColor;
+                    GUI.color = seat < TeamSize ? SettlerColor : DefenderColor;
                     GUI.Label(new Rect(x + 5f, rowRect.y, column - spacing * 3f - 10f, rowRect.height), $"{cardinal + 1,2}   {DisplayName(teamFighters[seat])}", header);
                     // The difference is shown with a sign: 3 reads +3, -2 reads -2, and 0 reads 0.
                     DrawScoreValues(x, rowRect.y, rowRect.height, score.Kills.ToString(), score.Deaths.ToString(), score.Difference.ToString("+0;-0;0"));

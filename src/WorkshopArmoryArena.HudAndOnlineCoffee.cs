@@ -433,7 +433,7 @@ namespace TorbeDor.Workshop
             if (onlineApi == null) { onlineStatus = "Maç sunucusu adresi geçersiz."; return; }
             onlineSearchEnd = Time.realtimeSinceStartup + 10;
             onlineStatus = "Maç aranıyor…";
-            onlineLoop = StartCoroutine(Matchmaking(onlineWantsForest ? 8 : 0));
+            onlineLoop = StartCoroutine(Matchmaking(onlineWantsForest ? TeamSize : 0));
         }
 
         private static string MatchApi()

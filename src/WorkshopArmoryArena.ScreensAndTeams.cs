@@ -249,7 +249,7 @@ namespace TorbeDor.Workshop
             void PlaceSquad(bool settlers, Vector3 anchor)
             {
                 placed[0] = anchor; Quaternion facing = settlers ? Quaternion.identity : Quaternion.Euler(0f, 180f, 0f);
-                int start = settlers ? 0 : 8; for (int counter = 0; counter < 8; counter += 1) ResetBot(start + counter);
+                int start = settlers ? 0 : TeamSize; for (int counter = 0; counter < TeamSize; counter += 1) ResetBot(start + counter);
                 for (int index = 0; index < Formation.Length; index += 1)
                 {
                     Vector2 offset = Formation[index]; Vector3 desired = anchor + facing * new Vector3(offset.x, 0f, offset.y);
@@ -261,7 +261,7 @@ namespace TorbeDor.Workshop
             {
                 // Role and lane shift with the slot, the round counter and the side. With slot 2,
                 // rotation 5, forest (1), role is (2+5+1)%4 = 0 and lane is (2+5+2)%3 = 0.
-                int slot = index % 8, village = index / 8; WorkshopVillageBotRole role = (WorkshopVillageBotRole)((slot + rotation + village) % 4);
+                int slot = index % TeamSize, village = index / TeamSize; WorkshopVillageBotRole role = (WorkshopVillageBotRole)((slot + rotation + village) % 4);
                 WorkshopVillageLane lane = (WorkshopVillageLane)((slot + rotation + village * 2) % 3);
                 teamBots[teamFighters[index]].Brain.ResetTactics(village == 0 ? villagePlan : forestPlan, role, lane, slot + village * 4, slot);
             }
@@ -274,7 +274,7 @@ namespace TorbeDor.Workshop
                     Vector3 side = Vector3.ProjectOnPlane(center - starts[index], Vector3.up);
                     // LookRotation needs a non-zero direction, so a start at the centre faces
                     // along its plan's forward.
-                    if (side.sqrMagnitude < .01f) side = index < 8 ? villagePlan.Forward : forestPlan.Forward;
+                    if (side.sqrMagnitude < .01f) side = index < TeamSize ? villagePlan.Forward : forestPlan.Forward;
                     Quaternion facing = Quaternion.LookRotation(side, Vector3.up); ResetBot(index);
                     bot.Fighter.gameObject.SetActive(true); bot.Fighter.Restart(starts[index], facing, true);
                     // The camera yaw follows the user's new facing, otherwise the view would keep
@@ -287,7 +287,7 @@ namespace TorbeDor.Workshop
             }
             dayi.Restart(villageWater, Quaternion.identity, true); beaver.Restart(forestWater, Quaternion.Euler(0f, 180f, 0f), true);
             yaw = user.IsDayi ? 0f : 180f; Physics.SyncTransforms();
-            placed = new Vector3[8]; PlaceSquad(true, villageWater); PlaceSquad(false, forestWater);
+            placed = new Vector3[TeamSize]; PlaceSquad(true, villageWater); PlaceSquad(false, forestWater);
             Physics.SyncTransforms(); StartShepherdCompanion(); StartDeathmatch(stations);
         }
 
@@ -325,12 +325,12 @@ namespace TorbeDor.Workshop
             System.Random rng = new System.Random(27881 + round * 197);
             // Slots are outer and teams inner, so the two sides take candidates in turn and
             // neither gets first pick of every good spot.
-            for (int slot = 0; slot < 8; slot += 1)
+            for (int slot = 0; slot < TeamSize; slot += 1)
             {
                 for (int team = 0; team < 2; team += 1)
                 {
                     float side = team == 0 ? -1f : 1f;
-                    Vector3 lane = center + forward * (side * (slot == 0 ? 22f : 37f)); int output = team * 8 + slot;
+                    Vector3 lane = center + forward * (side * (slot == 0 ? 22f : 37f)); int output = team * TeamSize + slot;
                     int pick = -1; float best = float.PositiveInfinity;
                     for (int index = 0; index < candidates.Count; index += 1)
                     {
@@ -396,7 +396,7 @@ namespace TorbeDor.Workshop
             if (teamBots.Count > 0) return;
             // The duel fighters take the first slot of each side: 0 for Dayı, 8 for Kunduz. Roster
             // bots fill 1–7 and 9–15.
-            teamFighters[0] = dayi; teamFighters[8] = beaver;
+            teamFighters[0] = dayi; teamFighters[TeamSize] = beaver;
             teamBots.Add(dayi, new TeamBot { Fighter = dayi, Brain = villageOpponent, Shots = dayiShots, OnImpact = hitDayi });
             teamBots.Add(beaver, new TeamBot { Fighter = beaver, Brain = new WorkshopVillageRival(null, villagePatrol, pickups), Shots = beaverShots, OnImpact = hitBeaver });
             for (int team = 0; team < 2; team += 1)
@@ -417,7 +417,7 @@ namespace TorbeDor.Workshop
                         else rosterModels[rosterIndex] = null;
                         standIns += 1;
                     }
-                    teamFighters[team * 8 + index + 1] = bot.Fighter; teamBots.Add(bot.Fighter, bot);
+                    teamFighters[team * TeamSize + index + 1] = bot.Fighter; teamBots.Add(bot.Fighter, bot);
                 }
             }
         }
@@ -496,7 +496,7 @@ namespace TorbeDor.Workshop
                 // The local player and fighters driven by remote combat get no AI tick.
                 if (bot.Fighter == user || TickRemoteCombat(bot.Fighter, dt)) continue;
                 // The enemy block starts at 8 for Dayı's side and at 0 for the other.
-                bot.Brain.TickTeam(bot.Fighter, teamFighters, bot.Fighter.IsDayi ? 8 : 0, 8, dt, activeRound);
+                bot.Brain.TickTeam(bot.Fighter, teamFighters, bot.Fighter.IsDayi ? TeamSize : 0, TeamSize, dt, activeRound);
             }
             shepherdDog?.Tick(dt, activeRound);
         }
@@ -531,8 +531,8 @@ namespace TorbeDor.Workshop
         WorkshopArmoryFighter LivingTeammate(WorkshopArmoryFighter fighter)
         {
             WorkshopArmoryFighter nearest = null; float best = float.PositiveInfinity;
-            int start = fighter.IsDayi ? 0 : 8;
-            for (int index = start; index < start + 8; index += 1)
+            int start = fighter.IsDayi ? 0 : TeamSize;
+            for (int index = start; index < start + TeamSize; index += 1)
             {
                 WorkshopArmoryFighter other = teamFighters[index];
                 if (other == fighter || !other.Alive) continue;
@@ -550,9 +550,9 @@ namespace TorbeDor.Workshop
         WorkshopArmoryFighter TeamMeleeTarget(WorkshopArmoryFighter attacker, Vector3 previousTip, Vector3 tip)
         {
             WorkshopArmoryFighter target = null; float best = float.PositiveInfinity;
-            int start = attacker.IsDayi ? 8 : 0;
+            int start = attacker.IsDayi ? TeamSize : 0;
             WorkshopVillageTeamPlan plan = attacker.IsDayi ? villagePlan : forestPlan;
-            for (int index = start; index < start + 8; index += 1)
+            for (int index = start; index < start + TeamSize; index += 1)
             {
                 WorkshopArmoryFighter enemy = teamFighters[index];
                 float d = (enemy.Center - tip).sqrMagnitude;

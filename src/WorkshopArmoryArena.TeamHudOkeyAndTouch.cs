@@ -23,9 +23,9 @@ namespace TorbeDor.Workshop
 
             // IsDayi fighters occupy indices 0 to 7 and the others 8 to 15, so splash only ever
             // reaches the shooter's opposing team.
-            int first = shooter.IsDayi ? 8 : 0;
+            int first = shooter.IsDayi ? TeamSize : 0;
             WorkshopVillageTeamPlan plan = shooter.IsDayi ? villagePlan : forestPlan;
-            for (int i = first; i < first + 8; i++)
+            for (int i = first; i < first + TeamSize; i++)
             {
                 WorkshopArmoryFighter secondary = teamFighters[i];
                 // The direct target is skipped so it is not damaged a second time by its own
@@ -54,8 +54,8 @@ namespace TorbeDor.Workshop
         internal int TeamAlive(bool settlers)
         {
             int alive = 0;
-            int first = settlers ? 0 : 8;
-            for (int i = first; i < first + 8; i++)
+            int first = settlers ? 0 : TeamSize;
+            for (int i = first; i < first + TeamSize; i++)
             {
                 if (teamFighters[i] != null && teamFighters[i].Alive)
                 {
@@ -173,7 +173,7 @@ namespace TorbeDor.Workshop
                     if (MenuButton(row, new GUIContent(string.Empty, base_ + " · " + sign.Name),
                         GUIStyle.none) && (!variant || UseRosterVariant(side == 0, liveCompanion)))
                     {
-                        ChooseTeamFighter(side * 8 + Mathf.Min(roster, 7));
+                        ChooseTeamFighter(side * TeamSize + Mathf.Min(roster, 7));
                     }
                     GUI.Label(new Rect(row.x, row.y, labelWidth, row.height), fighterLabel,
                         rosterButton.CalcSize(fighterLabel).x <= labelWidth ? rosterButton : rosterCompact);

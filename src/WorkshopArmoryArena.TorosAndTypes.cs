@@ -346,7 +346,7 @@ namespace TorbeDor.Workshop
                 // Horizontal spacing is 9.5 m from teammates and 13 m from the other team.
                 float spacing = side == team ? 9.5f : 13f;
                 for (int i = 0; i < placed; i++)
-                    if (Vector3.ProjectOnPlane(point - chosen[team * 8 + i], Vector3.up).sqrMagnitude < spacing * spacing)
+                    if (Vector3.ProjectOnPlane(point - chosen[team * TeamSize + i], Vector3.up).sqrMagnitude < spacing * spacing)
                         return false;
             }
             return true;
