@@ -61,7 +61,7 @@ namespace TorbeDor.Workshop
             string json = null,
             string token = null)
         {
-            UnityEngine.Networking.UnityWebRequest response =
+            UnityEngine.Networking.UnityWebRequest request =
                 new UnityEngine.Networking.UnityWebRequest(
                     api + "/v1/auth" + path,
                     method)
@@ -72,29 +72,29 @@ namespace TorbeDor.Workshop
                 };
             // Redirects are not followed. A request carrying the bearer header or a sign-in body
             // goes only to the URL built here; a redirect reply ends it as is.
-            response.redirectLimit = 0;
+            request.redirectLimit = 0;
             if (json != null)
             {
-                response.uploadHandler =
+                request.uploadHandler =
                     new UnityEngine.Networking.UploadHandlerRaw(
                         System.Text.Encoding.UTF8.GetBytes(json));
-                response.SetRequestHeader("Content-Type", "application/json");
+                request.SetRequestHeader("Content-Type", "application/json");
             }
             if (token != null)
-                response.SetRequestHeader("Authorization",
+                request.SetRequestHeader("Authorization",
                     "Bearer " + token);
-            return response;
+            return request;
         }
 
         private static AccountReply ReadAccount(
-            UnityEngine.Networking.UnityWebRequest response)
+            UnityEngine.Networking.UnityWebRequest request)
         {
             // Malformed JSON throws ArgumentException, which becomes null here. Every caller
             // treats a null reply as failure.
             try
             {
                 return UnityEngine.JsonUtility.FromJson<AccountReply>(
-                    response.downloadHandler?.text ?? "");
+                    request.downloadHandler?.text ?? "");
             }
             catch (ArgumentException)
             {
