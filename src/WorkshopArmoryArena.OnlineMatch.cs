@@ -88,7 +88,7 @@ namespace TorbeDor.Workshop
             if (OnlineWarmup)
                 return "{\"warmup\":" + JsonUtility.ToJson(user.CaptureOnlinePosition()) + "}";
             if (!OnlineLive) { return "{}"; }
-            var command = new OnlineCommand { seq = ++onlineSequence, x = onlineMouseX, z = onlineMouseZ, yaw = SignedHeading(yaw), pitch = pitch, equip = onlineEquip, flags = onlineHeld | onlinePulses, coffee = onlineCoffeeCommand ?? string.Empty };
+            var command = new OnlineCommand { seq = ++onlineSequence, x = onlineMoveX, z = onlineMoveZ, yaw = SignedHeading(yaw), pitch = pitch, equip = onlineEquip, flags = onlineHeld | onlinePulses, coffee = onlineCoffeeCommand ?? string.Empty };
             // Pulses and the equip request are one-shot and cleared once sent. Held flags stay set
             // until TickOnlineClient rebuilds them.
             onlinePulses = 0;
@@ -119,7 +119,7 @@ namespace TorbeDor.Workshop
             ClearOnlineCoffee();
             onlineLobby = null;
             onlineSlot = -1;
-            onlineMouseX = onlineMouseZ = 0;
+            onlineMoveX = onlineMoveZ = 0;
             onlinePulses = onlineHeld = onlineSequence = onlineTick = 0;
             onlineEquip = -1;
         }
@@ -143,7 +143,7 @@ namespace TorbeDor.Workshop
             var heading = Quaternion.Euler(0f, yaw, 0f);
             var move = aiming ? Movement(keys) : Vector2.zero;
             float h = move.x, v = move.y;
-            onlineMouseX = h; onlineMouseZ = v;
+            onlineMoveX = h; onlineMoveZ = v;
             if (aiming && (keys?.leftCtrlKey.wasPressedThisFrame == true || keys?.rightCtrlKey.wasPressedThisFrame == true || Tap(TouchAction.Stance))) posture = (Posture)(((int)posture + 1) % 3);
             var sprint = aiming && (keys?.leftShiftKey.isPressed == true || keys?.rightShiftKey.isPressed == true || TouchMode && touch.Sprint);
             var dash = aiming && (keys?.spaceKey.wasPressedThisFrame == true || Tap(TouchAction.Jump)) && posture == Posture.Standing;
@@ -152,7 +152,7 @@ namespace TorbeDor.Workshop
             onlineHeld = (sprint ? OnlineSprint : 0) | (posture == Posture.Crouching ? OnlineDucked : 0) | (posture == Posture.Crawling ? OnlineProne : 0);
             if (OnlineWarmup)
             {
-                var warmupInput = Vector3.ClampMagnitude(heading * new Vector3(onlineMouseX, 0f, onlineMouseZ), 1f);
+                var warmupInput = Vector3.ClampMagnitude(heading * new Vector3(onlineMoveX, 0f, onlineMoveZ), 1f);
                 user.Step(warmupInput * (sprint ? 5.7f : 3.6f), warmupInput.sqrMagnitude > 0.01f ? warmupInput : heading * Vector3.forward, dash, posture == Posture.Crouching, false, false, user.Center, 0f, dt, false, posture == Posture.Crawling);
                 for (var i = 0; i < PlayerCount; i++)
                 {

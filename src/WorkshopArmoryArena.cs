@@ -499,8 +499,8 @@ namespace TorbeDor.Workshop
         private int onlineSequence;
         private int onlineTick;
         private int onlinePulses;
-        private float onlineMouseX;
-        private float onlineMouseZ;
+        private float onlineMoveX;
+        private float onlineMoveZ;
         private int onlineHeld;
         private float normalArmoryFov;
         private WorkshopShepherdCompanion shepherdDog;
