@@ -142,8 +142,7 @@ namespace TorbeDor.Workshop
             pitch = Mathf.Clamp(pitch - look.y * 0.13f, -13f, 42f);
             var heading = Quaternion.Euler(0f, yaw, 0f);
             var move = aiming ? Movement(keys) : Vector2.zero;
-            float h = move.x, v = move.y;
-            onlineMoveX = h; onlineMoveZ = v;
+            onlineMoveX = move.x; onlineMoveZ = move.y;
             if (aiming && (keys?.leftCtrlKey.wasPressedThisFrame == true || keys?.rightCtrlKey.wasPressedThisFrame == true || Tap(TouchAction.Stance))) posture = (Posture)(((int)posture + 1) % 3);
             var sprint = aiming && (keys?.leftShiftKey.isPressed == true || keys?.rightShiftKey.isPressed == true || TouchMode && touch.Sprint);
             var dash = aiming && (keys?.spaceKey.wasPressedThisFrame == true || Tap(TouchAction.Jump)) && posture == Posture.Standing;
