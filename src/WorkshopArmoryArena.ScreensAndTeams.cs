@@ -237,12 +237,12 @@ namespace TorbeDor.Workshop
         void StartTeamRound()
         {
             EnsureTeamBots(); teamRoundActive = true;
-            Vector3 villageWater = SampleTeamSpawn(SpawnPoint, SpawnPoint, 0.65f);
-            Vector3 forestWater = villageTeamForest == null ? SampleTeamSpawn(villageRival.position + Vector3.forward * 17f, villageRival.position, 4f)
+            Vector3 villageOrigin = SampleTeamSpawn(SpawnPoint, SpawnPoint, 0.65f);
+            Vector3 forestOrigin = villageTeamForest == null ? SampleTeamSpawn(villageRival.position + Vector3.forward * 17f, villageRival.position, 4f)
                 : SampleTeamSpawn(villageTeamForest.position, villageTeamForest.position, 2.25f);
             WorkshopVillageTeamPlan.Station[] stations = WorkshopVillageTeamPlan.ReadStations(gameObject.scene);
-            villagePlan = new WorkshopVillageTeamPlan(stations, villageWater, forestWater);
-            forestPlan = new WorkshopVillageTeamPlan(stations, forestWater, villageWater); int rotation = tacticalRound++;
+            villagePlan = new WorkshopVillageTeamPlan(stations, villageOrigin, forestOrigin);
+            forestPlan = new WorkshopVillageTeamPlan(stations, forestOrigin, villageOrigin); int rotation = tacticalRound++;
             Vector3[] placed;
             // placed[0] holds the squad anchor, so no member spawns on top of the leader. Both
             // squads reuse the array; the second overwrites the first.
@@ -265,9 +265,9 @@ namespace TorbeDor.Workshop
                 WorkshopVillageLane lane = (WorkshopVillageLane)((slot + rotation + village * 2) % 3);
                 teamBots[teamFighters[index]].Brain.ResetTactics(village == 0 ? villagePlan : forestPlan, role, lane, slot + village * 4, slot);
             }
-            if (IsMisafirli && TryVillageStarts(villageWater, forestWater, stations, pickups, rotation, out Vector3[] starts))
+            if (IsMisafirli && TryVillageStarts(villageOrigin, forestOrigin, stations, pickups, rotation, out Vector3[] starts))
             {
-                Vector3 center = Vector3.Lerp(villageWater, forestWater, 0.5f);
+                Vector3 center = Vector3.Lerp(villageOrigin, forestOrigin, 0.5f);
                 for (int index = 0; index < teamFighters.Length; index += 1)
                 {
                     TeamBot bot = teamBots[teamFighters[index]];
@@ -285,9 +285,9 @@ namespace TorbeDor.Workshop
                 // deathmatch start see the new positions.
                 Physics.SyncTransforms(); StartShepherdCompanion(); StartDeathmatch(stations); return;
             }
-            dayi.Restart(villageWater, Quaternion.identity, true); beaver.Restart(forestWater, Quaternion.Euler(0f, 180f, 0f), true);
+            dayi.Restart(villageOrigin, Quaternion.identity, true); beaver.Restart(forestOrigin, Quaternion.Euler(0f, 180f, 0f), true);
             yaw = user.IsDayi ? 0f : 180f; Physics.SyncTransforms();
-            placed = new Vector3[TeamSize]; PlaceSquad(true, villageWater); PlaceSquad(false, forestWater);
+            placed = new Vector3[TeamSize]; PlaceSquad(true, villageOrigin); PlaceSquad(false, forestOrigin);
             Physics.SyncTransforms(); StartShepherdCompanion(); StartDeathmatch(stations);
         }
 
