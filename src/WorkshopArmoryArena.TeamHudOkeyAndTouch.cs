@@ -581,15 +581,15 @@ namespace TorbeDor.Workshop
             Vector3 seatDirection = activeOkeyTable.Seat(localSeat).forward;
             // The camera looks at a point 0.96 m above the table and sits 2.06 m up and 1.17 m
             // behind the seat direction. That puts it about 1.66 m from the look point.
-            Vector3 forward = tableTransform.position + Vector3.up * 0.96f + seatDirection * 0.07f;
+            Vector3 focus = tableTransform.position + Vector3.up * 0.96f + seatDirection * 0.07f;
             Vector3 desired = tableTransform.position + Vector3.up * 2.06f -
                 seatDirection * 1.17f;
-            Vector3 from = desired - forward;
+            Vector3 from = desired - focus;
             float distance = from.magnitude;
             float allowed = distance;
             // Layer 2 is excluded and triggers are ignored. Hits on the table or on fighters do
             // not pull the camera in.
-            int hitCount = Physics.SphereCastNonAlloc(forward, 0.085f, from / distance,
+            int hitCount = Physics.SphereCastNonAlloc(focus, 0.085f, from / distance,
                 coffeeCameraHits, distance, ~(1 << 2), QueryTriggerInteraction.Ignore);
             for (int index = 0; index < hitCount; index++)
             {
@@ -605,7 +605,7 @@ namespace TorbeDor.Workshop
                 allowed = Mathf.Min(allowed, Mathf.Max(0.38f, hit.distance - 0.065f));
             }
 
-            desired = forward + from * (allowed / distance);
+            desired = focus + from * (allowed / distance);
             // Exponential smoothing keeps the same speed at any frame rate: about 0.10 per frame
             // at 60 fps.
             float smooth = 1f - Mathf.Exp(-dt * 6.4f);
@@ -618,7 +618,7 @@ namespace TorbeDor.Workshop
             view.fieldOfView = Mathf.Lerp(view.fieldOfView, Mathf.Min(96f, targetFov), smooth);
             view.transform.position = Vector3.Lerp(view.transform.position, desired, smooth);
             view.transform.rotation = Quaternion.Slerp(view.transform.rotation,
-                Quaternion.LookRotation(forward - desired), smooth);
+                Quaternion.LookRotation(focus - desired), smooth);
         }
 
         private bool DrawCoffee(float width, float height)
