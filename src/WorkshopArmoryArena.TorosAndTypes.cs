@@ -156,11 +156,11 @@ namespace TorbeDor.Workshop
             Vector3 desired = pivot + direction * distance;
             // Frame-rate independent smoothing. At 60 fps (dt ≈ 0.0167) each frame covers about
             // 15% of the remaining gap.
-            float path = 1f - Mathf.Exp(-dt * 10f);
+            float blend = 1f - Mathf.Exp(-dt * 10f);
             view.transform.SetPositionAndRotation(
-                Vector3.Lerp(view.transform.position, desired, path),
+                Vector3.Lerp(view.transform.position, desired, blend),
                 Quaternion.Slerp(view.transform.rotation, Quaternion.LookRotation(
-                    (pivot + car.Root.forward * 0.8f) - desired), path));
+                    (pivot + car.Root.forward * 0.8f) - desired), blend));
             return true;
         }
 
