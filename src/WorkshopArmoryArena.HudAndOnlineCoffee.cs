@@ -352,10 +352,10 @@ namespace TorbeDor.Workshop
                 reportedCoffeeTables[i] = table;
             }
             TickCoffeeReplicas(state.coffee_tables, dt);
-            int seat = state.actors[onlineSlot].coffee_table;
+            int tableIndex = state.actors[onlineSlot].coffee_table;
             // With no valid table from the host, the local view closes and the leaving flag
             // resets, ready for the next join.
-            if (seat < 0 || seat >= coffeeTables.Length)
+            if (tableIndex < 0 || tableIndex >= coffeeTables.Length)
             {
                 leavingOnlineCoffee = false;
                 if (activeOkeyTable != null) EndOkey(true, false);
@@ -364,7 +364,7 @@ namespace TorbeDor.Workshop
             // After a local leave, host state is ignored until the host stops reporting a table.
             // Otherwise the view would reopen.
             if (leavingOnlineCoffee) return;
-            if (activeOkeyTable == null) ShowOnlineCoffee(coffeeTables[seat]);
+            if (activeOkeyTable == null) ShowOnlineCoffee(coffeeTables[tableIndex]);
             ReadCoffeeReplica(state.your_coffee);
         }
 
