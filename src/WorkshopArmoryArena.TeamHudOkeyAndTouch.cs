@@ -147,7 +147,7 @@ namespace TorbeDor.Workshop
                 for (int roster = 0; roster <= 8; roster++)
                 {
                     bool liveCompanion = roster == 8;
-                    string base_ = liveCompanion
+                    string fighterName = liveCompanion
                         ? (side == 0 ? ShepherdName : KangalName)
                         : roster == 0 ? (side == 0 ? "Dayı" : "Kunduz")
                         : side == 0 ? SettlerNames[roster - 1] : DefenderNames[roster - 1];
@@ -160,17 +160,17 @@ namespace TorbeDor.Workshop
                     // Of the two variant rows, only the one matching the current companion setting
                     // is drawn as enabled.
                     bool enabled = !variant || liveCompanion == (side == 0 ? useShepherd : useKangal);
-                    WorkshopSignature sign = WorkshopSignature.Resolve(roster == 0 ? null : base_, side == 0);
+                    WorkshopSignature sign = WorkshopSignature.Resolve(roster == 0 ? null : fighterName, side == 0);
                     Rect row = new Rect(x, grid.y + 52f + roster * rowHeight, columnWidth, rowHeight - 3f);
                     GUI.DrawTexture(row, unavailable || !enabled ? inactive : active);
                     GUIContent nameLabel = new GUIContent(sign.Name);
                     float abilityWidth = Mathf.Min(row.width * 0.42f,
                         rosterAbility.CalcSize(nameLabel).x + 5f);
-                    GUIContent fighterLabel = new GUIContent(unavailable ? base_ + " · Geçici" : base_);
+                    GUIContent fighterLabel = new GUIContent(unavailable ? fighterName + " · Geçici" : fighterName);
                     float labelWidth = row.width - abilityWidth - 12f;
                     // The invisible button goes down first and the labels are drawn over it. Its
                     // tooltip carries the fighter and signature names.
-                    if (MenuButton(row, new GUIContent(string.Empty, base_ + " · " + sign.Name),
+                    if (MenuButton(row, new GUIContent(string.Empty, fighterName + " · " + sign.Name),
                         GUIStyle.none) && (!variant || UseRosterVariant(side == 0, liveCompanion)))
                     {
                         ChooseTeamFighter(side * TeamSize + Mathf.Min(roster, 7));
@@ -196,8 +196,8 @@ namespace TorbeDor.Workshop
                 // A user not found in the team list waits 0. CeilToInt plus the floor of 1 never
                 // shows "0 sn".
                 float wait = playerIndex >= 0 ? matchScores[playerIndex].RespawnIn : 0f;
-                Rect wait_box = new Rect(width * 0.5f - 155f, height * 0.71f, 310f, 36f);
-                GUI.DrawTexture(wait_box, panel);
+                Rect waitBox = new Rect(width * 0.5f - 155f, height * 0.71f, 310f, 36f);
+                GUI.DrawTexture(waitBox, panel);
                 string status = string.Format("Yeniden doğma · {0} sn",
                     Mathf.Max(1, Mathf.CeilToInt(wait)));
                 WorkshopArmoryFighter mate = LivingTeammate(user);
@@ -206,7 +206,7 @@ namespace TorbeDor.Workshop
                     status += "   ·   " + mate.Label;
                 }
 
-                GUI.Label(new Rect(wait_box.x + 9f, wait_box.y + 5f, 292f, 26f), status, small);
+                GUI.Label(new Rect(waitBox.x + 9f, waitBox.y + 5f, 292f, 26f), status, small);
             }
 
             Color old = GUI.color;
