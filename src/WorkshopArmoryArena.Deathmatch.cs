@@ -203,28 +203,28 @@ namespace TorbeDor.Workshop
                 // then has to be clear up to near standing height.
                 if (Physics.CheckCapsule(feet + Vector3.up * .46f, feet + Vector3.up * Mathf.Max(.54f, fighter.StandingHeight - .43f), .39f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 { continue; }
-                float hostileNear = 45f, friendly = 45f, sameAsBefore;
+                float hostileNear = 45f, anyoneNear = 45f, fromFall;
                 for (int seat = 0; seat < teamFighters.Length; seat++)
                 {
                     WorkshopArmoryFighter other = teamFighters[seat];
                     if (!other.Alive) { continue; }
                     Vector3 flat = Vector3.ProjectOnPlane(feet - other.transform.position, Vector3.up);
                     float meters = flat.magnitude;
-                    friendly = Mathf.Min(friendly, meters);
+                    anyoneNear = Mathf.Min(anyoneNear, meters);
                     if (other.IsDayi != fighter.IsDayi) { hostileNear = Mathf.Min(hostileNear, meters); }
                 }
                 Vector3 drift = Vector3.ProjectOnPlane(feet - origin, Vector3.up);
-                sameAsBefore = drift.magnitude;
+                fromFall = drift.magnitude;
                 // Reject spots closer than 2.7 m to any living fighter, closer than 5.5 m to an
                 // enemy, or within 4.5 m of where this fighter fell. The starting value of 45 caps
                 // both distances when nobody is alive.
-                if (friendly < 2.7f || hostileNear < 5.5f || sameAsBefore < 4.5f) { continue; }
+                if (anyoneNear < 2.7f || hostileNear < 5.5f || fromFall < 4.5f) { continue; }
                 // Sites far from enemies and far from where the fighter fell weigh more. Example:
-                // hostileNear 11.5 m gives .52 and sameAsBefore 10 m gives .675, so the weight is
+                // hostileNear 11.5 m gives .52 and fromFall 10 m gives .675, so the weight is
                 // about .35. The lowest possible weight is .04 × .35 = .014, so every weight is
                 // positive.
                 float choice = Mathf.Lerp(.04f, 1f, Mathf.InverseLerp(4f, 19f, hostileNear)) *
-                    Mathf.Lerp(.35f, 1f, Mathf.InverseLerp(4f, 16f, sameAsBefore));
+                    Mathf.Lerp(.35f, 1f, Mathf.InverseLerp(4f, 16f, fromFall));
                 spawnChoices.Add((feet, choice));
             }
             if (spawnChoices.Count == 0) { return false; }
