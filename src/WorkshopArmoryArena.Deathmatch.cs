@@ -416,8 +416,8 @@ namespace TorbeDor.Workshop
                 DrawScoreHeader(x);
                 for (int row = 0; row < 8; row++)
                 {
-                    int cardinal = part * 8 + row;
-                    int seat = matchOrder[cardinal];
+                    int place = part * 8 + row;
+                    int seat = matchOrder[place];
                     MatchScore score = matchScores[seat];
                     Rect rowRect = new Rect(x, card.y + 61f + row * rowHeight, column, rowHeight);
                     if (seat == mine)
@@ -426,7 +426,7 @@ namespace TorbeDor.Workshop
                         GUI.DrawTexture(rowRect, Texture2D.whiteTexture);
                     }
                     GUI.color = seat < TeamSize ? SettlerColor : DefenderColor;
-                    GUI.Label(new Rect(x + 5f, rowRect.y, column - spacing * 3f - 10f, rowRect.height), $"{cardinal + 1,2}   {DisplayName(teamFighters[seat])}", header);
+                    GUI.Label(new Rect(x + 5f, rowRect.y, column - spacing * 3f - 10f, rowRect.height), $"{place + 1,2}   {DisplayName(teamFighters[seat])}", header);
                     // The difference is shown with a sign: 3 reads +3, -2 reads -2, and 0 reads 0.
                     DrawScoreValues(x, rowRect.y, rowRect.height, score.Kills.ToString(), score.Deaths.ToString(), score.Difference.ToString("+0;-0;0"));
                     GUI.color = previous;
