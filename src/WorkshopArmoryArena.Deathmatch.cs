@@ -229,16 +229,16 @@ namespace TorbeDor.Workshop
             }
             if (spawnChoices.Count == 0) { return false; }
             float total = 0f;
-            foreach (var choice in spawnChoices) { total += choice.Item2; }
+            foreach (var choice in spawnChoices) { total += choice.weight; }
             float draw = UnityEngine.Random.Range(0f, total);
             // Start from the last choice so that a draw left slightly above zero by float
             // rounding, or a draw equal to the total, still picks a site.
-            Vector3 chosen = spawnChoices[spawnChoices.Count - 1].Item1;
+            Vector3 chosen = spawnChoices[spawnChoices.Count - 1].site;
             foreach (var choice in spawnChoices)
             {
-                draw -= choice.Item2;
+                draw -= choice.weight;
                 if (draw > 0f) { continue; }
-                chosen = choice.Item1;
+                chosen = choice.site;
                 break;
             }
 

@@ -393,7 +393,7 @@ namespace TorbeDor.Workshop
         {
             // Notices expire after 4.5 s of unscaled time. At most three are kept, and the oldest
             // is dropped first.
-            coffeeNotices.RemoveAll(notice => notice.Item2 <= Time.unscaledTime);
+            coffeeNotices.RemoveAll(notice => notice.expires <= Time.unscaledTime);
             if (coffeeNotices.Count == 3)
             {
                 coffeeNotices.RemoveAt(0);
@@ -410,12 +410,12 @@ namespace TorbeDor.Workshop
                 return;
             }
 
-            coffeeNotices.RemoveAll(notice => notice.Item2 <= Time.unscaledTime);
+            coffeeNotices.RemoveAll(notice => notice.expires <= Time.unscaledTime);
             float y = 60f;
             // Iterating backwards puts the newest notice at the top.
             for (int index = coffeeNotices.Count - 1; index >= 0; index--)
             {
-                string message = coffeeNotices[index].Item1 + " okeye oturdu";
+                string message = coffeeNotices[index].text + " okeye oturdu";
                 float noticeWidth = small.CalcSize(new GUIContent(message)).x + 32f;
                 Rect notice = new Rect((width - noticeWidth) * 0.5f, y, noticeWidth, 28f);
                 GUI.DrawTexture(notice, panel);

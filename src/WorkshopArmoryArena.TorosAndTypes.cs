@@ -252,8 +252,8 @@ namespace TorbeDor.Workshop
         readonly GameObject[] rosterModels = new GameObject[14];
         readonly CoffeeOkeyGuest[] coffeeGuests = new CoffeeOkeyGuest[4];
         readonly RaycastHit[] coffeeCameraHits = new RaycastHit[12];
-        readonly List<(Renderer renderer, bool visible)> coffeeAvatar = new List<(Renderer, bool)>();
-        readonly List<(string text, float remaining)> coffeeNotices = new List<(string, float)>(3);
+        readonly List<(Renderer renderer, bool hidden)> coffeeAvatar = new List<(Renderer, bool)>();
+        readonly List<(string text, float expires)> coffeeNotices = new List<(string, float)>(3);
         readonly WorkshopTouchControls touch = new WorkshopTouchControls();
         readonly List<WorkshopTouchControls.Button> touchButtons = new List<WorkshopTouchControls.Button>(14);
         /// <summary>
@@ -269,7 +269,7 @@ namespace TorbeDor.Workshop
         readonly int[] matchOrder = new int[PlayerCount];
         readonly List<Vector3> respawnSites = new List<Vector3>();
         readonly List<TeamDeath> recentDeaths = new List<TeamDeath>();
-        readonly List<(Vector3 site, float clear)> spawnChoices = new List<(Vector3, float)>();
+        readonly List<(Vector3 site, float weight)> spawnChoices = new List<(Vector3, float)>();
         int matchWinner = -1;
         WorkshopToros[] toros = Array.Empty<WorkshopToros>();
         static readonly Key[] slotKeys = { Key.Digit1, Key.Digit2, Key.Digit3, Key.Digit4, Key.Digit5, Key.Digit6 };
