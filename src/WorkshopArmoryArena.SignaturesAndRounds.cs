@@ -76,7 +76,7 @@ namespace TorbeDor.Workshop
 
         private void SignatureStrike(WorkshopArmoryFighter actor)
         {
-            var stats = actor.Signature.Style switch
+            (float Range, float Cone, float Damage) stats = actor.Signature.Style switch
             {
                 SignatureStyle.Tea => (5.3f, .31f, 29f),
                 SignatureStyle.Saw => (4.8f, .28f, 31f),
@@ -97,24 +97,24 @@ namespace TorbeDor.Workshop
             };
             void Strike(WorkshopArmoryFighter fighter)
             {
-                if (!WithinSignatureRange(actor, fighter, false, stats.Item1) ||
+                if (!WithinSignatureRange(actor, fighter, false, stats.Range) ||
                     fighter.CoffeeProtected)
                     return;
                 Vector3 direction = Vector3.ProjectOnPlane(
                     fighter.Center - actor.Center, Vector3.up).normalized;
-                if (Vector3.Dot(actor.transform.forward, direction) < stats.Item2)
+                if (Vector3.Dot(actor.transform.forward, direction) < stats.Cone)
                     return;
                 LoseSpawnGrace(actor);
                 if (actor.Signature.Style is SignatureStyle.EvilEye or SignatureStyle.Mud or
                     SignatureStyle.Watch)
                     fighter.ApplySignatureSlow();
-                fighter.Hit(stats.Item3, fighter.Center, direction, false, actor,
+                fighter.Hit(stats.Damage, fighter.Center, direction, false, actor,
                     actor.Signature.Name);
             }
             NewArcana(Pulse + (int)actor.Signature.Style,
                 actor.transform.position + actor.transform.forward *
-                    (stats.Item2 > 0 ? stats.Item1 * .32f : 0), .58f).Radius =
-                stats.Item2 > 0 ? stats.Item1 * .63f : stats.Item1;
+                    (stats.Cone > 0 ? stats.Range * .32f : 0), .58f).Radius =
+                stats.Cone > 0 ? stats.Range * .63f : stats.Range;
             if (TeamRoundActive)
                 foreach (WorkshopArmoryFighter fighter in teamFighters) Strike(fighter);
             else Strike(actor == dayi ? beaver : dayi);
