@@ -54,7 +54,7 @@ namespace TorbeDor.Workshop
                     actor.RestoreHealth(16);
                     ApplySignatureNearby(actor, true, SignatureSupportRadius);
                     break;
-                    case SignatureStyle.EvilEye:
+                case SignatureStyle.EvilEye:
                     case SignatureStyle.Log:
                     ApplySignatureNearby(actor, false, SignaturePulseRadius);
                     if (actor.Signature.Style == SignatureStyle.Log)
