@@ -73,10 +73,10 @@ namespace TorbeDor.Workshop
             // Row count is computed from the 16 fixed cells plus the optional cells (starter or
             // signature, two family items, loot), so it has to stay in step with the Cell calls
             // below.
-            int columns = cardW >= 600f ? 7 : 5, extraItems = 16 + (starter.HasValue || user.HasSignatureGear ? 1 : 0) +
+            int columns = cardW >= 600f ? 7 : 5, cellCount = 16 + (starter.HasValue || user.HasSignatureGear ? 1 : 0) +
                 (user.HasFamilyGear ? 2 : 0) + (looted == null ? 0 : 1);
             // With 7 columns and 19 items, 3 rows.
-            int rows = Mathf.CeilToInt(extraItems / (float)columns);
+            int rows = Mathf.CeilToInt(cellCount / (float)columns);
             // Cells grow to at most 90 px and shrink so every row fits the safe height under the
             // 110 px of header and margins.
             float cellHeight = Mathf.Min(90f, (safe.height - 110f - 5f * (rows - 1)) / rows);
