@@ -261,9 +261,9 @@ namespace TorbeDor.Workshop
             {
                 // Role and lane shift with the slot, the round counter and the side. With slot 2,
                 // rotation 5, forest (1), role is (2+5+1)%4 = 0 and lane is (2+5+2)%3 = 0.
-                int slot = index % TeamSize, village = index / TeamSize; WorkshopVillageBotRole role = (WorkshopVillageBotRole)((slot + rotation + village) % 4);
-                WorkshopVillageLane lane = (WorkshopVillageLane)((slot + rotation + village * 2) % 3);
-                teamBots[teamFighters[index]].Brain.ResetTactics(village == 0 ? villagePlan : forestPlan, role, lane, slot + village * 4, slot);
+                int slot = index % TeamSize, team = index / TeamSize; WorkshopVillageBotRole role = (WorkshopVillageBotRole)((slot + rotation + team) % 4);
+                WorkshopVillageLane lane = (WorkshopVillageLane)((slot + rotation + team * 2) % 3);
+                teamBots[teamFighters[index]].Brain.ResetTactics(team == 0 ? villagePlan : forestPlan, role, lane, slot + team * 4, slot);
             }
             if (IsMisafirli && TryVillageStarts(villageOrigin, forestOrigin, stations, pickups, rotation, out Vector3[] starts))
             {
