@@ -190,7 +190,7 @@ namespace TorbeDor.Workshop
 
         private void DrawSignatureMarker()
         {
-            if (watchedEnemy == null || IsBehindCamera(watchedEnemy.EyePoint,
+            if (watchedEnemy == null || IsOffScreen(watchedEnemy.EyePoint,
                     out Vector2 screen))
                 return;
             var mark = new Rect(screen.x - 19, screen.y - 49, 38, 29);
@@ -198,7 +198,7 @@ namespace TorbeDor.Workshop
             WorkshopHudIcons.Draw(mark, "aim");
         }
 
-        private bool IsBehindCamera(Vector3 point, out Vector2 screen)
+        private bool IsOffScreen(Vector3 point, out Vector2 screen)
         {
             Vector3 value = view.WorldToScreenPoint(point);
             screen = new Vector2(value.x, Screen.height - value.y) / uiScale;
