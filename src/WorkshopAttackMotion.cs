@@ -16,15 +16,10 @@ namespace TorbeDor.Workshop
 
     private WorkshopAttackMotion(float load, float effort, float attention, Vector2 focus)
     {
-      float num1 = load;
-      float num2 = effort;
-      float num3 = attention;
-      Vector2 vector2 = focus;
-      this.Load = num1;
-      this.Effort = num2;
-      this.Attention = num3;
-      Vector2 vector2_1 = vector2;
-      this.Focus = vector2_1;
+      this.Load = load;
+      this.Effort = effort;
+      this.Attention = attention;
+      this.Focus = focus;
     }
 
     /// <summary>
@@ -33,10 +28,10 @@ namespace TorbeDor.Workshop
     /// </summary>
     internal static WorkshopAttackMotion Sample(float progress, Vector2 target)
     {
-      float num1 = WorkshopAttackMotion.Ease(0.0f, 0.31f, progress) * (1f - WorkshopAttackMotion.Ease(0.31f, 0.52f, progress));
-      float num2 = WorkshopAttackMotion.Ease(0.34f, 0.59f, progress) * (1f - WorkshopAttackMotion.Ease(0.65f, 0.95f, progress));
-      float num3 = WorkshopAttackMotion.Ease(0.0f, 0.25f, progress) * (1f - WorkshopAttackMotion.Ease(0.77f, 1f, progress));
-      return new WorkshopAttackMotion(num1, num2, num3, target);
+      float load = WorkshopAttackMotion.Ease(0.0f, 0.31f, progress) * (1f - WorkshopAttackMotion.Ease(0.31f, 0.52f, progress));
+      float effort = WorkshopAttackMotion.Ease(0.34f, 0.59f, progress) * (1f - WorkshopAttackMotion.Ease(0.65f, 0.95f, progress));
+      float attention = WorkshopAttackMotion.Ease(0.0f, 0.25f, progress) * (1f - WorkshopAttackMotion.Ease(0.77f, 1f, progress));
+      return new WorkshopAttackMotion(load, effort, attention, target);
     }
 
     /// <summary>
@@ -55,11 +50,11 @@ namespace TorbeDor.Workshop
     /// </summary>
     internal static Vector2 FocusOn(Transform root, Transform head, Vector3 point)
     {
-      Vector3 vector3 = root.InverseTransformDirection(point - head.position);
-      if ((double) vector3.z <= 0.0199999995529652)
+      Vector3 offset = root.InverseTransformDirection(point - head.position);
+      if (offset.z <= 0.02f)
         return Vector2.zero;
-      float num = Mathf.Max(0.56f, vector3.z);
-      return new Vector2(Mathf.Clamp(vector3.x / num, -0.86f, 0.86f), Mathf.Clamp(vector3.y / num, -0.66f, 0.66f));
+      float depth = Mathf.Max(0.56f, offset.z);
+      return new Vector2(Mathf.Clamp(offset.x / depth, -0.86f, 0.86f), Mathf.Clamp(offset.y / depth, -0.66f, 0.66f));
     }
 
     /// <summary>
