@@ -90,7 +90,7 @@ namespace TorbeDor.Workshop
             Cooldown = cooldown;
             // The uint is 0xRRGGBB and alpha is always 255. For example, 0x3366CC becomes (51,
             // 102, 204, 255).
-            Tint = (Color32)new Color32(
+            Tint = new Color32(
                 (byte)(color >> 16), (byte)(color >> 8), (byte)color, 255);
             // A null gear name, as with Tea and Saw, leaves Gear at its default. The fifth
             // argument grows with length: 0.55 gives 0.75 + 0.429 = 1.179. Create reads
