@@ -37,7 +37,7 @@ namespace TorbeDor.Workshop
                 return default;
             }
 
-            bool teacher = style == 7;
+            bool speaks = style == 7;
             if (nearby)
             {
                 // Both timers only count down while nearby; away from the player they freeze.
@@ -52,7 +52,7 @@ namespace TorbeDor.Workshop
                     // only 0.26 s.
                     speechIn = (current?.Clip.length ?? 0f) + 0.26f;
                 }
-                else if (teacher && !voice.isPlaying && speechIn <= 0f)
+                else if (speaks && !voice.isPlaying && speechIn <= 0f)
                 {
                     string[] words = { "nine-1", "nine-2", "nine-3", "nine-4", "nine-5" };
                     // The five lines cycle in order; spoken keeps counting and the modulo wraps
