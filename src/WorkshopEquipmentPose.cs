@@ -85,8 +85,8 @@ namespace TorbeDor.Workshop
                 Vector3 contact = mount.parent.InverseTransformVector(mount.TransformVector(rifle ? RifleStock : LauncherPad));
                 targetPosition = pocket - contact;
             }
-            Vector3 backScale = new Vector3(rifle ? .064f : .033f, 0, 0);
-            Vector3 back = mount.parent.InverseTransformVector(-mount.forward * (recoil * backScale.x));
+            float backDistance = rifle ? .064f : .033f;
+            Vector3 back = mount.parent.InverseTransformVector(-mount.forward * (recoil * backDistance));
             // The recoil kick is added after the lerp and stored in localPosition. The next
             // frames' lerp pulls it back toward the target.
             mount.localPosition = Vector3.Lerp(mount.localPosition, targetPosition, speed) + back * speed;
@@ -98,10 +98,10 @@ namespace TorbeDor.Workshop
             if (right == null)
                 return;
             float gripScale = rifle ? RifleScale : LauncherScale;
-            Vector3 targetGripScale = new Vector3(rifle ? .005f : .004f, rifle ? -.036f : -.064f, rifle ? -.071f : .016f);
-            Vector3 grip = mount.TransformPoint(gripScale * targetGripScale);
-            Vector3 lastScale = new Vector3(rifle ? -.052f : -.058f, rifle ? .117f : -.025f, rifle ? .221f : .351f);
-            Vector3 support = mount.TransformPoint(gripScale * lastScale);
+            Vector3 gripOffset = new Vector3(rifle ? .005f : .004f, rifle ? -.036f : -.064f, rifle ? -.071f : .016f);
+            Vector3 grip = mount.TransformPoint(gripScale * gripOffset);
+            Vector3 supportOffset = new Vector3(rifle ? -.052f : -.058f, rifle ? .117f : -.025f, rifle ? .221f : .351f);
+            Vector3 support = mount.TransformPoint(gripScale * supportOffset);
             if (rifle && magazine != null && reload > 0)
             {
                 // Ramps in over 0.026–0.22 and back out over 0.82–0.99, so the hand leaves the
