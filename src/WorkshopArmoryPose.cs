@@ -112,7 +112,7 @@ namespace TorbeDor.Workshop
             ClearCoffeeLean();
             if (weapon == null) return;
             Transform item = weapon.transform;
-            bool kattiAttack = slot == ArmoryTool.Signature && spec.Name == "Çoban değneği";
+            bool kattiAttack = slot == ArmoryTool.Signature && spec.Name == WorkshopSignature.ShepherdStaff;
             bool swordAttack = slot == ArmoryTool.Knife || slot == ArmoryTool.Signature && !kattiAttack;
             bool blade = RuralArmory.IsTool(slot) && spec.Melee;
             bool thrustAttack = RuralArmory.IsThrust(slot);
