@@ -112,8 +112,8 @@ namespace TorbeDor.Workshop
             ClearCoffeeLean();
             if (weapon == null) return;
             Transform item = weapon.transform;
-            bool kattiAttack = slot == ArmoryTool.Signature && spec.Name == WorkshopSignature.ShepherdStaff;
-            bool swordAttack = slot == ArmoryTool.Knife || slot == ArmoryTool.Signature && !kattiAttack;
+            bool staffAttack = slot == ArmoryTool.Signature && spec.Name == WorkshopSignature.ShepherdStaff;
+            bool swordAttack = slot == ArmoryTool.Knife || slot == ArmoryTool.Signature && !staffAttack;
             bool blade = RuralArmory.IsTool(slot) && spec.Melee;
             bool thrustAttack = RuralArmory.IsThrust(slot);
             bool overheadTool = RuralArmory.IsOverhead(slot);
@@ -216,7 +216,7 @@ namespace TorbeDor.Workshop
             Vector3 position = new(dayi ? .305f : .34f, bodyHand - (swordAttack ? .16f : .25f), .32f);
             Vector3 runOffset = Vector3.zero;
             Quaternion rotation;
-            if (kattiAttack)
+            if (staffAttack)
             {
                 // Cock covers phase 0 to .23, cut .23 to .62 and release .62 to 1. Readyness peaks
                 // during the cut.
@@ -340,7 +340,7 @@ namespace TorbeDor.Workshop
                 position -= rotation * Vector3.forward * (recoil * .065f);
             }
             Vector3 swayAngles, runShift, runAngles;
-            if (kattiAttack)
+            if (staffAttack)
             {
                 position += footSway * new Vector3(.012f + .018f * gaitSide, .018f * bounce, .098f * gaitFore);
                 swayAngles = new(gaitFore * 12f, phased * 4.5f, phased * 4f);
@@ -391,7 +391,7 @@ namespace TorbeDor.Workshop
             {
                 Vector3 crawlPosition = new(rifle || shaft ? .34f : support ? .23f : .33f,
                     (dayi ? .31f : .4f) + aim * .09f, (shaft ? .35f : .42f) + phased * model.GaitWeight * .051f + activeEffort * (shaft ? .1f : .17f));
-                Quaternion crawlRotation = Quaternion.Euler(kattiAttack ? 10f : swordAttack ? -14f : Mathf.Lerp(4f, pitch, aim),
+                Quaternion crawlRotation = Quaternion.Euler(staffAttack ? 10f : swordAttack ? -14f : Mathf.Lerp(4f, pitch, aim),
                     rifle ? -39f : shaft ? -34f : swordAttack || saw ? -10f + activeEffort * 22f : -10f, -4f);
                 if (support)
                 {
@@ -403,7 +403,7 @@ namespace TorbeDor.Workshop
             }
             // The carry offset drops to 15% at full crawl.
             position += carryOffset * (1f - .85f * crawl);
-            if (kattiAttack)
+            if (staffAttack)
             {
                 Vector3 spear = rotation * Vector3.forward;
                 float lift = (spec.Muzzle - spec.Grip).magnitude * scale;
@@ -427,7 +427,7 @@ namespace TorbeDor.Workshop
             if (point > 0f) AlignRifle(item, Vector3.Lerp(spec.Grip, spec.Stock, shoulderBlend), spec.Muzzle, rifleTarget.Value, point);
             Vector3 hand = item.TransformPoint(spec.Grip);
             Vector3 axis = swordAttack || slipper || blade || slot == ArmoryTool.Sapan ? item.forward : item.up;
-            Vector3 normal = kattiAttack ? body.TransformDirection(new(.56f, 0f, .83f))
+            Vector3 normal = staffAttack ? body.TransformDirection(new(.56f, 0f, .83f))
                 : swordAttack || blade ? -item.right
                 : slipper || slot == ArmoryTool.Sapan ? item.up
                 : roster?.UsesMeasuredGrip ?? false ? -item.right
@@ -482,7 +482,7 @@ namespace TorbeDor.Workshop
                     item.position += chestDelta;
                     hand += chestDelta; support3 += chestDelta;
                 }
-                reach = roster.MeasureReach(new(hand, axis, normal, support3, secondAxis, secondNormal, supportHand, kattiAttack));
+                reach = roster.MeasureReach(new(hand, axis, normal, support3, secondAxis, secondNormal, supportHand, staffAttack));
             }
             else reach = new WorkshopGripReach(right.ReachCenter, right.ReachRadius, left.ReachCenter, left.ReachRadius);
             // Squat starts counting once the hips drop .085 below their home height and is full at
@@ -530,10 +530,10 @@ namespace TorbeDor.Workshop
             float clearanceShift = passage(correction);
             if (clearanceShift > .002f) correction += body.forward * clearanceShift;
             // A new grip is searched only when the hands still miss by more than 2.8 cm. This is
-            // skipped for katti attacks, near-full rifle pointing and non-shaft thrust peaks, so
+            // skipped for staff attacks, near-full rifle pointing and non-shaft thrust peaks, so
             // those poses keep their authored orientation.
             if (reach.Active && reach.Miss(hand + correction, support3 + correction, supportHand) > .028f
-                && !kattiAttack && point < .72f && (thrust < .62f || shaft))
+                && !staffAttack && point < .72f && (thrust < .62f || shaft))
                 reseat();
             // 6.25e-6 is 2.5 mm squared, so smaller corrections are not applied.
             if (correction.sqrMagnitude > 6.25e-06f)
@@ -559,7 +559,7 @@ namespace TorbeDor.Workshop
                 rightFingers[finger].localRotation = fingerHome[finger]
                     * Quaternion.AngleAxis((swordAttack ? 5f : slipper ? 3f : blade ? 21f : 15f)
                     * (finger % 3 == 0 ? .58f : 1f), fingerAxes[finger]);
-            Grips = new(hand, axis, normal, support3, secondAxis, secondNormal, supportHand, kattiAttack);
+            Grips = new(hand, axis, normal, support3, secondAxis, secondNormal, supportHand, staffAttack);
 
             // A reach miss costs six times as much as the same distance of item shift. Sliding
             // along the grip adds .14 per world metre.
