@@ -253,10 +253,10 @@ namespace TorbeDor.Workshop
                     wind = new(.24f, bodyHand - .11f, shaft ? .46f : .52f);
                 position = Vector3.Lerp(Vector3.Lerp(Vector3.Lerp(rest, overhead, ready), wind, drive)
                     + new Vector3(-.035f, -.17f, -.035f) * strike, rest, recover);
-                float base_yaw = shaft ? -10f : 19f, lean = Mathf.Lerp(shaft ? -39f : 17f,
+                float restPitch = shaft ? -10f : 19f, lean = Mathf.Lerp(shaft ? -39f : 17f,
                     Mathf.Lerp(13f, -9f, drive), thrust);
-                rotation = Quaternion.Euler(Mathf.Lerp(Mathf.Lerp(Mathf.Lerp(base_yaw, -107f, ready), shaft ? 22f : 26f, drive)
-                    + 28f * strike, base_yaw, recover), lean, -10f * ready * (1f - drive));
+                rotation = Quaternion.Euler(Mathf.Lerp(Mathf.Lerp(Mathf.Lerp(restPitch, -107f, ready), shaft ? 22f : 26f, drive)
+                    + 28f * strike, restPitch, recover), lean, -10f * ready * (1f - drive));
                 Twist(spine, body.right, (23f * drive - 15f * (1f - drive)) * thrust);
                 Twist(spine, body.up, (16f - 37f * drive) * thrust);
             }
