@@ -22,7 +22,7 @@ namespace TorbeDor.Workshop
         /// Each entry holds yaw and pitch in degrees and a sideways hand shift in metres along body
         /// right. reseat tries them in order.
         /// </summary>
-        private static readonly (float Yaw, float Pitch, float Roll)[] AlternativeGrips =
+        private static readonly (float Yaw, float Pitch, float Shift)[] AlternativeGrips =
         {
             (-22f, 0f, 0f), (22f, 0f, 0f), (-43f, 0f, 0f), (39f, 0f, 0f),
             (-21f, 21f, 0f), (-34f, -22f, .08f), (15f, 25f, .07f), (-43f, 27f, .1f),
@@ -671,7 +671,7 @@ namespace TorbeDor.Workshop
                     // when lowered.
                     if (rifle && Mathf.Abs(grip.Yaw) > 43f) continue;
                     Quaternion turn = Quaternion.AngleAxis(grip.Yaw, body.up) * Quaternion.AngleAxis(grip.Pitch, body.right);
-                    Vector3 candidateHand = hand + body.TransformVector(Vector3.right * grip.Roll);
+                    Vector3 candidateHand = hand + body.TransformVector(Vector3.right * grip.Shift);
                     item.rotation = turn * startRotation;
                     if (rifle)
                     {
