@@ -43,41 +43,41 @@ namespace TorbeDor.Workshop
             ILookup<string, Transform> bones = model.GetComponentsInChildren<Transform>(true).ToLookup(t => t.name);
             // Single throws when a bone name is missing or appears more than once in the model, so
             // a rig lacking any listed bone fails here at construction.
-            Transform ln(string name) => bones[name].Single();
+            Transform bone(string name) => bones[name].Single();
             // This builds 15 joints per side, digit by digit: Thumb, Index, Middle, Ring, Little,
             // with joints 01 to 03 each. Index 0, 3, 6, 9 and 12 are the root joints of each
             // digit, which is why the loops test finger % 3 == 0.
-            Transform[] lo(string side) => new[] { "Thumb", "Index", "Middle", "Ring", "Little" }.SelectMany(
-                digit => Enumerable.Range(1, 3), (digit, joint) => ln($"{digit}.{joint:00}.{side}")).ToArray();
-            Head = ln("Head");
-            spine = ln(dayi ? "Chest" : "Spine2");
-            waist = ln(dayi ? "Spine" : "Spine1");
+            Transform[] fingers(string side) => new[] { "Thumb", "Index", "Middle", "Ring", "Little" }.SelectMany(
+                digit => Enumerable.Range(1, 3), (digit, joint) => bone($"{digit}.{joint:00}.{side}")).ToArray();
+            Head = bone("Head");
+            spine = bone(dayi ? "Chest" : "Spine2");
+            waist = bone(dayi ? "Spine" : "Spine1");
             coffeeWaistRest = waist.localRotation;
-            hips = ln(dayi ? "Pelvis" : "Hips");
+            hips = bone(dayi ? "Pelvis" : "Hips");
             // This is the hip height in body space at bind time. Later dip values are measured
             // against it and are negative when crouching.
             hipsHome = body.InverseTransformPoint(hips.position).y;
             if (dayi)
             {
-                shoulder = ln("UpperArm.R");
-                Transform rightHand = ln("Hand.R");
-                right = new Arm(shoulder, ln("Forearm.R"), rightHand, new(.0478f, .0788f, .0036f), 1f);
-                Transform leftHand = ln("Hand.L");
-                left = new Arm(ln("UpperArm.L"), ln("Forearm.L"), leftHand,
+                shoulder = bone("UpperArm.R");
+                Transform rightHand = bone("Hand.R");
+                right = new Arm(shoulder, bone("Forearm.R"), rightHand, new(.0478f, .0788f, .0036f), 1f);
+                Transform leftHand = bone("Hand.L");
+                left = new Arm(bone("UpperArm.L"), bone("Forearm.L"), leftHand,
                     leftHand.InverseTransformVector(body.TransformDirection(new(.027f, -.067f, .051f))), -1f);
-                rightFingers = lo("R");
-                leftFingers = lo("L");
+                rightFingers = fingers("R");
+                leftFingers = fingers("L");
             }
             else
             {
-                shoulder = ln("EquipRUpper");
-                Transform rightHand = ln("EquipRPalm");
+                shoulder = bone("EquipRUpper");
+                Transform rightHand = bone("EquipRPalm");
                 // The palm contact is a fixed body-space point converted to hand-local space in
                 // the bind pose, so it moves with the palm bone afterwards.
-                right = new Arm(shoulder, ln("EquipRLower"), rightHand,
+                right = new Arm(shoulder, bone("EquipRLower"), rightHand,
                     rightHand.InverseTransformPoint(body.TransformPoint(new(.169f, .822f, .357f))), 1f);
-                Transform leftHand = ln("EquipLPalm");
-                left = new Arm(ln("EquipLUpper"), ln("EquipLLower"), leftHand,
+                Transform leftHand = bone("EquipLPalm");
+                left = new Arm(bone("EquipLUpper"), bone("EquipLLower"), leftHand,
                     leftHand.InverseTransformPoint(body.TransformPoint(new(-.343f, .901f, .363f))), -1f);
                 // Rigs without finger bones get empty arrays. All finger loops then do nothing,
                 // and BindFreeHand falls back to a direction-only frame.
@@ -94,11 +94,11 @@ namespace TorbeDor.Workshop
             right.BindFreeHand(rightFingers, body); left.BindFreeHand(leftFingers, body);
             if (dayi)
             {
-                Transform leftHand = ln("Hand.L"), rightHand = ln("Hand.R");
-                coffeeLeft = new(leftHand, ln, "L", leftHand.InverseTransformDirection(body.forward));
+                Transform leftHand = bone("Hand.L"), rightHand = bone("Hand.R");
+                coffeeLeft = new(leftHand, bone, "L", leftHand.InverseTransformDirection(body.forward));
                 // These rigs exist only for rigs with finger bones. Elsewhere they stay null and
                 // ReachCoffee falls back to a plain reach.
-                coffeeRight = new(rightHand, ln, "R", rightHand.InverseTransformDirection(body.forward));
+                coffeeRight = new(rightHand, bone, "R", rightHand.InverseTransformDirection(body.forward));
             }
         }
 
