@@ -582,7 +582,7 @@ namespace TorbeDor.Workshop
                 // Each trial restarts from the initial pose, so trials never build on each other.
                 // The stock is put back at its original spot plus a body-space offset before
                 // aiming.
-                void end(Vector3 offset, Vector3 leftLocalPoint, float shrink = 1f, bool refit = false)
+                void trial(Vector3 offset, Vector3 leftLocalPoint, float shrink = 1f, bool refit = false)
                 {
                     item.SetPositionAndRotation(initialPosition, initial);
                     item.localScale = initialScale * shrink;
@@ -616,27 +616,27 @@ namespace TorbeDor.Workshop
                     lowest = score;
                     best = (item.position, turn, leftLocalPoint, item.localScale);
                 }
-                end(Vector3.zero, leftLocal);
+                trial(Vector3.zero, leftLocal);
                 if (lowest > .014f)
                 {
-                    end(Vector3.zero, stockShaft);
-                    end(new(0f, 0f, -.052f), stockShaft);
-                    end(new(.055f, -.035f, -.052f), stockShaft);
-                    end(new(-.045f, -.045f, -.065f), stockShaft);
-                    end(new(0f, -.08f, -.085f), stockShaft);
-                    end(new(.086f, -.045f, -.09f), stockShaft);
+                    trial(Vector3.zero, stockShaft);
+                    trial(new(0f, 0f, -.052f), stockShaft);
+                    trial(new(.055f, -.035f, -.052f), stockShaft);
+                    trial(new(-.045f, -.045f, -.065f), stockShaft);
+                    trial(new(0f, -.08f, -.085f), stockShaft);
+                    trial(new(.086f, -.045f, -.09f), stockShaft);
                 }
                 if (lowest > .036f)
                 {
-                    end(new(.04f, -.14f, -.17f), stockShaft, refit: true);
-                    end(new(-.032f, -.17f, -.16f), stockShaft, refit: true);
-                    end(new(.058f, -.13f, -.15f), stockShaft, .87f, true);
-                    end(new(0f, -.17f, -.19f), stockShaft, .82f, true);
-                    end(new(.09f, -.16f, -.14f), stockShaft, .8f, true);
-                    end(new(-.045f, -.12f, -.18f), stockShaft, .76f, true);
-                    end(new(.15f, -.115f, -.215f), stockShaft, .78f, true);
-                    end(new(-.108f, -.1f, -.24f), stockShaft, .76f, true);
-                    end(new(.042f, .075f, -.2f), stockShaft, .84f, true);
+                    trial(new(.04f, -.14f, -.17f), stockShaft, refit: true);
+                    trial(new(-.032f, -.17f, -.16f), stockShaft, refit: true);
+                    trial(new(.058f, -.13f, -.15f), stockShaft, .87f, true);
+                    trial(new(0f, -.17f, -.19f), stockShaft, .82f, true);
+                    trial(new(.09f, -.16f, -.14f), stockShaft, .8f, true);
+                    trial(new(-.045f, -.12f, -.18f), stockShaft, .76f, true);
+                    trial(new(.15f, -.115f, -.215f), stockShaft, .78f, true);
+                    trial(new(-.108f, -.1f, -.24f), stockShaft, .76f, true);
+                    trial(new(.042f, .075f, -.2f), stockShaft, .84f, true);
                 }
                 Quaternion blendTurn = Quaternion.Slerp(Quaternion.identity, best.Turn, blend);
                 item.SetPositionAndRotation(Vector3.Lerp(initialPosition, best.Position, blend), blendTurn * initial);
