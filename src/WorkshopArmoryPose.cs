@@ -434,7 +434,7 @@ namespace TorbeDor.Workshop
                 : item.forward;
             // This turns the body-local sway into world space for tilting reach directions.
             Quaternion sway = body.rotation * bearing * Quaternion.Inverse(body.rotation);
-            Vector3 support3 = item.TransformPoint(foreHand);
+            Vector3 supportPoint = item.TransformPoint(foreHand);
             Vector3 secondAxis = saw ? item.right : item.forward;
             Vector3 secondNormal = saw ? -item.up : shaft ? item.right : item.up;
             if (supportHand && reload > 0f)
@@ -443,7 +443,7 @@ namespace TorbeDor.Workshop
                     : rifle ? item.TransformPoint(new(-.045f, .074f, .155f))
                     : weapon.Magazine != null ? weapon.Magazine.position - item.up * .055f : item.TransformPoint(spec.Grip);
                 float pull = reloadPulse * (launcher ? .8f : .92f);
-                support3 = Vector3.Lerp(support3, mountedPocket, pull);
+                supportPoint = Vector3.Lerp(supportPoint, mountedPocket, pull);
                 if (weapon.Magazine != null)
                 {
                     secondAxis = Vector3.Slerp(secondAxis, item.up, pull);
@@ -452,10 +452,10 @@ namespace TorbeDor.Workshop
             }
             // The hand positions from before correction are kept so the arm solves can be skipped
             // when nothing moved.
-            Vector3 oldHand = hand, oldSupport = support3;
+            Vector3 oldHand = hand, oldSupport = supportPoint;
             contactError = right.Reach(body, hand, sway * (hand - shoulder.position).normalized, axis);
             // The left reach direction comes from a point 20 cm ahead of the spine.
-            if (supportHand) left.Reach(body, support3, sway * (support3 - spine.position + body.forward * .2f).normalized, secondAxis);
+            if (supportHand) left.Reach(body, supportPoint, sway * (supportPoint - spine.position + body.forward * .2f).normalized, secondAxis);
             else
             {
                 float heaveness = antiPhased * carrySway * (1f - .73f * aimed) * (1f + .42f * runLoad);
@@ -480,9 +480,9 @@ namespace TorbeDor.Workshop
                     Vector3 chestDelta = (chestRifle - item.TransformPoint(spec.Stock))
                         * (1f - crawl) * (rifle ? shoulderBlend : 1f - .72f * reloadPulse);
                     item.position += chestDelta;
-                    hand += chestDelta; support3 += chestDelta;
+                    hand += chestDelta; supportPoint += chestDelta;
                 }
-                reach = roster.MeasureReach(new(hand, axis, normal, support3, secondAxis, secondNormal, supportHand, staffAttack));
+                reach = roster.MeasureReach(new(hand, axis, normal, supportPoint, secondAxis, secondNormal, supportHand, staffAttack));
             }
             else reach = new WorkshopGripReach(right.ReachCenter, right.ReachRadius, left.ReachCenter, left.ReachRadius);
             // Squat starts counting once the hips drop .085 below their home height and is full at
@@ -503,14 +503,14 @@ namespace TorbeDor.Workshop
             // capped at 3.5 cm for shouldered items and 8.5 cm otherwise, plus the forward
             // clearance.
             Vector3 correction = reach.Active
-                ? reach.Correction(hand, support3, supportHand, body.forward, forwardShift)
+                ? reach.Correction(hand, supportPoint, supportHand, body.forward, forwardShift)
                 : Vector3.ClampMagnitude(contactError, spec.Shouldered ? .035f : .085f) + body.forward * requiredShift;
             // The fore hand slides along the foregrip in quarter steps of foregripTravel, or
             // sideways in steps of .087/4 for the saw. The candidate with the lowest cost is kept.
             // Slide 0 is the starting cost, and shafts also try positions behind it.
             if (reach.Active && reload <= .01f && (foregripTravel > 0f || saw))
             {
-                float lowestCost = supportCost(support3, correction, 0f);
+                float lowestCost = supportCost(supportPoint, correction, 0f);
                 for (int slide = shaft ? -4 : measuredHands && rifle ? -1 : 0; slide <= 4; slide++)
                 {
                     Vector3 localSupport = foreEnd;
@@ -521,7 +521,7 @@ namespace TorbeDor.Workshop
                     float cost = supportCost(candidate, repair, (localSupport - foreHand).magnitude * scale * bodyScale);
                     if (cost >= lowestCost) continue;
                     lowestCost = cost;
-                    support3 = candidate;
+                    supportPoint = candidate;
                     correction = repair;
                 }
             }
@@ -532,14 +532,14 @@ namespace TorbeDor.Workshop
             // A new grip is searched only when the hands still miss by more than 2.8 cm. This is
             // skipped for staff attacks, near-full rifle pointing and non-shaft thrust peaks, so
             // those poses keep their authored orientation.
-            if (reach.Active && reach.Miss(hand + correction, support3 + correction, supportHand) > .028f
+            if (reach.Active && reach.Miss(hand + correction, supportPoint + correction, supportHand) > .028f
                 && !staffAttack && point < .72f && (thrust < .62f || shaft))
                 reseat();
             // 6.25e-6 is 2.5 mm squared, so smaller corrections are not applied.
             if (correction.sqrMagnitude > 6.25e-06f)
             {
                 item.position += correction;
-                hand += correction; support3 += correction;
+                hand += correction; supportPoint += correction;
             }
             // The rifle fitting search blends in from point .68 to .98, so it has no effect below
             // .68.
@@ -548,8 +548,8 @@ namespace TorbeDor.Workshop
             // squared).
             if ((hand - oldHand).sqrMagnitude > 1.0000001e-06f)
                 contactError = right.Reach(body, hand, sway * (hand - shoulder.position).normalized, axis);
-            if (supportHand && (support3 - oldSupport).sqrMagnitude > 1.0000001e-06f)
-                left.Reach(body, support3, sway * (support3 - spine.position + body.forward * .2f).normalized, secondAxis);
+            if (supportHand && (supportPoint - oldSupport).sqrMagnitude > 1.0000001e-06f)
+                left.Reach(body, supportPoint, sway * (supportPoint - spine.position + body.forward * .2f).normalized, secondAxis);
             // Root joints curl 12° and the others 34°, easing by up to 48% at mid reload. Without
             // a support hand the fingers return home.
             for (int finger = 0; finger < leftFingers.Length; finger++)
@@ -559,7 +559,7 @@ namespace TorbeDor.Workshop
                 rightFingers[finger].localRotation = fingerHome[finger]
                     * Quaternion.AngleAxis((swordAttack ? 5f : slipper ? 3f : blade ? 21f : 15f)
                     * (finger % 3 == 0 ? .58f : 1f), fingerAxes[finger]);
-            Grips = new(hand, axis, normal, support3, secondAxis, secondNormal, supportHand, staffAttack);
+            Grips = new(hand, axis, normal, supportPoint, secondAxis, secondNormal, supportHand, staffAttack);
 
             // A reach miss costs six times as much as the same distance of item shift. Sliding
             // along the grip adds .14 per world metre.
@@ -575,7 +575,7 @@ namespace TorbeDor.Workshop
             {
                 Quaternion initial = item.rotation;
                 Vector3 initialPosition = item.position, initialScale = item.localScale, stock = item.TransformPoint(spec.Stock),
-                    leftLocal = item.InverseTransformPoint(support3);
+                    leftLocal = item.InverseTransformPoint(supportPoint);
                 Vector3 stockShaft = weapon.ForeEndContact(spec.Support - Vector3.forward * (compactCarry ? .118f : .102f));
                 var best = (Position: initialPosition, Turn: Quaternion.identity, LeftLocal: leftLocal, Scale: initialScale);
                 float lowest = float.PositiveInfinity;
@@ -642,7 +642,7 @@ namespace TorbeDor.Workshop
                 item.SetPositionAndRotation(Vector3.Lerp(initialPosition, best.Position, blend), blendTurn * initial);
                 item.localScale = Vector3.Lerp(initialScale, best.Scale, blend);
                 hand = item.TransformPoint(spec.Grip);
-                support3 = item.TransformPoint(Vector3.Lerp(leftLocal, best.LeftLocal, blend));
+                supportPoint = item.TransformPoint(Vector3.Lerp(leftLocal, best.LeftLocal, blend));
                 axis = blendTurn * axis; normal = blendTurn * normal;
                 secondAxis = blendTurn * secondAxis; secondNormal = blendTurn * secondNormal;
                 // The sway rotation is conjugated by the blend turn so reach directions stay
@@ -658,11 +658,11 @@ namespace TorbeDor.Workshop
             // kept, and the start pose wins ties.
             void reseat()
             {
-                float miss = reach.Miss(hand + correction, support3 + correction, supportHand);
+                float miss = reach.Miss(hand + correction, supportPoint + correction, supportHand);
                 Quaternion startRotation = item.rotation, bestRotation = startRotation;
                 Vector3 startPosition = item.position, bestPosition = startPosition;
-                Vector3 localSupport = item.InverseTransformPoint(support3);
-                Vector3 bestShift = correction, bestHand = hand, bestSupport = support3;
+                Vector3 localSupport = item.InverseTransformPoint(supportPoint);
+                Vector3 bestShift = correction, bestHand = hand, bestSupport = supportPoint;
                 float bestScore = miss + correction.magnitude * .06f;
                 foreach (var grip in AlternativeGrips)
                 {
@@ -704,7 +704,7 @@ namespace TorbeDor.Workshop
                 }
                 Quaternion rotationChange = bestRotation * Quaternion.Inverse(startRotation);
                 item.SetPositionAndRotation(bestPosition, bestRotation);
-                correction = bestShift; support3 = bestSupport; hand = bestHand;
+                correction = bestShift; supportPoint = bestSupport; hand = bestHand;
                 axis = rotationChange * axis; normal = rotationChange * normal;
                 secondAxis = rotationChange * secondAxis; secondNormal = rotationChange * secondNormal;
             }
