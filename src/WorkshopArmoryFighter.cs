@@ -195,10 +195,8 @@ namespace TorbeDor.Workshop
             motor = GetComponent<CharacterController>();
             bodyHeight = motor.height;
             stepHeight = motor.stepOffset;
-            var viewRest = view.transform.localPosition;
-            var viewOrientation = view.transform.localRotation;
-            viewRestPosition = viewRest;
-            viewRestRotation = viewOrientation;
+            viewRestPosition = view.transform.localPosition;
+            viewRestRotation = view.transform.localRotation;
             pose = new WorkshopArmoryPose(
                 transform,
                 view,
