@@ -286,7 +286,7 @@ namespace TorbeDor.Workshop
                 // never granted at spawn.
                 for (int index = 0; index < weapons.Length; index++)
                 {
-                    if (weapons[index] != null && index != 25)
+                    if (weapons[index] != null && index != (int)ArmoryTool.Durbun)
                         inventoryMask |= 1 << index;
                 }
             }
@@ -300,7 +300,7 @@ namespace TorbeDor.Workshop
             if (rosterView == null) view.BindGrounding(transform);
             // The starting slot is chosen by priority: shepherd staff first, then unarmed, then by
             // dayi.
-            Equip((ArmoryTool)(HasShepherdStaff ? 7 : unarmed ? 6 : dayi ? 0 : 1));
+            Equip(HasShepherdStaff ? ArmoryTool.Signature : unarmed ? ArmoryTool.Fists : dayi ? ArmoryTool.Knife : ArmoryTool.Saw);
             // One preview step, so the pose is correct before the first update.
             Preview(Time.fixedDeltaTime);
         }
@@ -1600,7 +1600,7 @@ namespace TorbeDor.Workshop
                 !Attacking && !Reloading)
             {
                 if (distance > 3.2f && distance < 12f &&
-                    Magazine(9) + Reserve(9) > 0)
+                    Magazine((int)ArmoryTool.Slipper) + Reserve((int)ArmoryTool.Slipper) > 0)
                 {
                     if (Slot != ArmoryTool.Slipper)
                         Equip(ArmoryTool.Slipper);
