@@ -939,7 +939,7 @@ namespace TorbeDor.Workshop
                 direction,
                 crawlContacts,
                 length + .03f,
-                ~4,
+                Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore
             );
             for (int i = 0; i < contacts; i++)
@@ -979,7 +979,7 @@ namespace TorbeDor.Workshop
                 Vector3.up,
                 ceiling,
                 (height - motor.height) * scale,
-                ~4,
+                Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore
             );
             for (int i = 0; i < hitCount; i++)
@@ -1773,7 +1773,7 @@ namespace TorbeDor.Workshop
                 direction,
                 vaultHits,
                 reach,
-                ~4,
+                Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore
             );
             for (int i = 0; i < hits; i++)
@@ -1837,7 +1837,7 @@ namespace TorbeDor.Workshop
                     Vector3.down,
                     out RaycastHit landing,
                     1.79f,
-                    ~4,
+                    Physics.DefaultRaycastLayers,
                     QueryTriggerInteraction.Ignore
                 ) ||
                 landing.normal.y < .62f ||
@@ -1884,7 +1884,7 @@ namespace TorbeDor.Workshop
                     (Mathf.Max(radius, height - radius) + .042f),
                 radius,
                 traversalObstructions,
-                ~4,
+                Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore
             );
             for (int i = 0; i < hits; i++)
@@ -2858,7 +2858,7 @@ namespace TorbeDor.Workshop
                 direction,
                 wallHits,
                 range,
-                ~4,
+                Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore
             );
             for (int i = 0; i < hits; i++)
