@@ -1628,7 +1628,7 @@ namespace TorbeDor.Workshop
             observedSips = tea.CompletedSips;
             float before = Health;
             if (SignatureCooldown > 0f ||
-                !RestoreHealth(SmokeBreakCooldown)) return;
+                !RestoreHealth(24f)) return;
             signatureReadyAt = Time.time + Signature.Cooldown;
             arena.ShowSignatureNotice(
                 this,
@@ -2093,9 +2093,9 @@ namespace TorbeDor.Workshop
             tuck = .18f + .62f * Ease(
                 along,
                 .81f,
-                WallCoverSpeed
-            ) * (1f - Ease(along, WallCoverSpeed, 1f));
-            if (along > JumpHeight || along < .028f) return;
+                .95f
+            ) * (1f - Ease(along, .95f, 1f));
+            if (along > .94f || along < .028f) return;
             Vector3 right = Vector3.Cross(Vector3.up, ladder.Facing);
             Vector3 edge = ladder.Edge - ladder.Facing * .14f;
             float bodyRise = Mathf.Clamp01(along / groundClearance) * (
