@@ -2170,7 +2170,7 @@ namespace TorbeDor.Workshop
                 yaw = Mathf.DeltaAngle(
                     0, transform.eulerAngles.y
                 ),
-                moving = horizontal.sqrMagnitude > 3.6f * 3.6f ? 2
+                moving = horizontal.sqrMagnitude > WalkSpeed * WalkSpeed ? 2
                     : horizontal.sqrMagnitude > .05f ? 1 : 0,
             };
         }
@@ -2701,7 +2701,7 @@ namespace TorbeDor.Workshop
             if (!InWallCover) return false;
             Vector3 normal = WallCoverFacing;
             float radius = motor.radius;
-            Vector3 origin = transform.position + Vector3.up * .59f;
+            Vector3 origin = transform.position + Vector3.up * ProbeHeight;
             float range = radius + .59f;
             // Pushing away from the wall with more than .47 along its normal, or losing a flat
             // face behind, ends cover.
@@ -2764,7 +2764,7 @@ namespace TorbeDor.Workshop
         private bool FindCoverWall(Vector3 forward, out Vector3 wall)
         {
             Vector3 center = transform.position +
-                Vector3.up * .59f;
+                Vector3.up * ProbeHeight;
             float range = motor.radius + .52f;
             wall = Vector3.zero;
             for (int step = 0; step < 8; step++)
@@ -2810,7 +2810,7 @@ namespace TorbeDor.Workshop
             Vector3 normal
         )
         {
-            Vector3 side = Vector3.Cross(Vector3.up, normal) * .19f;
+            Vector3 side = Vector3.Cross(Vector3.up, normal) * ProbeWidth;
             return WallRay(
                 origin,
                 direction,
