@@ -1917,10 +1917,10 @@ namespace TorbeDor.Workshop
             if (traversal.Ladder != null) PositionOnLadder(age, out tuck);
             else PositionOverWall(age, out tuck);
             // For the first 19% the model walks; after that it is posed as airborne.
-            bool stratagem = age < .19f;
+            bool approaching = age < .19f;
             view.SetMotion(
-                stratagem ? transform.position - prior : Vector3.zero,
-                !stratagem,
+                approaching ? transform.position - prior : Vector3.zero,
+                !approaching,
                 0,
                 0,
                 dt,
@@ -1944,7 +1944,7 @@ namespace TorbeDor.Workshop
                 traversalLeftHand,
                 traversalRightHand,
                 traversal.Ladder == null,
-                stratagem
+                approaching
             );
             if (Held != null) Held.gameObject.SetActive(false);
             // Finishing happens after the pose is applied, so the last frame is still drawn at the
