@@ -2101,7 +2101,7 @@ namespace TorbeDor.Workshop
             float bodyRise = Mathf.Clamp01(along / groundClearance) * (
                 highClearance.y - ladder.Lower.y
             );
-            float duckWeight = Mathf.Sin(
+            float stroke = Mathf.Sin(
                 bodyRise * Mathf.PI / .28f
             );
             float transit = transform.position.y;
@@ -2110,24 +2110,24 @@ namespace TorbeDor.Workshop
                 transit + Mathf.Min(
                     .91f * StandingHeight * .66f,
                     highClearance.y - transit + .23f
-                ) + duckWeight * .1f,
+                ) + stroke * .1f,
                 edge.z
             ) - right * .25f;
             traversalRightHand = new Vector3(
                 edge.x,
-                traversalLeftHand.y - duckWeight * .2f,
+                traversalLeftHand.y - stroke * .2f,
                 edge.z
             ) + right * .25f;
             traversalLeftFoot = new Vector3(
                 edge.x,
                 transit + .095f +
-                    Mathf.Max(0f, -duckWeight) * .22f,
+                    Mathf.Max(0f, -stroke) * .22f,
                 edge.z
             ) - right * .17f;
             traversalRightFoot = new Vector3(
                 edge.x,
                 transit + .095f +
-                    Mathf.Max(0f, duckWeight) * .22f,
+                    Mathf.Max(0f, stroke) * .22f,
                 edge.z
             ) + right * .17f;
         }
