@@ -2302,11 +2302,11 @@ namespace TorbeDor.Workshop
                     // Equip refuses any slot the mask doesn't own, so the displayed slot's bit is
                     // set only long enough to equip it. The mask is then put back to exactly what
                     // the peer reported.
-                    int verified = inventoryMask;
+                    int reportedMask = inventoryMask;
                     if ((int)displayed < weapons.Length)
                         inventoryMask |= 1 << (int)displayed;
                     Equip(displayed);
-                    inventoryMask = verified;
+                    inventoryMask = reportedMask;
                 }
                 if (scopeChanged) UpdateScopeVisual();
             }
