@@ -16,15 +16,15 @@ namespace TorbeDor.Workshop
             var bones = model.GetComponentsInChildren<Transform>(true).ToLookup(bone => bone.name);
             // Each bone must exist exactly once under the model: Single throws on a missing or
             // duplicated name.
-            Joint me(string name) => new(bones[name].Single(), model);
-            hips = me("Hips"); spine = me("Spine1"); chest = me("Spine2"); neck = me("Neck");
-            leftArm = me("LeftArm"); rightArm = me("RightArm"); leftForearm = me("LeftForeArm");
-            rightForearm = me("RightForeArm");
+            Joint Find(string name) => new(bones[name].Single(), model);
+            hips = Find("Hips"); spine = Find("Spine1"); chest = Find("Spine2"); neck = Find("Neck");
+            leftArm = Find("LeftArm"); rightArm = Find("RightArm"); leftForearm = Find("LeftForeArm");
+            rightForearm = Find("RightForeArm");
             // Left hand then right, five fingers of three joints each, so indices 0 to 14 are the
             // left hand and every i % 3 == 0 is a finger's first joint.
             fingers = new[] { "Left", "Right" }.SelectMany(side =>
                 new[] { "Thumb", "Index", "Middle", "Ring", "Pinky" }.SelectMany(finger =>
-                    Enumerable.Range(1, 3).Select(joint => me(side + "Hand" + finger + joint)))).ToArray();
+                    Enumerable.Range(1, 3).Select(joint => Find(side + "Hand" + finger + joint)))).ToArray();
             hipsPosition = hips.Bone.localPosition;
             // The model's down direction, expressed in the hips' parent space because
             // localPosition is measured there.
