@@ -184,9 +184,9 @@ namespace TorbeDor.Workshop
         {
             // The ray starts 0.3 above the point and reaches 2.7 below it. All hits are gathered
             // because the nearest one may be rejected.
-            var stale = Physics.RaycastAll(point + Vector3.up * .3f, Vector3.down, 3f,
+            var hits = Physics.RaycastAll(point + Vector3.up * .3f, Vector3.down, 3f,
                 Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
-            return LandingSurface(stale, stale.Length, out surface);
+            return LandingSurface(hits, hits.Length, out surface);
         }
 
         private static bool LandingSurface(RaycastHit[] hits, int count,
