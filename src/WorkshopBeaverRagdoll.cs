@@ -133,8 +133,8 @@ namespace TorbeDor.Workshop
             // other.
             foreach (var part in parts) part.Body.position += Vector3.up * lift;
 
-            var player = Object.FindAnyObjectByType<TorbeDor.Workshop.WorkshopPlayer>();
-            var character = player != null ? player.GetComponent<UnityEngine.CharacterController>() : null;
+            var player = Object.FindAnyObjectByType<WorkshopPlayer>();
+            var character = player != null ? player.GetComponent<CharacterController>() : null;
             for (int index = 0; index < parts.Count; index++)
             {
                 var collider = parts[index].Collider;
