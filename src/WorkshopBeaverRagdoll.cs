@@ -192,7 +192,7 @@ namespace TorbeDor.Workshop
             var baked = new Mesh();
             // The bake captures the tail as posed at this moment, so the hulls match that pose.
             tailSkin.BakeMesh(baked);
-            var spineAxis = (tip.Bone.position - root.Bone.position).normalized;
+            var tailAxis = (tip.Bone.position - root.Bone.position).normalized;
             // Example: bones 0.5 m apart put vertices farther than 0.405 m along the axis into the
             // tip hull.
             float split = Vector3.Distance(tip.Bone.position, root.Bone.position) * 0.81f;
@@ -203,7 +203,7 @@ namespace TorbeDor.Workshop
             for (int index = 0; index < vertices.Length; index += 3)
             {
                 var world = tailSkin.transform.TransformPoint(vertices[index]);
-                if (Vector3.Dot(spineAxis, world - root.Bone.position) > split)
+                if (Vector3.Dot(tailAxis, world - root.Bone.position) > split)
                     tipPoints.Add(tip.Bone.InverseTransformPoint(world));
                 else
                     rootPoints.Add(root.Bone.InverseTransformPoint(world));
