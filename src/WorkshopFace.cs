@@ -204,7 +204,6 @@ namespace TorbeDor.Workshop
 
         static Pose ForExpression(WorkshopExpression expression)
         {
-            float jaw;
             switch (expression)
             {
                 case WorkshopExpression.Smile: return new Pose(.99f, .99f, 7.5f, .009f, .017f, -10f, 12f, smile: 1f);
@@ -224,8 +223,7 @@ namespace TorbeDor.Workshop
                 // Happy and any expression without a case share this pose. Its jaw of 3 sits
                 // exactly at the closed end of the mouth-open mapping.
                 default:
-                    jaw = 3f;
-                    return new Pose(0f, .07f, jaw, 0f, .004f, -3f, 5f, smile: .1f);
+                    return new Pose(0f, .07f, 3f, 0f, .004f, -3f, 5f, smile: .1f);
             }
         }
 
