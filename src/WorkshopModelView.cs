@@ -190,7 +190,7 @@ namespace TorbeDor.Workshop
         }
 
         internal void SetMotion(Vector3 groundTravel, bool airborne, float verticalSpeed, float preparation,
-            float dt, float duck = 0f, WorkshopAntics.Pose odd = default, bool cartoon = false,
+            float dt, float duck = 0f, WorkshopAntics.Pose antic = default, bool cartoon = false,
             WorkshopAttackMotion attack = default, Vector3 wind = default, Vector3 weightShift = default,
             float sprint = 0f, float crawl = 0f)
         {
@@ -237,7 +237,7 @@ namespace TorbeDor.Workshop
             float bodyYawDamping = gait * (1f - crawl) * (1f - duck * 0.58f);
             float pelvisDrop = (0.037f - Mathf.Abs(wave) * Mathf.Lerp(0.026f, 0.048f, sprint)) * gait +
                 preparation * (cartoon ? 0.135f : 0.079f) + landing * (cartoon ? 0.131f : 0.094f) +
-                duck * (dayi == null ? 0.255f : 0.405f) + odd.Dip + bodyTiltN * 0.284f + strikeN * 0.117f + effortSeparation + sprint * 0.021f;
+                duck * (dayi == null ? 0.255f : 0.405f) + antic.Dip + bodyTiltN * 0.284f + strikeN * 0.117f + effortSeparation + sprint * 0.021f;
             float floorPitch = dayi == null ? 0.4f : 0.31f;
             float fallingPelvisHeight = pelvisHomeHeight - floorPitch - Mathf.Abs(wave) * gait * 0.023f;
             // At crawl 1 the drop becomes home height minus floorPitch, so the pelvis ends
@@ -261,19 +261,19 @@ namespace TorbeDor.Workshop
             float sprintLean = sprint * (dayi == null ? 19f : 16f);
             Pose(chest, chestRest, transform.right, preparation * (cartoon ? 15f : 8f) + landing * 12f + pitch * (cartoon ? -5f : 4f) + duck * (dayi == null ? 19f : 23f) * (1f - crawl) + bodyTiltN * 6f + reachN * 17f + strikeN * 21f - attack.Load * 6f + attack.Effort * 9f + weightShift.z * 6.4f + sprintLean * travelHeading.z - crawl * (5f + wave * gait * 3f));
             Rotate(chest, transform.up, -wave * bodyYawDamping * Mathf.Lerp(6.6f, 8.3f, sprint));
-            Roll(chest, odd.HeadTilt * 0.28f - reachN * 7f - strikeN * 8f - weightShift.x * 5.2f - sprintLean * travelHeading.x - yawWave * 1.46f + Personality.Tilt * 0.42f);
+            Roll(chest, antic.HeadTilt * 0.28f - reachN * 7f - strikeN * 8f - weightShift.x * 5.2f - sprintLean * travelHeading.x - yawWave * 1.46f + Personality.Tilt * 0.42f);
             BlendWallCover(airborne, dt);
             if (dayi == null)
             {
                 // Exponential smoothing, so the response does not depend on frame rate.
                 tailWind = Vector3.Lerp(tailWind, transform.InverseTransformDirection(wind), 1f - Mathf.Exp(-5f * dt));
-                ApplyBeaverMotion(wave, flight, preparation, pitch, dt, odd, cartoon, attack);
+                ApplyBeaverMotion(wave, flight, preparation, pitch, dt, antic, cartoon, attack);
                 Rotate(tailBase, transform.right, -64f * crawl);
             }
             float laughNod = rodinFace != null ? rodinFace.LaughNod : (face != null ? face.LaughNod : 0f);
             Pose(head, headRest, transform.right, -pitch * (cartoon ? 11f : 6f) - landing * 4f - duck * 10f - crawl * 55f - sprintLean * travelHeading.z * 0.67f + laughNod + attack.Load * 6f - attack.Effort * 8f - attack.Focus.y * attack.Attention * 6f + Personality.Nod);
             Rotate(head, transform.up, attack.Focus.x * attack.Attention * 16f + attack.Load * 5f - attack.Effort * 9f + Personality.Turn);
-            Roll(head, odd.HeadTilt + attack.Load * 4f - attack.Effort * 5f + weightShift.x * 2.5f + Personality.Tilt);
+            Roll(head, antic.HeadTilt + attack.Load * 4f - attack.Effort * 5f + weightShift.x * 2.5f + Personality.Tilt);
 
             // Feet are pinned only during plain ground walking. Any crouch, crawl, sit, attack or
             // jump preparation above these small thresholds disables it.
@@ -304,16 +304,16 @@ namespace TorbeDor.Workshop
         }
 
         void ApplyBeaverMotion(float wave, float flight, float preparation, float tuck, float dt,
-            WorkshopAntics.Pose odd, bool cartoon, WorkshopAttackMotion attack)
+            WorkshopAntics.Pose antic, bool cartoon, WorkshopAttackMotion attack)
         {
-            Pose(tailBase, tailBaseRest, transform.up, wave * gait * 10f + odd.TailWag + (face?.TailSway ?? 0f) + tailWind.x * 2.9f);
-            Pose(tailTip, tailTipRest, transform.up, Mathf.Sin(phase * Mathf.PI * 2f - 0.48f) * gait * 10f + odd.TailWag * 0.62f + (face?.TailTipSway ?? 0f) + tailWind.x * 4.5f);
+            Pose(tailBase, tailBaseRest, transform.up, wave * gait * 10f + antic.TailWag + (face?.TailSway ?? 0f) + tailWind.x * 2.9f);
+            Pose(tailTip, tailTipRest, transform.up, Mathf.Sin(phase * Mathf.PI * 2f - 0.48f) * gait * 10f + antic.TailWag * 0.62f + (face?.TailTipSway ?? 0f) + tailWind.x * 4.5f);
             float energy = cartoon ? 1f : 0.68f;
             Rotate(tailBase, transform.right, energy * (tuck * 17f - preparation * 9f - landing * 10f) + tailWind.z * 2f);
             Rotate(tailTip, transform.right, energy * (tuck * 11f + landing * 16f) + tailWind.z * 3f);
             if (rodinFace != null)
             {
-                rodinFace.Apply(flight, gait, wave, landing, dt, odd, attack);
+                rodinFace.Apply(flight, gait, wave, landing, dt, antic, attack);
                 return;
             }
             if (face != null)

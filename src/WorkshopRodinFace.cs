@@ -82,7 +82,7 @@ namespace TorbeDor.Workshop
             // Pose 0 clears the preview. Every other pose lasts 3.4 s.
             previewTime = pose == 0 ? 0 : 3.4f;
         }
-        public void Apply(float flight, float gait, float wave, float landing, float dt, WorkshopAntics.Pose odd = default,
+        public void Apply(float flight, float gait, float wave, float landing, float dt, WorkshopAntics.Pose antic = default,
             WorkshopAttackMotion attack = default)
         {
             elapsed += dt;
@@ -100,24 +100,24 @@ namespace TorbeDor.Workshop
             float eyeDawdle = Mathf.Sin(elapsed * 1.4f) * .12f + wave * gait * .12f;
             var gazeTarget = new Vector2(eyeDawdle, .52f * flight);
             var rightGazeTarget = new Vector2(eyeDawdle * .84f, .52f * flight);
-            // This is reset every frame, and the laugh preview overwrites the odd-pose laugh.
+            // This is reset every frame, and the laugh preview overwrites the antic's laugh.
             LaughNod = 0;
-            if (odd.Strength > 0)
+            if (antic.Strength > 0)
             {
-                if (odd.Variation == 1)
+                if (antic.Variation == 1)
                 {
-                    smileTarget = Mathf.Max(smileTarget, odd.Strength);
+                    smileTarget = Mathf.Max(smileTarget, antic.Strength);
                     float pulse = LaughPulse(elapsed);
-                    jawTarget += odd.Strength * (3 + 24 * pulse);
-                    closedTarget = Mathf.Lerp(closedTarget, .03f, odd.Strength * pulse);
-                    LaughNod = odd.Strength * (pulse - .3f) * 7;
+                    jawTarget += antic.Strength * (3 + 24 * pulse);
+                    closedTarget = Mathf.Lerp(closedTarget, .03f, antic.Strength * pulse);
+                    LaughNod = antic.Strength * (pulse - .3f) * 7;
                 }
                 else
                 {
-                    surpriseTarget = Mathf.Max(surpriseTarget, odd.Strength * .74f);
-                    jawTarget += odd.Strength * 10;
-                    gazeTarget += new Vector2(.74f, .22f) * odd.Strength;
-                    rightGazeTarget += new Vector2(-.62f, -.1f) * odd.Strength;
+                    surpriseTarget = Mathf.Max(surpriseTarget, antic.Strength * .74f);
+                    jawTarget += antic.Strength * 10;
+                    gazeTarget += new Vector2(.74f, .22f) * antic.Strength;
+                    rightGazeTarget += new Vector2(-.62f, -.1f) * antic.Strength;
                 }
             }
             if (previewTime > 0)
