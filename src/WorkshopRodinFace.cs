@@ -221,17 +221,17 @@ namespace TorbeDor.Workshop
                 var gaze = side == 0 ? leftGaze : rightGaze;
                 // Limits |x| + |y| to 1, so the four look weights never add up to more than 1. For
                 // example, (.8, .6) sums to 1.4 and becomes (.571, .429).
-                float gazeSide = Mathf.Abs(gaze.x) + Mathf.Abs(gaze.y);
-                if (gazeSide > 1)
-                    gaze /= gazeSide;
+                float gazeSum = Mathf.Abs(gaze.x) + Mathf.Abs(gaze.y);
+                if (gazeSum > 1)
+                    gaze /= gazeSum;
                 // This is null when either lid mesh is missing, and in that case the lids are not
                 // animated.
                 if (lids[side] != null)
                 {
-                    float lidOpening = Mathf.Clamp01(.96f * cornerPull + .48f * SawEffort) *
+                    float lidSquint = Mathf.Clamp01(.96f * cornerPull + .48f * SawEffort) *
                         (1 - surprise) * (1 - otherWink * .72f);
-                    lids[side][0].SetBetween(Mathf.Lerp(.15f * lidOpening, 1, blink));
-                    lids[side][1].SetBetween(Mathf.Lerp(.28f * lidOpening, 1, blink));
+                    lids[side][0].SetBetween(Mathf.Lerp(.15f * lidSquint, 1, blink));
+                    lids[side][1].SetBetween(Mathf.Lerp(.28f * lidSquint, 1, blink));
                 }
                 if (side == 1)
                 {
@@ -256,8 +256,8 @@ namespace TorbeDor.Workshop
             nextBlink -= dt;
             heldBlink = Mathf.MoveTowards(heldBlink, holdBlink ? 1 : 0, dt * (holdBlink ? 13 : 8.2f));
             // A blink is triggered only when landing crosses .45 going upward.
-            bool jumped = lastLanding < .45f && landing >= .45f;
-            if (nextBlink <= 0 || jumped)
+            bool landed = lastLanding < .45f && landing >= .45f;
+            if (nextBlink <= 0 || landed)
             {
                 // A new blink starts only after the last blink has ended (Blink is zero past .235)
                 // and the wink has reopened (it ends at .326). Until then nextBlink stays at or
