@@ -41,11 +41,11 @@ namespace TorbeDor.Workshop
         private Pose Sample()
         {
             if (time <= 0f) return default;
-            // z runs 0→1 over the antic's 1.22 s; the sine envelope peaks halfway.
-            float z = 1f - time / 1.22f;               // hop / giggle / wiggle
-            float envelope = Mathf.Sin(z * Mathf.PI);
+            // progress runs 0→1 over the antic's 1.22 s; the sine envelope peaks halfway.
+            float progress = 1f - time / 1.22f;               // hop / giggle / wiggle
+            float envelope = Mathf.Sin(progress * Mathf.PI);
             // Wiggle shakes through 4 full cycles, the others through 2.
-            float shake = Mathf.Sin(z * Mathf.PI * (variation == 2 ? 8f : 4f));
+            float shake = Mathf.Sin(progress * Mathf.PI * (variation == 2 ? 8f : 4f));
             return new Pose(
                 envelope * (variation == 0 ? .036f + .036f * shake : .028f),
                 envelope * (variation == 0 ? 13f * shake : variation == 1 ? 15f : 10f * shake),
