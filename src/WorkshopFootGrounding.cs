@@ -50,18 +50,18 @@ namespace TorbeDor.Workshop
             Vector3 heel = foot.Ankle.TransformPoint(foot.Heel), toe = foot.Ankle.TransformPoint(foot.Toe);
             // Heel and toe are sampled at the planted position, so the ground is probed where the
             // foot will end up.
-            bool heelHit = Sample(heel + shift, out var heelTruth);
-            bool toeHit = Sample(toe + shift, out var toeTruth);
+            bool heelHit = Sample(heel + shift, out var heelGround);
+            bool toeHit = Sample(toe + shift, out var toeGround);
             // With no floor under heel or toe, the foot stays where the animation put it.
             if (!heelHit && !toeHit) { foot.ClearPlant(); foot.Ground = default; return current; }
 
             // A height gap over 0.105 between heel and toe counts as a step edge. Averaging the
             // two normals there would tilt the foot across the edge.
-            bool crossedStep = heelHit && toeHit && Mathf.Abs(heelTruth.point.y - toeTruth.point.y) > 0.105f;
+            bool crossedStep = heelHit && toeHit && Mathf.Abs(heelGround.point.y - toeGround.point.y) > 0.105f;
             // On a step, or with one side missing, the normal of the higher contact is used; a
             // heel-only hit uses the heel.
-            Vector3 normal = heelHit && toeHit && !crossedStep ? (heelTruth.normal + toeTruth.normal).normalized
-                : toeHit && !(heelHit && heelTruth.point.y >= toeTruth.point.y) ? toeTruth.normal : heelTruth.normal;
+            Vector3 normal = heelHit && toeHit && !crossedStep ? (heelGround.normal + toeGround.normal).normalized
+                : toeHit && !(heelHit && heelGround.point.y >= toeGround.point.y) ? toeGround.normal : heelGround.normal;
             // Tilt is capped at 25 degrees, then blended by support; at full support 82% of it is
             // applied.
             Quaternion tilt = Quaternion.RotateTowards(Quaternion.identity, Quaternion.FromToRotation(Vector3.up, normal), 25f);
@@ -70,10 +70,10 @@ namespace TorbeDor.Workshop
 
             // Heel and toe are transformed again because the tilt above has just rotated the
             // ankle.
-            float heelLift = heelHit ? heelTruth.point.y - foot.Ankle.TransformPoint(foot.Heel).y : float.NegativeInfinity;
-            float toeLift = toeHit ? toeTruth.point.y - foot.Ankle.TransformPoint(foot.Toe).y : float.NegativeInfinity;
+            float heelLift = heelHit ? heelGround.point.y - foot.Ankle.TransformPoint(foot.Heel).y : float.NegativeInfinity;
+            float toeLift = toeHit ? toeGround.point.y - foot.Ankle.TransformPoint(foot.Toe).y : float.NegativeInfinity;
             // The contact needing the larger lift becomes the foot's ground.
-            foot.Ground = heelLift >= toeLift ? heelTruth : toeTruth;
+            foot.Ground = heelLift >= toeLift ? heelGround : toeGround;
             float lift = Mathf.Max(heelLift, toeLift) + SoleClearance;
             lift = Mathf.Clamp(lift, -0.42f, 0.27f);
             // Downward lift is scaled by support so that a lifting foot is not pulled to the
