@@ -109,7 +109,7 @@ namespace TorbeDor.Workshop
         void FitSoles(Renderer[] renderers)
         {
             // One mesh is reused for every skinned bake and destroyed afterwards.
-            var shoe = new List<Vector3>(); Mesh baked = new();
+            var vertices = new List<Vector3>(); Mesh baked = new();
             foreach (Renderer renderer in renderers)
             {
                 if (!renderer.enabled || !renderer.gameObject.activeInHierarchy) continue;
@@ -121,9 +121,9 @@ namespace TorbeDor.Workshop
                 }
                 else mesh = renderer.GetComponent<MeshFilter>()?.sharedMesh;
                 if (!mesh || !mesh.isReadable) continue;
-                mesh.GetVertices(shoe);
+                mesh.GetVertices(vertices);
                 Matrix4x4 matrix = renderer.transform.localToWorldMatrix;
-                foreach (Vector3 vertex in shoe)
+                foreach (Vector3 vertex in vertices)
                 {
                     Vector3 world = matrix.MultiplyPoint3x4(vertex);
                     left.Measure(world); right.Measure(world);
@@ -152,10 +152,10 @@ namespace TorbeDor.Workshop
                 thigh = bones.Thigh; shin = bones.Shin; Ankle = bones.Ankle;
                 // Without a toe bone, 0.13 along the owner's forward is assumed. The length is
                 // clamped to 0.065–0.23.
-                Vector3 sharedAxis = bones.Toe == null ? owner.forward * 0.13f
+                Vector3 footAxis = bones.Toe == null ? owner.forward * 0.13f
                     : Vector3.ProjectOnPlane(bones.Toe.position - Ankle.position, Vector3.up);
-                footLength = Mathf.Clamp(sharedAxis.magnitude, 0.065f, 0.23f);
-                forward = sharedAxis.sqrMagnitude > 0.001f ? sharedAxis.normalized : owner.forward;
+                footLength = Mathf.Clamp(footAxis.magnitude, 0.065f, 0.23f);
+                forward = footAxis.sqrMagnitude > 0.001f ? footAxis.normalized : owner.forward;
                 side = Vector3.Cross(Vector3.up, forward);
             }
 
