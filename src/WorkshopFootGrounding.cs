@@ -88,7 +88,7 @@ namespace TorbeDor.Workshop
             // The ray starts 0.34 above the point and reaches 0.68 below it. It skips layer 2
             // (Ignore Raycast) and triggers. Hits beyond the first 12 are dropped.
             int hits = Physics.RaycastNonAlloc(position + Vector3.up * 0.34f, Vector3.down, contacts,
-                1.02f, ~(1 << 2), QueryTriggerInteraction.Ignore);
+                1.02f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             ground = default;
             float best = float.PositiveInfinity;
             for (int i = 0; i < hits; i++)
