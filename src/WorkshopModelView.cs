@@ -228,16 +228,16 @@ namespace TorbeDor.Workshop
             if (dayi != null && dayi.IsSwinging) attack = dayi.AttackMotion;
             float effortSeparation = attack.Load * 0.056f + attack.Effort * 0.035f;
 
-            float bodyTiltN = dayi == null ? 0f : dayi.TeaSeat;
-            float reachN = dayi == null ? 0f : dayi.ReachForStove;
-            float strikeN = dayi == null ? 0f : dayi.HitPose;
+            float teaSeat = dayi == null ? 0f : dayi.TeaSeat;
+            float reach = dayi == null ? 0f : dayi.ReachForStove;
+            float strike = dayi == null ? 0f : dayi.HitPose;
             float wave = Mathf.Sin(phase * Mathf.PI * 2f);
             // Negative cosine, a quarter cycle out of step with wave.
             float yawWave = -Mathf.Cos(phase * Mathf.PI * 2f) * gait * (1f - crawl);
             float bodyYawDamping = gait * (1f - crawl) * (1f - duck * 0.58f);
             float pelvisDrop = (0.037f - Mathf.Abs(wave) * Mathf.Lerp(0.026f, 0.048f, sprint)) * gait +
                 preparation * (cartoon ? 0.135f : 0.079f) + landing * (cartoon ? 0.131f : 0.094f) +
-                duck * (dayi == null ? 0.255f : 0.405f) + antic.Dip + bodyTiltN * 0.284f + strikeN * 0.117f + effortSeparation + sprint * 0.021f;
+                duck * (dayi == null ? 0.255f : 0.405f) + antic.Dip + teaSeat * 0.284f + strike * 0.117f + effortSeparation + sprint * 0.021f;
             float floorPitch = dayi == null ? 0.4f : 0.31f;
             float fallingPelvisHeight = pelvisHomeHeight - floorPitch - Mathf.Abs(wave) * gait * 0.023f;
             // At crawl 1 the drop becomes home height minus floorPitch, so the pelvis ends
@@ -249,19 +249,19 @@ namespace TorbeDor.Workshop
             Pose(pelvis, pelvisRestRotation, transform.right, crawl * (dayi == null ? 85f : 82f));
             Rotate(pelvis, transform.up, wave * bodyYawDamping * Mathf.Lerp(4.1f, 5.9f, sprint));
             Roll(pelvis, yawWave * (dayi == null ? 1.8f : 2.5f));
-            float fallingBodyPitch = reachN * 0.08f - bodyTiltN * 0.045f - duck * (dayi == null ? 0.085f : 0.112f) - attack.Load * 0.024f + attack.Effort * 0.04f;
+            float fallingBodyPitch = reach * 0.08f - teaSeat * 0.045f - duck * (dayi == null ? 0.085f : 0.112f) - attack.Load * 0.024f + attack.Effort * 0.04f;
             // Assigned absolutely from rest every frame, so offsets never drift. Anything added to
             // the pelvis before SetMotion in a frame is lost here, so sitting, traversal and wall
             // cover must be applied after it.
             pelvis.localPosition = pelvisRest + pelvis.parent.InverseTransformVector(
-                transform.right * (yawWave * 0.026f + reachN * 0.07f + attack.Load * 0.031f - attack.Effort * 0.022f) -
+                transform.right * (yawWave * 0.026f + reach * 0.07f + attack.Load * 0.031f - attack.Effort * 0.022f) -
                 transform.up * pelvisDrop + transform.forward * Mathf.Lerp(fallingBodyPitch, -0.22f + gait * wave * 0.025f, crawl) +
                 transform.TransformDirection(travelHeading) * (0.042f * sprint));
             float pitch = flight * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-5.6f, 2.4f, verticalSpeed));
             float sprintLean = sprint * (dayi == null ? 19f : 16f);
-            Pose(chest, chestRest, transform.right, preparation * (cartoon ? 15f : 8f) + landing * 12f + pitch * (cartoon ? -5f : 4f) + duck * (dayi == null ? 19f : 23f) * (1f - crawl) + bodyTiltN * 6f + reachN * 17f + strikeN * 21f - attack.Load * 6f + attack.Effort * 9f + weightShift.z * 6.4f + sprintLean * travelHeading.z - crawl * (5f + wave * gait * 3f));
+            Pose(chest, chestRest, transform.right, preparation * (cartoon ? 15f : 8f) + landing * 12f + pitch * (cartoon ? -5f : 4f) + duck * (dayi == null ? 19f : 23f) * (1f - crawl) + teaSeat * 6f + reach * 17f + strike * 21f - attack.Load * 6f + attack.Effort * 9f + weightShift.z * 6.4f + sprintLean * travelHeading.z - crawl * (5f + wave * gait * 3f));
             Rotate(chest, transform.up, -wave * bodyYawDamping * Mathf.Lerp(6.6f, 8.3f, sprint));
-            Roll(chest, antic.HeadTilt * 0.28f - reachN * 7f - strikeN * 8f - weightShift.x * 5.2f - sprintLean * travelHeading.x - yawWave * 1.46f + Personality.Tilt * 0.42f);
+            Roll(chest, antic.HeadTilt * 0.28f - reach * 7f - strike * 8f - weightShift.x * 5.2f - sprintLean * travelHeading.x - yawWave * 1.46f + Personality.Tilt * 0.42f);
             BlendWallCover(airborne, dt);
             if (dayi == null)
             {
@@ -277,10 +277,10 @@ namespace TorbeDor.Workshop
 
             // Feet are pinned only during plain ground walking. Any crouch, crawl, sit, attack or
             // jump preparation above these small thresholds disables it.
-            bool standOnFoot = !airborne && flight < 0.07f && horizontalSpeed > 0.28f && duck < 0.22f && crawl < 0.15f && bodyTiltN < 0.06f && attack.Effort < 0.28f && preparation < 0.1f;
+            bool standOnFoot = !airborne && flight < 0.07f && horizontalSpeed > 0.28f && duck < 0.22f && crawl < 0.15f && teaSeat < 0.06f && attack.Effort < 0.28f && preparation < 0.1f;
             FootSupport = new Vector2(
-                Place(left, phase, speed, pitch, -0.014f, duck, bodyTiltN, -1f, cartoon, attack, sprint, crawl, standOnFoot),
-                Place(right, Mathf.Repeat(phase + 0.5f, 1f), speed, pitch, 0.028f, duck, bodyTiltN, 1f, cartoon, attack, sprint, crawl, standOnFoot));
+                Place(left, phase, speed, pitch, -0.014f, duck, teaSeat, -1f, cartoon, attack, sprint, crawl, standOnFoot),
+                Place(right, Mathf.Repeat(phase + 0.5f, 1f), speed, pitch, 0.028f, duck, teaSeat, 1f, cartoon, attack, sprint, crawl, standOnFoot));
             if (dayi != null)
             {
                 float flameStream = 0.58f + Mathf.Sin(Time.time * 8.4f + transform.position.x * 0.41f) * 0.42f;
