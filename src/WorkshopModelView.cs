@@ -208,10 +208,10 @@ namespace TorbeDor.Workshop
             }
             // Stride cycle length: 0.88 at or below 1.3 m/s, 1.35 at or above 3.6. At 2.45 m/s it
             // is halfway, about 1.115.
-            float speed = Mathf.Lerp(0.88f, 1.35f, Mathf.InverseLerp(1.3f, 3.6f, horizontalSpeed));
-            speed *= Mathf.Lerp(Mathf.Lerp(1f, 0.64f, duck) * Mathf.Lerp(1f, 1.25f, sprint), 0.79f, crawl);
+            float cycle = Mathf.Lerp(0.88f, 1.35f, Mathf.InverseLerp(1.3f, 3.6f, horizontalSpeed));
+            cycle *= Mathf.Lerp(Mathf.Lerp(1f, 0.64f, duck) * Mathf.Lerp(1f, 1.25f, sprint), 0.79f, crawl);
             // Phase freezes in the air, so the stride resumes where it left off on landing.
-            if (!airborne) phase = Mathf.Repeat(phase + moveSpeed / speed, 1f);
+            if (!airborne) phase = Mathf.Repeat(phase + moveSpeed / cycle, 1f);
             // Gait reaches 1 at 0.95 m/s walking, or 0.62 when fully crawling, and is always 0
             // while airborne.
             gait = Mathf.MoveTowards(gait, airborne ? 0f : Mathf.Clamp01(horizontalSpeed / Mathf.Lerp(0.95f, 0.62f, crawl)), dt * 6.4f);
@@ -279,8 +279,8 @@ namespace TorbeDor.Workshop
             // jump preparation above these small thresholds disables it.
             bool standOnFoot = !airborne && flight < 0.07f && horizontalSpeed > 0.28f && duck < 0.22f && crawl < 0.15f && teaSeat < 0.06f && attack.Effort < 0.28f && preparation < 0.1f;
             FootSupport = new Vector2(
-                Place(left, phase, speed, pitch, -0.014f, duck, teaSeat, -1f, cartoon, attack, sprint, crawl, standOnFoot),
-                Place(right, Mathf.Repeat(phase + 0.5f, 1f), speed, pitch, 0.028f, duck, teaSeat, 1f, cartoon, attack, sprint, crawl, standOnFoot));
+                Place(left, phase, cycle, pitch, -0.014f, duck, teaSeat, -1f, cartoon, attack, sprint, crawl, standOnFoot),
+                Place(right, Mathf.Repeat(phase + 0.5f, 1f), cycle, pitch, 0.028f, duck, teaSeat, 1f, cartoon, attack, sprint, crawl, standOnFoot));
             if (dayi != null)
             {
                 float flameStream = 0.58f + Mathf.Sin(Time.time * 8.4f + transform.position.x * 0.41f) * 0.42f;
