@@ -238,24 +238,24 @@ namespace TorbeDor.Workshop
             float pelvisDrop = (0.037f - Mathf.Abs(wave) * Mathf.Lerp(0.026f, 0.048f, sprint)) * gait +
                 preparation * (cartoon ? 0.135f : 0.079f) + landing * (cartoon ? 0.131f : 0.094f) +
                 duck * (dayi == null ? 0.255f : 0.405f) + antic.Dip + teaSeat * 0.284f + strike * 0.117f + effortSeparation + sprint * 0.021f;
-            float floorPitch = dayi == null ? 0.4f : 0.31f;
-            float fallingPelvisHeight = pelvisHomeHeight - floorPitch - Mathf.Abs(wave) * gait * 0.023f;
-            // At crawl 1 the drop becomes home height minus floorPitch, so the pelvis ends
-            // floorPitch above the root. With home 0.9 and floorPitch 0.4, the drop is 0.5 and the
+            float crawlHeight = dayi == null ? 0.4f : 0.31f;
+            float crawlDrop = pelvisHomeHeight - crawlHeight - Mathf.Abs(wave) * gait * 0.023f;
+            // At crawl 1 the drop becomes home height minus crawlHeight, so the pelvis ends
+            // crawlHeight above the root. With home 0.9 and crawlHeight 0.4, the drop is 0.5 and the
             // pelvis sits at 0.4.
-            pelvisDrop = Mathf.Lerp(pelvisDrop, fallingPelvisHeight, crawl);
+            pelvisDrop = Mathf.Lerp(pelvisDrop, crawlDrop, crawl);
             // Pose resets rotation from rest; the Rotate and Roll calls after it add on top. The
             // order matters.
             Pose(pelvis, pelvisRestRotation, transform.right, crawl * (dayi == null ? 85f : 82f));
             Rotate(pelvis, transform.up, wave * bodyYawDamping * Mathf.Lerp(4.1f, 5.9f, sprint));
             Roll(pelvis, yawWave * (dayi == null ? 1.8f : 2.5f));
-            float fallingBodyPitch = reach * 0.08f - teaSeat * 0.045f - duck * (dayi == null ? 0.085f : 0.112f) - attack.Load * 0.024f + attack.Effort * 0.04f;
+            float pelvisForward = reach * 0.08f - teaSeat * 0.045f - duck * (dayi == null ? 0.085f : 0.112f) - attack.Load * 0.024f + attack.Effort * 0.04f;
             // Assigned absolutely from rest every frame, so offsets never drift. Anything added to
             // the pelvis before SetMotion in a frame is lost here, so sitting, traversal and wall
             // cover must be applied after it.
             pelvis.localPosition = pelvisRest + pelvis.parent.InverseTransformVector(
                 transform.right * (yawWave * 0.026f + reach * 0.07f + attack.Load * 0.031f - attack.Effort * 0.022f) -
-                transform.up * pelvisDrop + transform.forward * Mathf.Lerp(fallingBodyPitch, -0.22f + gait * wave * 0.025f, crawl) +
+                transform.up * pelvisDrop + transform.forward * Mathf.Lerp(pelvisForward, -0.22f + gait * wave * 0.025f, crawl) +
                 transform.TransformDirection(travelHeading) * (0.042f * sprint));
             float pitch = flight * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-5.6f, 2.4f, verticalSpeed));
             float sprintLean = sprint * (dayi == null ? 19f : 16f);
@@ -395,9 +395,9 @@ namespace TorbeDor.Workshop
             offset.z += side < 0f ? attack.Effort * 0.050f : -attack.Load * 0.026f;
             Vector3 kneeSide = transform.forward + transform.right * (side * (seatedHorsebackDuck * 0.92f + sitting * 0.31f));
             float fall = Mathf.Cos(position * Mathf.PI * 2f) * gait;
-            Vector3 fallingHome = new Vector3(side * (dayi == null ? 0.29f : 0.26f), 0.169f + Mathf.Max(0f, fall) * 0.072f, (dayi == null ? -0.67f : -0.82f) + fall * 0.135f);
+            Vector3 crawlHome = new Vector3(side * (dayi == null ? 0.29f : 0.26f), 0.169f + Mathf.Max(0f, fall) * 0.072f, (dayi == null ? -0.67f : -0.82f) + fall * 0.135f);
             // At crawl 1, the stride placement is fully replaced by this fixed crawl placement.
-            offset = Vector3.Lerp(offset, fallingHome, crawl);
+            offset = Vector3.Lerp(offset, crawlHome, crawl);
             kneeSide = Vector3.Slerp(kneeSide, -transform.up * 0.75f + transform.right * (side * 1.04f), crawl);
             footPitch = Mathf.Lerp(footPitch, 66f + fall * 12f, crawl);
             // During swing timing exceeds 1, but StanceGoal ignores it unless supporting.
