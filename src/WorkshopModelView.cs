@@ -403,10 +403,9 @@ namespace TorbeDor.Workshop
             // During swing timing exceeds 1, but StanceGoal ignores it unless supporting.
             Vector3 goal = leg.StanceGoal(transform.TransformPoint(offset), standOnFoot && position < duty, gait, position / duty);
             leg.Solve(transform, goal, footPitch - tuck * (cartoon ? 23f : 14f), kneeSide, side * (seatedHorsebackDuck * 17f + sitting * 12f));
-            // Despite its name, this is swing progress: 0 through stance, rising to 1 across the
-            // swing.
-            float planted = Mathf.InverseLerp(duty, 1f, position);
-            float poweredAt0 = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.18f, planted));
+            // Swing progress: 0 through stance, rising to 1 across the swing.
+            float swing = Mathf.InverseLerp(duty, 1f, position);
+            float poweredAt0 = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.18f, swing));
             // Support is 1 through stance and the first 18% of swing, then falls to 0. At gait 0
             // it is always 1, so a standing character rests on both feet.
             return Mathf.Lerp(1f, poweredAt0, gait);
