@@ -385,15 +385,15 @@ namespace TorbeDor.Workshop
                 footPitch = Mathf.Lerp(Mathf.Lerp(14f, 23f, sprint), -8f, Mathf.SmoothStep(0f, 1f, amount)) * gait;
             }
             Vector3 offset = leg.Home + travelHeading * (along * gait);
-            float seatedHorsebackDuck = dayi != null ? duck : 0f;
+            float dayiDuck = dayi != null ? duck : 0f;
             offset.x += side * duck * (dayi == null ? 0.034f : 0.145f);
             offset.y += lift * gait + tuck * ((cartoon ? 0.158f : 0.117f) + variation);
-            offset.z += tuck * ((cartoon ? 0.142f : 0.097f) + variation) + seatedHorsebackDuck * 0.045f;
+            offset.z += tuck * ((cartoon ? 0.142f : 0.097f) + variation) + dayiDuck * 0.045f;
             offset.x += side * sitting * 0.063f;
             offset.z += sitting * 0.285f;
             offset.x += side * (attack.Load + attack.Effort) * 0.028f;
             offset.z += side < 0f ? attack.Effort * 0.050f : -attack.Load * 0.026f;
-            Vector3 kneeSide = transform.forward + transform.right * (side * (seatedHorsebackDuck * 0.92f + sitting * 0.31f));
+            Vector3 kneeSide = transform.forward + transform.right * (side * (dayiDuck * 0.92f + sitting * 0.31f));
             float fall = Mathf.Cos(position * Mathf.PI * 2f) * gait;
             Vector3 crawlHome = new Vector3(side * (dayi == null ? 0.29f : 0.26f), 0.169f + Mathf.Max(0f, fall) * 0.072f, (dayi == null ? -0.67f : -0.82f) + fall * 0.135f);
             // At crawl 1, the stride placement is fully replaced by this fixed crawl placement.
@@ -402,7 +402,7 @@ namespace TorbeDor.Workshop
             footPitch = Mathf.Lerp(footPitch, 66f + fall * 12f, crawl);
             // During swing timing exceeds 1, but StanceGoal ignores it unless supporting.
             Vector3 goal = leg.StanceGoal(transform.TransformPoint(offset), standOnFoot && position < duty, gait, position / duty);
-            leg.Solve(transform, goal, footPitch - tuck * (cartoon ? 23f : 14f), kneeSide, side * (seatedHorsebackDuck * 17f + sitting * 12f));
+            leg.Solve(transform, goal, footPitch - tuck * (cartoon ? 23f : 14f), kneeSide, side * (dayiDuck * 17f + sitting * 12f));
             // Swing progress: 0 through stance, rising to 1 across the swing.
             float swing = Mathf.InverseLerp(duty, 1f, position);
             float poweredAt0 = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.18f, swing));
