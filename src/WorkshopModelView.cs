@@ -283,9 +283,9 @@ namespace TorbeDor.Workshop
                 Place(right, Mathf.Repeat(phase + 0.5f, 1f), cycle, pitch, 0.028f, duck, teaSeat, 1f, cartoon, attack, sprint, crawl, standOnFoot));
             if (dayi != null)
             {
-                float flameStream = 0.58f + Mathf.Sin(Time.time * 8.4f + transform.position.x * 0.41f) * 0.42f;
-                float teakettleTip = Mathf.Clamp(wind.magnitude * 0.019f * flameStream, 0f, 0.075f);
-                dayi.Tick(wave, gait, flight, pitch, landing, duck, dt, attack, teakettleTip);
+                float gust = 0.58f + Mathf.Sin(Time.time * 8.4f + transform.position.x * 0.41f) * 0.42f;
+                float clothWind = Mathf.Clamp(wind.magnitude * 0.019f * gust, 0f, 0.075f);
+                dayi.Tick(wave, gait, flight, pitch, landing, duck, dt, attack, clothWind);
             }
 
         }
