@@ -233,7 +233,7 @@ namespace TorbeDor.Workshop
             float strike = dayi == null ? 0f : dayi.HitPose;
             float wave = Mathf.Sin(phase * Mathf.PI * 2f);
             // Negative cosine, a quarter cycle out of step with wave.
-            float yawWave = -Mathf.Cos(phase * Mathf.PI * 2f) * gait * (1f - crawl);
+            float rollWave = -Mathf.Cos(phase * Mathf.PI * 2f) * gait * (1f - crawl);
             float bodyYawDamping = gait * (1f - crawl) * (1f - duck * 0.58f);
             float pelvisDrop = (0.037f - Mathf.Abs(wave) * Mathf.Lerp(0.026f, 0.048f, sprint)) * gait +
                 preparation * (cartoon ? 0.135f : 0.079f) + landing * (cartoon ? 0.131f : 0.094f) +
@@ -248,20 +248,20 @@ namespace TorbeDor.Workshop
             // order matters.
             Pose(pelvis, pelvisRestRotation, transform.right, crawl * (dayi == null ? 85f : 82f));
             Rotate(pelvis, transform.up, wave * bodyYawDamping * Mathf.Lerp(4.1f, 5.9f, sprint));
-            Roll(pelvis, yawWave * (dayi == null ? 1.8f : 2.5f));
+            Roll(pelvis, rollWave * (dayi == null ? 1.8f : 2.5f));
             float pelvisForward = reach * 0.08f - teaSeat * 0.045f - duck * (dayi == null ? 0.085f : 0.112f) - attack.Load * 0.024f + attack.Effort * 0.04f;
             // Assigned absolutely from rest every frame, so offsets never drift. Anything added to
             // the pelvis before SetMotion in a frame is lost here, so sitting, traversal and wall
             // cover must be applied after it.
             pelvis.localPosition = pelvisRest + pelvis.parent.InverseTransformVector(
-                transform.right * (yawWave * 0.026f + reach * 0.07f + attack.Load * 0.031f - attack.Effort * 0.022f) -
+                transform.right * (rollWave * 0.026f + reach * 0.07f + attack.Load * 0.031f - attack.Effort * 0.022f) -
                 transform.up * pelvisDrop + transform.forward * Mathf.Lerp(pelvisForward, -0.22f + gait * wave * 0.025f, crawl) +
                 transform.TransformDirection(travelHeading) * (0.042f * sprint));
             float pitch = flight * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-5.6f, 2.4f, verticalSpeed));
             float sprintLean = sprint * (dayi == null ? 19f : 16f);
             Pose(chest, chestRest, transform.right, preparation * (cartoon ? 15f : 8f) + landing * 12f + pitch * (cartoon ? -5f : 4f) + duck * (dayi == null ? 19f : 23f) * (1f - crawl) + teaSeat * 6f + reach * 17f + strike * 21f - attack.Load * 6f + attack.Effort * 9f + weightShift.z * 6.4f + sprintLean * travelHeading.z - crawl * (5f + wave * gait * 3f));
             Rotate(chest, transform.up, -wave * bodyYawDamping * Mathf.Lerp(6.6f, 8.3f, sprint));
-            Roll(chest, antic.HeadTilt * 0.28f - reach * 7f - strike * 8f - weightShift.x * 5.2f - sprintLean * travelHeading.x - yawWave * 1.46f + Personality.Tilt * 0.42f);
+            Roll(chest, antic.HeadTilt * 0.28f - reach * 7f - strike * 8f - weightShift.x * 5.2f - sprintLean * travelHeading.x - rollWave * 1.46f + Personality.Tilt * 0.42f);
             BlendWallCover(airborne, dt);
             if (dayi == null)
             {
