@@ -297,8 +297,8 @@ namespace TorbeDor.Workshop
             // Below this blend the shift and tilt are skipped entirely.
             if (wallCoverBlend < 0.001f) return;
             // Moves the pelvis against the normal, toward the wall: 0.064 standing, 0.036 low.
-            Vector3 localShift = -wallCoverNormal * (Mathf.Lerp(0.064f, 0.036f, wallDucked) * wallCoverBlend);
-            pelvis.localPosition += pelvis.parent.InverseTransformVector(localShift);
+            Vector3 shift = -wallCoverNormal * (Mathf.Lerp(0.064f, 0.036f, wallDucked) * wallCoverBlend);
+            pelvis.localPosition += pelvis.parent.InverseTransformVector(shift);
             // Tilts about a horizontal axis lying along the wall.
             Rotate(chest, Vector3.Cross(Vector3.up, wallCoverNormal), Mathf.Lerp(-7f, 4f, wallDucked) * wallCoverBlend);
         }
