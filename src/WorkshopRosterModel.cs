@@ -146,25 +146,25 @@ namespace TorbeDor.Workshop
             ReferenceBone("Chest", human ? "Chest" : "Spine2");
             ReferenceBone("Neck", "Neck", false);
             ReferenceBone("Head", "Head");
-            foreach (string left in new[] { "L", "R" })
+            foreach (string side in new[] { "L", "R" })
             {
-                string sourceSide = left == "L" ? "Left" : "Right";
-                ReferenceBone("Clavicle." + left, human ? "Clavicle." + left : sourceSide + "Shoulder", false);
-                PoseBone upperArm = ReferenceBone("UpperArm." + left, human ? "UpperArm." + left : "Equip" + left + "Upper");
-                PoseBone forearm = ReferenceBone("Forearm." + left, human ? "Forearm." + left : "Equip" + left + "Lower");
-                PoseBone hand = ReferenceBone("Hand." + left, human ? "Hand." + left : "Equip" + left + "Palm");
+                string sourceSide = side == "L" ? "Left" : "Right";
+                ReferenceBone("Clavicle." + side, human ? "Clavicle." + side : sourceSide + "Shoulder", false);
+                PoseBone upperArm = ReferenceBone("UpperArm." + side, human ? "UpperArm." + side : "Equip" + side + "Upper");
+                PoseBone forearm = ReferenceBone("Forearm." + side, human ? "Forearm." + side : "Equip" + side + "Lower");
+                PoseBone hand = ReferenceBone("Hand." + side, human ? "Hand." + side : "Equip" + side + "Palm");
                 // Staff grip data is measured only for the right hand of "coban-ahmet"; every
                 // other hand gets an invalid default.
-                StaffHand staffHand = model.name == "coban-ahmet" && left == "R" && hand.Target != null
+                StaffHand staffHand = model.name == "coban-ahmet" && side == "R" && hand.Target != null
                     ? StaffHand.Measure(targetBones, hand.Target, owner.forward) : default;
                 if (upperArm.Target != null && forearm.Target != null && hand.Target != null)
                 {
-                    var (palmOffset, palmAcross) = MeasureGrip(targetBones, hand.Target, left, hasArticulatedHands, hasWing);
+                    var (palmOffset, palmAcross) = MeasureGrip(targetBones, hand.Target, side, hasArticulatedHands, hasWing);
                     Vector3 palmForward = hasArticulatedHands ? Vector3.forward : hand.Target.InverseTransformDirection(owner.forward);
-                    CoffeeOkeyHandRig coffeeHand = new(hand.Target, name => targetBones.GetValueOrDefault(name), left, palmForward);
+                    CoffeeOkeyHandRig coffeeHand = new(hand.Target, name => targetBones.GetValueOrDefault(name), side, palmForward);
                     WorkshopHandFrame handFrame = WorkshopHandFrame.Measure(hand.Target,
-                        targetBones.GetValueOrDefault("Middle.01." + left), targetBones.GetValueOrDefault("Ring.01." + left),
-                        targetBones.GetValueOrDefault("Index.01." + left), targetBones.GetValueOrDefault("Little.01." + left), palmForward);
+                        targetBones.GetValueOrDefault("Middle.01." + side), targetBones.GetValueOrDefault("Ring.01." + side),
+                        targetBones.GetValueOrDefault("Index.01." + side), targetBones.GetValueOrDefault("Little.01." + side), palmForward);
                     // A measured grip needs both the model opt-in and a valid hand frame.
                     // Otherwise the frame is rebuilt from the forearm-to-hand direction so
                     // relaxing still has an axis.
@@ -173,23 +173,23 @@ namespace TorbeDor.Workshop
                         handFrame = WorkshopHandFrame.FromDirection(
                             hand.Target.InverseTransformVector(hand.Target.position - forearm.Target.position), palmForward);
                     arms.Add(new LimbChain(upperArm.Target, forearm.Target, hand.Target, hand.Source,
-                        palmOffset, palmAcross, left == "L", reachExtension, staffHand, coffeeHand, handFrame, calibratedGrip));
+                        palmOffset, palmAcross, side == "L", reachExtension, staffHand, coffeeHand, handFrame, calibratedGrip));
                 }
-                PoseBone thigh = ReferenceBone("Thigh." + left, human ? "Thigh." + left : sourceSide + "UpLeg");
-                PoseBone shin = ReferenceBone("Shin." + left, human ? "Shin." + left : sourceSide + "Leg");
-                PoseBone foot = ReferenceBone("Foot." + left, human ? "Foot." + left : sourceSide + "Foot");
+                PoseBone thigh = ReferenceBone("Thigh." + side, human ? "Thigh." + side : sourceSide + "UpLeg");
+                PoseBone shin = ReferenceBone("Shin." + side, human ? "Shin." + side : sourceSide + "Leg");
+                PoseBone foot = ReferenceBone("Foot." + side, human ? "Foot." + side : sourceSide + "Foot");
                 if (thigh.Target != null && shin.Target != null && foot.Target != null)
-                    legChains.Add(new LimbChain(thigh.Target, shin.Target, foot.Target, foot.Source, left: left == "L"));
+                    legChains.Add(new LimbChain(thigh.Target, shin.Target, foot.Target, foot.Source, left: side == "L"));
                 // Rigs name the toe bone either "Toes" or "Toe"; the plural form is preferred, the
                 // same as in Leg().
-                string toeBoneName = targetBones.ContainsKey("Toes." + left) ? "Toes." + left : "Toe." + left;
-                ReferenceBone(toeBoneName, human ? "Toes." + left : sourceSide + "ToeBase", false);
+                string toeBoneName = targetBones.ContainsKey("Toes." + side) ? "Toes." + side : "Toe." + side;
+                ReferenceBone(toeBoneName, human ? "Toes." + side : sourceSide + "ToeBase", false);
 
                 foreach (string digit in new[] { "Thumb", "Index", "Middle", "Ring", "Little" })
                 {
                     for (int joint = 1; joint <= 3; joint++)
                     {
-                        string name = $"{digit}.{joint:00}.{left}";
+                        string name = $"{digit}.{joint:00}.{side}";
                         if (targetBones.TryGetValue(name, out Transform target))
                         {
                             // Fingers copy the source's rotations only on human rigs without
@@ -216,10 +216,10 @@ namespace TorbeDor.Workshop
                     }
                 }
 
-                Accessory(eyelids, "UpperLid." + left, 35f);
-                Accessory(eyelids, "LowerLid." + left, -10f);
-                Accessory(eyes, "Eye." + left, 5.5f);
-                Accessory(face, "Brow." + left, left == "L" ? -9f : -6f);
+                Accessory(eyelids, "UpperLid." + side, 35f);
+                Accessory(eyelids, "LowerLid." + side, -10f);
+                Accessory(eyes, "Eye." + side, 5.5f);
+                Accessory(face, "Brow." + side, side == "L" ? -9f : -6f);
             }
             ReferenceBone("TailBase", "RodinTailBase", false);
             ReferenceBone("TailTip", "RodinTailTip", false);
