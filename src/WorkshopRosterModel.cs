@@ -29,7 +29,7 @@ namespace TorbeDor.Workshop
         private readonly PoseBone[] face;
         private readonly PoseBone[] accessories;
         private readonly LimbChain[] arms;
-        private readonly (LimbChain arm, float bindHeight)[] legs;
+        private readonly (LimbChain leg, float bindHeight)[] legs;
         private readonly WorkshopFootGrounding footGrounding;
         private readonly Material[] surfaceMaterials;
         private readonly (SkinnedMeshRenderer renderer, int shape, bool left)[] lidShapes;
@@ -559,9 +559,9 @@ namespace TorbeDor.Workshop
         private void PlaceFeet(bool airborne, bool groundFeet, float gait, Vector2 footSupport)
         {
             // Height matching is skipped in the air; grounding is applied either way.
-            if (!airborne) foreach ((LimbChain arm, float bindOffset) in legs)
+            if (!airborne) foreach ((LimbChain leg, float bindOffset) in legs)
             {
-                arm.MatchHeight(owner.up, bindOffset);
+                leg.MatchHeight(owner.up, bindOffset);
             }
             footGrounding.Apply(groundFeet, gait, footSupport);
         }
@@ -575,10 +575,10 @@ namespace TorbeDor.Workshop
             Vector3 leftFoot, Vector3 rightFoot, Vector3 knee, float kneel)
         {
             foreach (LimbChain arm in arms) arm.TouchTraversal(arm.IsLeft ? leftHand : rightHand, owner.up, true);
-            foreach ((LimbChain arm, float bindOffset) in legs)
+            foreach ((LimbChain leg, float bindOffset) in legs)
             {
-                arm.TouchTraversal(arm.IsLeft ? leftFoot : rightFoot, owner.up, false);
-                if (!arm.IsLeft && kneel > 0f) arm.Kneel(knee, rightFoot, kneel);
+                leg.TouchTraversal(leg.IsLeft ? leftFoot : rightFoot, owner.up, false);
+                if (!leg.IsLeft && kneel > 0f) leg.Kneel(knee, rightFoot, kneel);
             }
         }
 
