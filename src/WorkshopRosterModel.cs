@@ -926,16 +926,16 @@ namespace TorbeDor.Workshop
 
             private void Match(Vector3 goal, Vector3 up, float extension = 1f, Vector3 preferredBend = default)
             {
-                Vector3 odd = upper.position, delta = goal - odd;
+                Vector3 origin = upper.position, delta = goal - origin;
                 float d = delta.magnitude;
-                float upperLength = Vector3.Distance(odd, lower.position), lowerLength = Vector3.Distance(lower.position, end.position);
+                float upperLength = Vector3.Distance(origin, lower.position), lowerLength = Vector3.Distance(lower.position, end.position);
                 if (d < .001f || upperLength < .005f || lowerLength < .005f) return;
                 Vector3 axis = delta / d;
                 // The bend side comes from the current elbow or knee, or from preferredBend if one
                 // is given. It is made perpendicular to the goal axis, falls back to −up, and the
                 // solve is skipped if both choices are degenerate.
                 Vector3 swing = Vector3.ProjectOnPlane(preferredBend == Vector3.zero
-                    ? lower.position - odd : preferredBend, axis);
+                    ? lower.position - origin : preferredBend, axis);
                 if (swing.sqrMagnitude < .000009f) swing = Vector3.ProjectOnPlane(-up, axis);
                 if (swing.sqrMagnitude < .000009f) return;
                 // Stretch factor for the chain, never below 1 and never above the extension passed
@@ -960,14 +960,14 @@ namespace TorbeDor.Workshop
                 // axis.
                 float along = (upperLength * upperLength - lowerLength * lowerLength + clampedDistance * clampedDistance)
                     / (2f * clampedDistance);
-                Vector3 knee = odd + axis * along + swing.normalized
+                Vector3 knee = origin + axis * along + swing.normalized
                     * Mathf.Sqrt(Mathf.Max(0f, upperLength * upperLength - along * along));
                 // Rotating the two parents would carry the hand or foot along with them, so its
                 // world rotation is saved here and restored afterwards.
                 Quaternion endRotation = end.rotation;
-                upper.rotation = Quaternion.FromToRotation(lower.position - odd, knee - odd) * upper.rotation;
+                upper.rotation = Quaternion.FromToRotation(lower.position - origin, knee - origin) * upper.rotation;
                 lower.rotation = Quaternion.FromToRotation(end.position - lower.position,
-                    odd + axis * clampedDistance - lower.position) * lower.rotation;
+                    origin + axis * clampedDistance - lower.position) * lower.rotation;
                 end.rotation = endRotation;
             }
         }
