@@ -406,17 +406,17 @@ namespace TorbeDor.Workshop
             {
                 // Only carry clearances of 0.4 or more push both arms forward. 0.45 is the
                 // threshold between the 0.154 and 0.124 forward offsets.
-                bool taleAndShoulder = CarryClearance >= .4f;
-                float carryForward = taleAndShoulder ? (CarryClearance > .45f ? .154f : .124f) + reachForward : 0f,
+                bool wideCarry = CarryClearance >= .4f;
+                float carryForward = wideCarry ? (CarryClearance > .45f ? .154f : .124f) + reachForward : 0f,
                     chestNarrow = Mathf.InverseLerp(.23f, .35f, torsoWidth);
                 foreach (LimbChain arm in arms)
                 {
-                    float side = taleAndShoulder ? (arm.IsLeft ? .113f : -.07f) : 0f;
+                    float side = wideCarry ? (arm.IsLeft ? .113f : -.07f) : 0f;
                     Vector3 local = new(side, 0f, carryForward);
                     local += shoulderBlend * (arm.IsLeft
                         ? new Vector3(.04f + chestNarrow * .066f, .007f, .058f + chestNarrow * .045f)
                         : new Vector3(-.006f - chestNarrow * .03f, 0f, .021f + chestNarrow * .115f));
-                    if (taleAndShoulder) local += shoulderBlend * (arm.IsLeft
+                    if (wideCarry) local += shoulderBlend * (arm.IsLeft
                         ? new Vector3(.03f, 0f, .025f) : new Vector3(-.022f, 0f, .019f));
                     // Moves the shoulder in world space. The owner's scale applies to the local
                     // offset, and TransferBody resets it next frame.
