@@ -93,7 +93,7 @@ namespace TorbeDor.Workshop
 
             (Transform thigh, Transform shin, Transform foot, Transform toes) Leg(string side) =>
                 (targetBones["Thigh." + side], targetBones["Shin." + side], targetBones["Foot." + side],
-                 targetBones.TryGetValue("Toes." + side, out Transform toeLoop) ? toeLoop
+                 targetBones.TryGetValue("Toes." + side, out Transform toes) ? toes
                      : targetBones.GetValueOrDefault("Toe." + side));
             PoseBone ReferenceBone(string targetName, string sourceName, bool required = true)
             {
@@ -734,12 +734,12 @@ namespace TorbeDor.Workshop
             internal static StaffHand Measure(Dictionary<string, Transform> bones, Transform wrist, Vector3 palmFacing)
             {
                 if (!bones.TryGetValue("Index.01.R", out Transform index)
-                    || !bones.TryGetValue("Little.01.R", out Transform small)
+                    || !bones.TryGetValue("Little.01.R", out Transform little)
                     || !bones.TryGetValue("Middle.01.R", out Transform middle)
                     || !bones.TryGetValue("Ring.01.R", out Transform ring))
                     return default;
                 Vector3 forward = wrist.InverseTransformPoint((middle.position + ring.position) * .5f);
-                Vector3 across = Vector3.ProjectOnPlane(wrist.InverseTransformVector(index.position - small.position), forward).normalized;
+                Vector3 across = Vector3.ProjectOnPlane(wrist.InverseTransformVector(index.position - little.position), forward).normalized;
                 // A normalized vector near zero means the knuckles lay along the forward axis, so
                 // no frame is built.
                 if (forward.sqrMagnitude < .0001f || across.sqrMagnitude < .1f) return default;
