@@ -360,11 +360,11 @@ namespace TorbeDor.Workshop
             {
                 if (surface is not SkinnedMeshRenderer skinned || skinned.sharedMesh == null) continue;
                 int shape = skinned.sharedMesh.GetBlendShapeIndex("Blink");
-                bool side = skinned.name.EndsWith(".L", StringComparison.Ordinal);
-                if (shape < 0 || (!side && !skinned.name.EndsWith(".R", StringComparison.Ordinal))) continue;
-                lids.Add((skinned, shape, side));
-                leftShape |= side;
-                rightShape |= !side;
+                bool left = skinned.name.EndsWith(".L", StringComparison.Ordinal);
+                if (shape < 0 || (!left && !skinned.name.EndsWith(".R", StringComparison.Ordinal))) continue;
+                lids.Add((skinned, shape, left));
+                leftShape |= left;
+                rightShape |= !left;
             }
             lidShapes = lids.ToArray();
             // Each leg keeps its bind-time foot height relative to the source foot. MatchHeight
@@ -515,19 +515,19 @@ namespace TorbeDor.Workshop
             eyelidClosure = Mathf.Max(eyelidClosure, gesture.Laugh * .38f);
             // A second, longer cycle (12.55 s, offset by 1.56 s), used only by lids whose name
             // ends in ".L" and by left blend shapes.
-            float lowerLidClosure = alive ? Closure(Mathf.Repeat(clock + 1.56f, 12.55f), .105f, .29f) : 0f;
+            float leftLidClosure = alive ? Closure(Mathf.Repeat(clock + 1.56f, 12.55f), .105f, .29f) : 0f;
             Vector3 worldUp = headTarget.TransformDirection(headUp);
             Vector3 lidHinge = headTarget.TransformDirection(headRight);
             foreach (PoseBone lid in eyelids)
             {
                 // Lids whose name ends in ".L" take the larger of the two closures; all others
                 // take the blink alone.
-                bool lower = lid.Target.name.EndsWith(".L", StringComparison.Ordinal);
-                if (lower ? leftShape : rightShape) continue;
-                Rotate(lid, lidHinge, lower ? Mathf.Max(eyelidClosure, lowerLidClosure) : eyelidClosure);
+                bool left = lid.Target.name.EndsWith(".L", StringComparison.Ordinal);
+                if (left ? leftShape : rightShape) continue;
+                Rotate(lid, lidHinge, left ? Mathf.Max(eyelidClosure, leftLidClosure) : eyelidClosure);
             }
             foreach ((SkinnedMeshRenderer renderer, int shape, bool left) in lidShapes)
-                renderer.SetBlendShapeWeight(shape, 100f * (left ? Mathf.Max(eyelidClosure, lowerLidClosure) : eyelidClosure));
+                renderer.SetBlendShapeWeight(shape, 100f * (left ? Mathf.Max(eyelidClosure, leftLidClosure) : eyelidClosure));
             // Eye wander shrinks to 15% while the lids are shut and stops when dead.
             float closed = alive ? 1f - eyelidClosure * .85f : 0f;
             foreach (PoseBone eye in eyes)
