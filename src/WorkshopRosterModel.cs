@@ -529,22 +529,22 @@ namespace TorbeDor.Workshop
             foreach ((SkinnedMeshRenderer renderer, int shape, bool left) in lidShapes)
                 renderer.SetBlendShapeWeight(shape, 100f * (left ? Mathf.Max(eyelidClosure, leftLidClosure) : eyelidClosure));
             // Eye wander shrinks to 15% while the lids are shut and stops when dead.
-            float closed = alive ? 1f - eyelidClosure * .85f : 0f;
+            float wander = alive ? 1f - eyelidClosure * .85f : 0f;
             foreach (PoseBone eye in eyes)
             {
                 Transform eyeTarget = eye.Target;
                 Vector3 up = eyeTarget.parent.InverseTransformDirection(worldUp);
                 Vector3 right = eyeTarget.parent.InverseTransformDirection(lidHinge);
-                eyeTarget.localRotation = Quaternion.AngleAxis(closed * eye.Amount * Mathf.Sin(clock * .86f), up)
-                    * Quaternion.AngleAxis(closed * 2.8f * Mathf.Sin(clock * 1.04f + .75f), right) * eye.TargetRest;
+                eyeTarget.localRotation = Quaternion.AngleAxis(wander * eye.Amount * Mathf.Sin(clock * .86f), up)
+                    * Quaternion.AngleAxis(wander * 2.8f * Mathf.Sin(clock * 1.04f + .75f), right) * eye.TargetRest;
             }
 
             // Idle face weight drifts between 0.01 and 0.15. Example: the 19° jaw opens at most
             // about 2.9° idle and fully when attacking.
-            float attack = alive ? (attacking ? 1f : airborne ? .64f : .08f + Mathf.Sin(clock * 1.35f) * .07f) : .26f;
+            float faceWeight = alive ? (attacking ? 1f : airborne ? .64f : .08f + Mathf.Sin(clock * 1.35f) * .07f) : .26f;
             foreach (PoseBone bone in face)
                 Rotate(bone, headTarget.TransformDirection(headRight),
-                    Mathf.Max(attack, bone.Target.name == "Jaw" ? gesture.Mouth : gesture.Laugh * .55f));
+                    Mathf.Max(faceWeight, bone.Target.name == "Jaw" ? gesture.Mouth : gesture.Laugh * .55f));
 
             // Builds the rotation from local rest each call, with the world axis moved into parent
             // space. This gives a fixed tilt of Amount × weight degrees.
