@@ -31,17 +31,17 @@ namespace TorbeDor.Workshop
     private float attackAge = -1f;
     private float cooldown = 0.64f;
 
-    internal bool IsAttacking => (double) this.attackAge >= 0.0;
+    internal bool IsAttacking => this.attackAge >= 0f;
 
     /// <summary>
     /// Reaches 1 at strike time, 0.49, not at the end of the attack.
     /// </summary>
-    internal float AttackProgress => Mathf.Clamp01(this.attackAge / 0.49f);
+    internal float AttackProgress => Mathf.Clamp01(this.attackAge / StrikeTime);
 
     /// <summary>
     /// The pose uses the full 0.96 duration. Focus aims 1.4 above the player's origin.
     /// </summary>
-    internal WorkshopAttackMotion AttackMotion => !this.IsAttacking || (Object) this.player == (Object) null ? new WorkshopAttackMotion() : WorkshopAttackMotion.Sample(this.attackAge / 0.96f, WorkshopAttackMotion.FocusOn(this.owner, this.head, this.player.transform.position + Vector3.up * 1.4f));
+    internal WorkshopAttackMotion AttackMotion => !this.IsAttacking || this.player == null ? new WorkshopAttackMotion() : WorkshopAttackMotion.Sample(this.attackAge / AttackDuration, WorkshopAttackMotion.FocusOn(this.owner, this.head, this.player.transform.position + Vector3.up * 1.4f));
 
     internal WorkshopBeaverBrain(
       Transform owner,
@@ -51,11 +51,11 @@ namespace TorbeDor.Workshop
       this.owner = owner;
       this.capsule = capsule;
       // Single throws unless each bone name occurs exactly once in the model.
-      ILookup<string, Transform> lookup = ((Component) model).GetComponentsInChildren<Transform>(true).ToLookup<Transform, string>((System.Func<Transform, string>) (bone => ((Object) bone).name));
-      this.chest = lookup["Spine2"].Single<Transform>();
-      this.head = lookup["Head"].Single<Transform>();
-      this.leftArm = lookup["LeftArm"].Single<Transform>();
-      this.rightArm = lookup["RightArm"].Single<Transform>();
+      ILookup<string, Transform> lookup = model.GetComponentsInChildren<Transform>(true).ToLookup(bone => bone.name);
+      this.chest = lookup["Spine2"].Single();
+      this.head = lookup["Head"].Single();
+      this.leftArm = lookup["LeftArm"].Single();
+      this.rightArm = lookup["RightArm"].Single();
       this.leftRest = this.leftArm.localRotation;
       this.rightRest = this.rightArm.localRotation;
     }
@@ -66,10 +66,10 @@ namespace TorbeDor.Workshop
     /// </summary>
     internal Vector3 Tick(float dt, bool staggered, WorkshopBeaverImpact effects)
     {
-      if ((Object) this.player == (Object) null)
+      if (this.player == null)
         this.player = Object.FindAnyObjectByType<WorkshopPlayer>();
       // While this returns early, the attack timer and cooldown do not advance.
-      if ((Object) this.player == (Object) null || !((Behaviour) this.player).isActiveAndEnabled || !this.player.HasControl || (Object) this.player.Dayi == (Object) null || staggered)
+      if (this.player == null || !this.player.isActiveAndEnabled || !this.player.HasControl || this.player.Dayi == null || staggered)
         return Vector3.zero;
       // Defeat cancels the attack but leaves cooldown untouched.
       if (this.player.Dayi.IsDefeated)
@@ -90,24 +90,24 @@ namespace TorbeDor.Workshop
         float age = this.attackAge + dt;
         // The hit is tested once, on the frame the age crosses 0.49. Range, height, facing and
         // line of sight must all still hold, and TakeBeaverHit must accept the hit.
-        if ((double) this.attackAge < 0.48999999165535 && (double) age >= 0.48999999165535 && this.CanStrike(distance, vector3.y, direction) && this.player.Dayi.TakeBeaverHit())
+        if (this.attackAge < StrikeTime && age >= StrikeTime && this.CanStrike(distance, vector3.y, direction) && this.player.Dayi.TakeBeaverHit())
           effects.EnemyContact(this.player.transform.position + Vector3.up * 0.9f);
-        this.attackAge = (double) age < 0.959999978542328 ? age : -1f;
+        this.attackAge = age <= AttackDuration ? age : -1f;
         if (!this.IsAttacking)
           this.cooldown = 0.84f;
         return Vector3.zero;
       }
       // An attack starts within 1.17, but CanStrike still accepts up to 1.25.
-      if ((double) distance <= 1.1699999570846558 && this.ClearLine())
+      if (distance <= AttackRange && this.ClearLine())
       {
         this.Face(direction, 540f * dt);
-        if ((double) this.cooldown <= 0.0 && this.CanStrike(distance, vector3.y, direction))
+        if (this.cooldown <= 0.0f && this.CanStrike(distance, vector3.y, direction))
           this.attackAge = 0.0f;
         return Vector3.zero;
       }
       // Walking stops 0.89 from the player, inside attack range, and never overshoots in one
       // frame.
-      float travel = Mathf.Min(1.78f * dt, Mathf.Max(0.0f, distance - 0.89f));
+      float travel = Mathf.Min(WalkingSpeed * dt, Mathf.Max(0.0f, distance - 0.89f));
       Vector3 motion = this.Step(direction, travel);
       this.Face(motion.sqrMagnitude > 1E-05f ? motion.normalized : direction, 480f * dt);
       this.owner.position += motion;
@@ -161,7 +161,7 @@ namespace TorbeDor.Workshop
     /// </summary>
     private bool CanStrike(float distance, float height, Vector3 direction)
     {
-      return (double) distance <= 1.25 && (double) Mathf.Abs(height) < 0.639999985694885 && (double) Vector3.Dot(this.owner.forward, direction) >= 0.639999985694885 && this.ClearLine();
+      return distance <= 1.25f && Mathf.Abs(height) < 0.64f && Vector3.Dot(this.owner.forward, direction) >= 0.64f && this.ClearLine();
     }
 
     private bool ClearLine()
@@ -170,7 +170,7 @@ namespace TorbeDor.Workshop
       Vector3 point1 = this.player.transform.position + Vector3.up * 0.84f;
       RaycastHit hitInfo;
       // Mask -5 covers every layer but 2. Any first hit that is not part of this player blocks.
-      return !Physics.Linecast(point0, point1, out hitInfo, -5, QueryTriggerInteraction.Ignore) || (Object) ((Component) hitInfo.collider).GetComponentInParent<WorkshopPlayer>() == (Object) this.player;
+      return !Physics.Linecast(point0, point1, out hitInfo, -5, QueryTriggerInteraction.Ignore) || hitInfo.collider.GetComponentInParent<WorkshopPlayer>() == this.player;
     }
 
     /// <summary>
@@ -180,7 +180,7 @@ namespace TorbeDor.Workshop
     /// </summary>
     private Vector3 Step(Vector3 heading, float travel)
     {
-      if ((double) travel <= 0.0)
+      if (travel <= 0.0f)
         return Vector3.zero;
       Vector3 start = this.owner.TransformPoint(this.capsule.center);
       float r = this.capsule.radius - 0.027f;
@@ -198,13 +198,13 @@ namespace TorbeDor.Workshop
         {
           RaycastHit obstacle = this.obstacles[index];
           // Ignores hits on its own capsule and stops 0.037 short of any other.
-          if (!((Object) obstacle.collider == (Object) this.capsule))
+          if (obstacle.collider != this.capsule)
             d = Mathf.Min(d, Mathf.Max(0.0f, obstacle.distance - 0.037f));
         }
-        if (d >= 0.00300000002607703)
+        if (d >= 0.003f)
         {
           float num4 = Vector3.Dot(heading, vector3_2) + Mathf.Min(0.3f, d) * 2.8f - Mathf.Abs(this.steer - num3) * 0.0034f;
-          if ((double) num4 > (double) num1)
+          if (num4 > num1)
           {
             num1 = num4;
             // The probe looks further ahead, but the step never exceeds travel.
