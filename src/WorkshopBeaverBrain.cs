@@ -77,20 +77,20 @@ namespace TorbeDor.Workshop
         this.attackAge = -1f;
         return Vector3.zero;
       }
-      Vector3 vector3 = this.player.transform.position - this.owner.position;
-      Vector3 a = Vector3.ProjectOnPlane(vector3, Vector3.up);
-      float distance = a.magnitude;
+      Vector3 toPlayer = this.player.transform.position - this.owner.position;
+      Vector3 flat = Vector3.ProjectOnPlane(toPlayer, Vector3.up);
+      float distance = flat.magnitude;
       // Too close to define a horizontal direction.
       if (distance <= 0.01f)
         return Vector3.zero;
-      Vector3 direction = a / distance;
+      Vector3 direction = flat / distance;
       this.cooldown = Mathf.Max(0.0f, this.cooldown - dt);
       if (this.IsAttacking)
       {
         float age = this.attackAge + dt;
         // The hit is tested once, on the frame the age crosses 0.49. Range, height, facing and
         // line of sight must all still hold, and TakeBeaverHit must accept the hit.
-        if (this.attackAge < StrikeTime && age >= StrikeTime && this.CanStrike(distance, vector3.y, direction) && this.player.Dayi.TakeBeaverHit())
+        if (this.attackAge < StrikeTime && age >= StrikeTime && this.CanStrike(distance, toPlayer.y, direction) && this.player.Dayi.TakeBeaverHit())
           effects.EnemyContact(this.player.transform.position + Vector3.up * 0.9f);
         this.attackAge = age <= AttackDuration ? age : -1f;
         if (!this.IsAttacking)
@@ -101,7 +101,7 @@ namespace TorbeDor.Workshop
       if (distance <= AttackRange && this.ClearLine())
       {
         this.Face(direction, 540f * dt);
-        if (this.cooldown <= 0.0f && this.CanStrike(distance, vector3.y, direction))
+        if (this.cooldown <= 0.0f && this.CanStrike(distance, toPlayer.y, direction))
           this.attackAge = 0.0f;
         return Vector3.zero;
       }
@@ -126,12 +126,12 @@ namespace TorbeDor.Workshop
         return;
       // Wind-up runs to 0.3, the swing from 0.32 to 0.49, and recovery from 0.58 to 0.96. Chest
       // yaw goes from -27 to 34 degrees at the strike.
-      float num1 = this.Ease(0.0f, 0.3f);
-      float t = this.Ease(0.32f, 0.49f);
-      float num2 = 1f - this.Ease(0.58f, 0.96f);
-      float num3 = Mathf.Lerp(-27f * num1, 34f, t) * num2;
-      float degrees = (19f * num1 - 28f * t) * num2;
-      WorkshopBeaverBrain.Twist(this.chest, this.owner.up, num3);
+      float windUp = this.Ease(0.0f, 0.3f);
+      float swing = this.Ease(0.32f, 0.49f);
+      float fade = 1f - this.Ease(0.58f, 0.96f);
+      float yaw = Mathf.Lerp(-27f * windUp, 34f, swing) * fade;
+      float degrees = (19f * windUp - 28f * swing) * fade;
+      WorkshopBeaverBrain.Twist(this.chest, this.owner.up, yaw);
       WorkshopBeaverBrain.Twist(this.chest, this.owner.right, degrees * 0.45f);
       WorkshopBeaverBrain.Twist(this.leftArm, this.owner.right, -degrees);
       WorkshopBeaverBrain.Twist(this.rightArm, this.owner.right, -degrees * 0.72f);
@@ -183,40 +183,40 @@ namespace TorbeDor.Workshop
       if (travel <= 0.0f)
         return Vector3.zero;
       Vector3 start = this.owner.TransformPoint(this.capsule.center);
-      float r = this.capsule.radius - 0.027f;
-      Vector3 vector3 = Vector3.up * (this.capsule.height * 0.5f - this.capsule.radius - 0.022f);
-      float num1 = float.NegativeInfinity;
-      float num2 = 0.0f;
-      Vector3 vector3_1 = Vector3.zero;
-      foreach (float num3 in WorkshopBeaverBrain.SteeringAngles)
+      float radius = this.capsule.radius - 0.027f;
+      Vector3 halfSpan = Vector3.up * (this.capsule.height * 0.5f - this.capsule.radius - 0.022f);
+      float bestScore = float.NegativeInfinity;
+      float bestAngle = 0.0f;
+      Vector3 bestStep = Vector3.zero;
+      foreach (float angle in WorkshopBeaverBrain.SteeringAngles)
       {
-        Vector3 vector3_2 = Quaternion.AngleAxis(num3, Vector3.up) * heading;
-        float d = travel + 0.34f;
-        int length = Physics.CapsuleCastNonAlloc(start - vector3, start + vector3, r, vector3_2, this.obstacles, d, -5, QueryTriggerInteraction.Ignore);
+        Vector3 probe = Quaternion.AngleAxis(angle, Vector3.up) * heading;
+        float reach = travel + 0.34f;
+        int hitCount = Physics.CapsuleCastNonAlloc(start - halfSpan, start + halfSpan, radius, probe, this.obstacles, reach, -5, QueryTriggerInteraction.Ignore);
         int index = 0;
-        for (; index < length; ++index)
+        for (; index < hitCount; ++index)
         {
           RaycastHit obstacle = this.obstacles[index];
           // Ignores hits on its own capsule and stops 0.037 short of any other.
           if (obstacle.collider != this.capsule)
-            d = Mathf.Min(d, Mathf.Max(0.0f, obstacle.distance - 0.037f));
+            reach = Mathf.Min(reach, Mathf.Max(0.0f, obstacle.distance - 0.037f));
         }
-        if (d >= 0.003f)
+        if (reach >= 0.003f)
         {
-          float num4 = Vector3.Dot(heading, vector3_2) + Mathf.Min(0.3f, d) * 2.8f - Mathf.Abs(this.steer - num3) * 0.0034f;
-          if (num4 > num1)
+          float score = Vector3.Dot(heading, probe) + Mathf.Min(0.3f, reach) * 2.8f - Mathf.Abs(this.steer - angle) * 0.0034f;
+          if (score > bestScore)
           {
-            num1 = num4;
+            bestScore = score;
             // The probe looks further ahead, but the step never exceeds travel.
-            vector3_1 = vector3_2 * Mathf.Min(d, travel);
-            num2 = num3;
+            bestStep = probe * Mathf.Min(reach, travel);
+            bestAngle = angle;
           }
         }
       }
       // Steering memory moves 18% toward the chosen angle each step, which damps switching between
       // sides.
-      this.steer = Mathf.Lerp(this.steer, num2, 0.18f);
-      return vector3_1;
+      this.steer = Mathf.Lerp(this.steer, bestAngle, 0.18f);
+      return bestStep;
     }
 
     private void Face(Vector3 direction, float turn)
