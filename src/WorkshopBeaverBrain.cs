@@ -224,12 +224,12 @@ namespace TorbeDor.Workshop
       this.owner.rotation = Quaternion.RotateTowards(this.owner.rotation, Quaternion.LookRotation(direction, Vector3.up), turn);
     }
 
-        private float Ease(float from, float to)
+    private float Ease(float from, float to)
     {
       return Mathf.SmoothStep(0.0f, 1f, Mathf.InverseLerp(from, to, this.attackAge));
     }
 
-        private static void Twist(Transform bone, Vector3 axis, float degrees)
+    private static void Twist(Transform bone, Vector3 axis, float degrees)
     {
       bone.localRotation = Quaternion.AngleAxis(degrees, bone.parent.InverseTransformDirection(axis)) * bone.localRotation;
     }
