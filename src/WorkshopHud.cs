@@ -51,10 +51,9 @@ namespace TorbeDor.Workshop
             GUI.Label(new Rect(38, 53, 200, 34), $"Kasalar  {player.Dayi.CratesCut} / {player.Dayi.Crates}", label);
             if (beaver != null)
             {
-                // The maxima 2 and 3 are fixed in the text and not read from the beaver or Dayi.
-                string health = beaver.HitsRemaining == 0 ? "Kunduz öldü" : $"Kunduz  {beaver.HitsRemaining} / {2}";
+                string health = beaver.HitsRemaining == 0 ? "Kunduz öldü" : $"Kunduz  {beaver.HitsRemaining} / {WorkshopBeaverTarget.MaxHits}";
                 GUI.Label(new Rect(38, 84, 200, 34), health, label);
-                GUI.Label(new Rect(38, 115, 200, 34), $"Dayı  {player.Dayi.Health} / {3}", label);
+                GUI.Label(new Rect(38, 115, 200, 34), $"Dayı  {player.Dayi.Health} / {WorkshopDayiView.MaxHealth}", label);
             }
             if (player.Dayi.IsSwinging || player.Dayi.IsTakingTea || beaver?.IsAttacking == true)
             {
