@@ -100,7 +100,7 @@ namespace TorbeDor.Workshop
             // and 232 = 88 + 23 + 12 + 109; the armed rows add 48, as in DrawControls.
             float portraitHeight = (player.HasFacePoses ? 232f : 209f) + (player.Loadout != null ? 48f : 0f);
             Rect box = new Rect(24, height - portraitHeight, 115, 109);
-            Fill(box, new Color(.051f, .076f, .072f, .94f));
+            Fill(box, Background);
             if (player.IsJumping) Fill(new Rect(box.x, box.y, 3, box.height), Accent);
             GUI.DrawTexture(new Rect(box.x + 6, box.y + 4, box.width - 12, box.height - 8), face, ScaleMode.ScaleToFit);
         }
