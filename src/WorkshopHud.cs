@@ -81,8 +81,8 @@ namespace TorbeDor.Workshop
         private void DrawTool(float width)
         {
             if (saw.Motor <= 0) return;
-            float scale = 145f * sawBody.height / sawBody.width;
-            Rect body = new Rect(width - 145 - 29, 92, 145, scale);
+            float bodyHeight = 145f * sawBody.height / sawBody.width;
+            Rect body = new Rect(width - 145 - 29, 92, 145, bodyHeight);
             // Maps positions on a 940-wide body artwork to screen space. The hub sits at (651,
             // 471) and the blade is 496 across, so at width 145 the ratio is about .154 and the
             // blade about 76 units.
@@ -187,7 +187,7 @@ namespace TorbeDor.Workshop
         /// Indexed both by (int)ArmoryTool and by position in ArmoryWeapon.All, so the order must
         /// match both; ArmoryWeapon.All needs no more entries than this array or ForMethod throws.
         /// </summary>
-        private static readonly string[] Axes = {
+        private static readonly string[] ToolIcons = {
             "knife", "saw", "rifle", "launcher", "pistol", "carbine", "fists", "gear",
             "rollingpin", "slipper", "bag", "pitchfork", "hayfork", "shovel", "pickaxe",
             "sickle", "scythe", "slingshot", "hatchet", "hammer", "wrench", "breakaction",
@@ -207,7 +207,7 @@ namespace TorbeDor.Workshop
             if ((tool == ArmoryTool.Signature || tool == ArmoryTool.Looted) && !string.IsNullOrEmpty(name))
                 return ForMethod(name);
             int index = (int)tool;
-            return index < 0 || index >= Axes.Length ? "gear" : Axes[index];
+            return index < 0 || index >= ToolIcons.Length ? "gear" : ToolIcons[index];
         }
 
         internal static string ForMethod(string name)
@@ -218,7 +218,7 @@ namespace TorbeDor.Workshop
             if (methods == null)
             {
                 methods = new Dictionary<string, string>(System.StringComparer.Ordinal);
-                for (int i = 0; i < ArmoryWeapon.All.Length; i++) if (!string.IsNullOrEmpty(ArmoryWeapon.All[i].Name)) methods[ArmoryWeapon.All[i].Name] = Axes[i];
+                for (int i = 0; i < ArmoryWeapon.All.Length; i++) if (!string.IsNullOrEmpty(ArmoryWeapon.All[i].Name)) methods[ArmoryWeapon.All[i].Name] = ToolIcons[i];
                 for (int i = 0; i < Personal.Length; i++)
                 {
                     WorkshopSignature signature = WorkshopSignature.ForStyle((SignatureStyle)i);
@@ -355,12 +355,12 @@ namespace TorbeDor.Workshop
             // The aim pose drops while reloading. At 7 per second a full blend takes about .14 s.
             float goal = !IsSaw && !IsReloading && (Aiming || held) ? 1 : 0;
             aimBlend = Mathf.MoveTowards(aimBlend, goal, dt * 7f);
-            float yaw = Vector3.SignedAngle(Vector3.ProjectOnPlane(view.transform.forward, transform.up), view.transform.forward, view.transform.right);
+            float lookPitch = Vector3.SignedAngle(Vector3.ProjectOnPlane(view.transform.forward, transform.up), view.transform.forward, view.transform.right);
             Vector3 sawAngles = IsSaw ? SawAngles(saw) : Vector3.zero;
             // The rifle magazine drops as the reload crosses 46%, about .65 s into 1.42 s.
             if (reloading && Equipped == Tool.Rifle && previousReload < .46f && reloadTime >= .46f) { pose.DropMagazine(); projectiles.ReloadClick(); }
             Vector3 aimDirection = Vector3.ProjectOnPlane(view.transform.forward, Vector3.up);
-            pose.Apply(Equipped, sawAngles, aimBlend, Mathf.Clamp(yaw, -17, 20), aimDirection, recoil, IsReloading ? reloadTime : 0, rockets > 0, dt);
+            pose.Apply(Equipped, sawAngles, aimBlend, Mathf.Clamp(lookPitch, -17, 20), aimDirection, recoil, IsReloading ? reloadTime : 0, rockets > 0, dt);
             // Fires after pose.Apply so the muzzle position reflects this frame's pose.
             if (fire) Fire(view);
         }
