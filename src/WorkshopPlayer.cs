@@ -453,8 +453,8 @@ namespace TorbeDor.Workshop
                 Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 // The camera is pulled in to 0.045 short of the hit, but never closer than
-                // CartoonPreparation (0.14) from the focus.
-                distance = Mathf.Max(CartoonPreparation, hit.distance - 0.045f);
+                // 0.14 from the focus.
+                distance = Mathf.Max(0.14f, hit.distance - 0.045f);
             }
             // Blocking moves the arm in at once, and the arm eases back out at 11 units per
             // second. From 2 to 4.8 that takes about 0.25 s. When dt is zero, as in Awake, it
