@@ -418,13 +418,13 @@ namespace TorbeDor.Workshop
 
         internal void RefreshView(float dt)
         {
-            Quaternion cameraYaw = Quaternion.Euler(pitch, yaw, 0f);
+            Quaternion orbit = Quaternion.Euler(pitch, yaw, 0f);
             // The focus height drops by 0.33, or 0.47 with Dayi, at a full crouch.
             Vector3 focus = transform.position + Vector3.up * (1.17f - CrouchAmount *
                 (Dayi == null ? 0.33f : 0.47f));
             // The camera is offset 0.81 to the right for an over-the-shoulder view.
-            Vector3 desired = cameraYaw * new Vector3(0.81f, 0.16f, -cameraDistance);
-            Vector3 aim = focus + cameraYaw * Vector3.forward * 5.5f;
+            Vector3 desired = orbit * new Vector3(0.81f, 0.16f, -cameraDistance);
+            Vector3 aim = focus + orbit * Vector3.forward * 5.5f;
             if (inspectFace)
             {
                 // inspectFace can only toggle when UsesRodinFace or Dayi is set, and both need
