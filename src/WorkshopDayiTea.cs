@@ -371,9 +371,8 @@ namespace TorbeDor.Workshop
             {
                 case Stage.Stow:
                     // The hand stays on the knife. Once the knife is seated, the grip opens to
-                    // 0.52 between SeatedKnife and StowEnd, using StandUpTime's value as the open
-                    // amount.
-                    PoseKnife(time, 1f, Ramp(SeatedKnife, StowEnd) * StandUpTime);
+                    // 0.52 between SeatedKnife and StowEnd.
+                    PoseKnife(time, 1f, Ramp(SeatedKnife, StowEnd) * .52f);
                     break;
                 case Stage.SetStool:
                     SetStoolPose();
@@ -472,7 +471,7 @@ namespace TorbeDor.Workshop
             var rest = new Pose(transform.TransformPoint(RestingRightWrist), resting);
             var grasp = Blend(Blend(target, held, feed), rest, 1f - hand);
             right.Solve(grasp.position, grasp.rotation);
-            SetRightGrip(Mathf.Lerp(StandUpTime, .27f, feed) + (1f - hand) * .51f);
+            SetRightGrip(Mathf.Lerp(.52f, .27f, feed) + (1f - hand) * .51f);
             // The stool appears at 0.31, when the hand has finished reaching for it. It is carried
             // at the wrist's grip offset until it blends back onto its planned path by 1.68.
             stool.gameObject.SetActive(time >= .31f);
@@ -482,9 +481,9 @@ namespace TorbeDor.Workshop
             rearHinge.localRotation = Quaternion.Euler(Mathf.Lerp(-82f, 9f, hinge), 0f, 0f);
             frontHinge.localRotation = Quaternion.Euler(Mathf.Lerp(82f, -9f, hinge), 0f, 0f);
             // The stove appears at 1.2 and grows from 0.82 to full size by 1.53.
-            burner.gameObject.SetActive(time >= AtMouth);
+            burner.gameObject.SetActive(time >= 1.2f);
             burner.SetPositionAndRotation(stationOrigin + stationRotation * StoveOnGround, stationRotation);
-            burner.localScale = Vector3.one * Mathf.Lerp(.82f, 1f, Ramp(AtMouth, 1.53f));
+            burner.localScale = Vector3.one * Mathf.Lerp(.82f, 1f, Ramp(1.2f, 1.53f));
         }
 
         // Model/mouth/stove demonstration, cup lift, draw and SOFT POUR -- one
