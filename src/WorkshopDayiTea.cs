@@ -128,11 +128,11 @@ namespace TorbeDor.Workshop
             var world = transform.TransformPoint(local);
             // The sphere starts 0.58 above and travels 0.66 down, ending 0.08 below the
             // character's level. Only as many hits as the caller's buffer holds are considered.
-            var hits_count = Physics.SphereCastNonAlloc(
+            var hitCount = Physics.SphereCastNonAlloc(
                 world + Vector3.up * 0.58f, radius, Vector3.down, hits, 0.66f,
                 Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             var surface = float.NegativeInfinity;
-            for (int i = 0; i < hits_count; i++)
+            for (int i = 0; i < hitCount; i++)
             {
                 // Colliders under the character's parent, including its own props, are ignored, so
                 // only outside geometry counts as ground.
@@ -596,8 +596,8 @@ namespace TorbeDor.Workshop
             }
             if (kettleWasOut)
             {
-                var out_rest = new Pose(burnerRest.position, stationRotation);
-                var carried = Blend(potAtExit, out_rest, Ramp(0f, .35f));
+                var onBurner = new Pose(burnerRest.position, stationRotation);
+                var carried = Blend(potAtExit, onBurner, Ramp(0f, .35f));
                 // The hand carries the kettle only if it was more than 0.04 from the burner.
                 // Otherwise the kettle is placed there directly.
                 PoseKettle(carried, 1f - Ramp(.22f, .44f), time < .35f && Vector3.Distance(potAtExit.position, burnerRest.position) > .04f);
@@ -710,11 +710,11 @@ namespace TorbeDor.Workshop
 
         private void TraceStream()
         {
-            var local_stream = stream.transform;
+            var streamSpace = stream.transform;
             // Points are taken in the stream object's local space because the mesh vertices are
             // stored there.
-            var start = local_stream.InverseTransformPoint(spout.position);
-            var target = local_stream.InverseTransformPoint(cup.TransformPoint(new Vector3(0f, .058f, 0f)));
+            var start = streamSpace.InverseTransformPoint(spout.position);
+            var target = streamSpace.InverseTransformPoint(cup.TransformPoint(new Vector3(0f, .058f, 0f)));
             var axis = (target - start).normalized;
             var right = Vector3.Cross(axis, Vector3.forward).normalized;
             var up = Vector3.Cross(axis, right);
