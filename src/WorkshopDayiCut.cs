@@ -41,23 +41,23 @@ namespace TorbeDor.Workshop
 
         internal void AfterPose(float progress, bool active)
         {
-            ReadBlade(out var heelTip, out var saw);
+            ReadBlade(out var heelPoint, out var tipPoint);
             // Only the middle of the swing, progress 0.24–0.77, cuts.
             if (active && progress >= .24f && progress <= .77f)
             {
                 // Sub-steps keep each capsule within 4.5 cm of the last: a 0.5 m tip move gives
                 // 12, capped at 36.
                 int samples = Mathf.Clamp(Mathf.CeilToInt(
-                    Mathf.Max(Vector3.Distance(lastHeel, heelTip), Vector3.Distance(lastTip, saw)) / .045f), 1, 36);
-                var direction = saw - lastTip;
+                    Mathf.Max(Vector3.Distance(lastHeel, heelPoint), Vector3.Distance(lastTip, tipPoint)) / .045f), 1, 36);
+                var direction = tipPoint - lastTip;
                 // If the tip barely moved (under 1 cm), the saw's forward stands in for the
                 // direction.
                 direction = direction.sqrMagnitude > .0001f ? direction.normalized : transform.forward;
                 for (int step = 1; step <= samples; step++)
                 {
                     float amount = step / (float)samples;
-                    var a = Vector3.Lerp(lastHeel, heelTip, amount);
-                    var b = Vector3.Lerp(lastTip, saw, amount);
+                    var a = Vector3.Lerp(lastHeel, heelPoint, amount);
+                    var b = Vector3.Lerp(lastTip, tipPoint, amount);
                     // Layer 2 holds the flying fragments and is skipped. Only 24 overlaps fit per
                     // sample.
                     int found = Physics.OverlapCapsuleNonAlloc(a, b, .031f, overlaps, ~(1 << 2),
@@ -91,8 +91,8 @@ namespace TorbeDor.Workshop
             }
             // Tracked even outside the cutting window, so the next active frame sweeps only its
             // own motion.
-            lastHeel = heelTip;
-            lastTip = saw;
+            lastHeel = heelPoint;
+            lastTip = tipPoint;
         }
 
         internal void ResetTargets()
@@ -102,10 +102,10 @@ namespace TorbeDor.Workshop
             CratesCut = 0;
         }
 
-        private void ReadBlade(out Vector3 heelTip, out Vector3 saw)
+        private void ReadBlade(out Vector3 heelPoint, out Vector3 tipPoint)
         {
-            heelTip = blade.transform.TransformPoint(heel);
-            saw = blade.transform.TransformPoint(tip);
+            heelPoint = blade.transform.TransformPoint(heel);
+            tipPoint = blade.transform.TransformPoint(tip);
         }
     }
 }
