@@ -72,15 +72,14 @@ namespace TorbeDor.Workshop
                 };
             foreach (var caption in captions)
             {
-                var source = caption;
                 // Drifts up 0.68 units per second, about 0.57 over its life.
-                var screen = view.WorldToScreenPoint(source.Point + Vector3.up * (source.Age * .68f));
+                var screen = view.WorldToScreenPoint(caption.Point + Vector3.up * (caption.Age * .68f));
                 // Skips points behind or almost at the camera.
                 if (screen.z <= .05f) continue;
                 // Fully opaque until 0.53 s, then eases to transparent at 0.84 s.
-                float alpha = 1f - Smooth(Mathf.InverseLerp(.53f, Life, source.Age));
+                float alpha = 1f - Smooth(Mathf.InverseLerp(.53f, Life, caption.Age));
                 // Swells to 1.26× at about 0.087 s and settles at 1× from about 0.175 s.
-                float pop = 1f + Mathf.Sin(Mathf.Min(source.Age * 18f, Mathf.PI)) * .26f;
+                float pop = 1f + Mathf.Sin(Mathf.Min(caption.Age * 18f, Mathf.PI)) * .26f;
                 lettering.fontSize = Mathf.RoundToInt(33f * pop);
                 // GUI y runs downward, and dividing by scale maps pixels into the scaled GUI
                 // space.
@@ -88,12 +87,12 @@ namespace TorbeDor.Workshop
                 var rect = new Rect(center.x - 125f, center.y - 28f, 250f, 56f);
                 // The rotation must not leak into the next caption, so the matrix is restored.
                 var oldMatrix = GUI.matrix;
-                GUIUtility.RotateAroundPivot(source.Tilt, center);
+                GUIUtility.RotateAroundPivot(caption.Tilt, center);
                 lettering.normal.textColor = new Color(.13f, .105f, .1f, alpha);
                 // Dark shadow offset by (2, 3), drawn under the coloured word.
-                GUI.Label(new Rect(rect.x + 2f, rect.y + 3f, rect.width, rect.height), source.Word, lettering);
-                lettering.normal.textColor = new Color(source.Color.r, source.Color.g, source.Color.b, alpha);
-                GUI.Label(rect, source.Word, lettering);
+                GUI.Label(new Rect(rect.x + 2f, rect.y + 3f, rect.width, rect.height), caption.Word, lettering);
+                lettering.normal.textColor = new Color(caption.Color.r, caption.Color.g, caption.Color.b, alpha);
+                GUI.Label(rect, caption.Word, lettering);
                 GUI.matrix = oldMatrix;
             }
         }
