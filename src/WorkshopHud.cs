@@ -345,7 +345,7 @@ namespace TorbeDor.Workshop
             UpdateReload(dt);
             // The launcher reloads itself once cooldown drops to about .46 after a shot. With a
             // .71 cycle, that is roughly .25 s after firing.
-            if (Equipped == Tool.Launcher && rockets == 0 && cooldown <= .45999998f && !reloading) RequestReload();
+            if (Equipped == Tool.Launcher && rockets == 0 && cooldown < .46f && !reloading) RequestReload();
             bool shoot = !IsSaw && held && cooldown <= 0 && !reloading;
             // Pressing the trigger on empty starts a reload. IsReloading is then true, so fire
             // below stays false.
