@@ -74,8 +74,8 @@ namespace TorbeDor.Workshop
             GUI.Label(new Rect(36, y + 98, 492, 24), "Ctrl  Çömel    G  Çay molası    T  Hedefleri sıfırla", hint);
             if (!player.HasControl)
             {
-                var b = new Rect(width / 2 - 150, height / 2 - 25, 300, 50);
-                Fill(b, Background); GUI.Label(new Rect(b.x + 17, b.y + 8, 270, 33), "Başlamak için tıkla", label);
+                var box = new Rect(width / 2 - 150, height / 2 - 25, 300, 50);
+                Fill(box, Background); GUI.Label(new Rect(box.x + 17, box.y + 8, 270, 33), "Başlamak için tıkla", label);
             }
         }
         private void DrawTool(float width)
