@@ -54,32 +54,19 @@ namespace TorbeDor.Workshop
       Vector3 muzzle,
       Vector3 stock = default (Vector3))
     {
-      string name1 = name;
-      string gripNote1 = gripNote;
-      float damage1 = damage;
-      float num1 = cycle;
-      float range1 = range;
-      int num2 = capacity;
-      int num3 = reserve;
-      float reload1 = reload;
-      float scale1 = scale;
-      this.Name = name1;
-      this.GripNote = gripNote1;
-      this.Damage = damage1;
-      this.Cycle = num1;
-      this.Range = range1;
-      this.Capacity = num2;
-      this.Reserve = num3;
-      this.Reload = reload1;
-      this.Scale = scale1;
-      Vector3 grip1 = grip;
-      Vector3 support1 = support;
-      Vector3 muzzle1 = muzzle;
-      Vector3 stock1 = stock;
-      this.Grip = grip1;
-      this.Support = support1;
-      this.Muzzle = muzzle1;
-      this.Stock = stock1;
+      this.Name = name;
+      this.GripNote = gripNote;
+      this.Damage = damage;
+      this.Cycle = cycle;
+      this.Range = range;
+      this.Capacity = capacity;
+      this.Reserve = reserve;
+      this.Reload = reload;
+      this.Scale = scale;
+      this.Grip = grip;
+      this.Support = support;
+      this.Muzzle = muzzle;
+      this.Stock = stock;
     }
 
     /// <summary>
