@@ -39,21 +39,19 @@ namespace TorbeDor.Workshop
 
         private void Awake()
     {
-      if ((Object) this.disc != (Object) null && (Object) this.axle != (Object) null)
+      if (this.disc != null && this.axle != null)
       {
         this.discHome = this.disc.localRotation;
         // The axle points from the disc toward the axle. It is stored in the disc parent's space
         // so that Apply can rotate about it however the weapon is held.
         this.spinAxis = this.disc.parent.InverseTransformDirection((this.axle.position - this.disc.position).normalized);
       }
-      if ((Object) this.magazine == (Object) null)
+      if (this.magazine == null)
         return;
       // Captures the magazine's rest pose. Apply offsets from it every frame, so the motion never
       // builds up.
-      Vector3 localPosition = this.magazine.localPosition;
-      Quaternion localRotation = this.magazine.localRotation;
-      this.magazinePosition = localPosition;
-      this.magazineRotation = localRotation;
+      this.magazinePosition = this.magazine.localPosition;
+      this.magazineRotation = this.magazine.localRotation;
     }
 
     /// <summary>
@@ -69,9 +67,9 @@ namespace TorbeDor.Workshop
         if (componentsInChild.name.StartsWith("PumpSlide", System.StringComparison.Ordinal))
           this.ruralSlide = componentsInChild;
       }
-      if ((Object) this.ruralHinge != (Object) null)
+      if (this.ruralHinge != null)
         this.ruralHingeHome = this.ruralHinge.localRotation;
-      if ((Object) this.ruralSlide != (Object) null)
+      if (this.ruralSlide != null)
         this.ruralSlideHome = this.ruralSlide.localPosition;
       // Clearance depends on which meshes are present, so it is rebuilt after binding.
       this.gripClearancePoints = this.MeasureClearance();
@@ -94,9 +92,9 @@ namespace TorbeDor.Workshop
     /// </summary>
     internal Vector3 ForeEndContact(Vector3 point)
     {
-      if ((Object) this.ruralSlide != (Object) null)
+      if (this.ruralSlide != null)
         return point + this.transform.InverseTransformVector(this.ruralSlide.parent.TransformVector(this.ruralSlide.localPosition - this.ruralSlideHome));
-      if ((Object) this.ruralHinge == (Object) null)
+      if (this.ruralHinge == null)
         return point;
       Vector3 vector3 = this.transform.InverseTransformPoint(this.ruralHinge.position);
       Quaternion quaternion1 = this.ruralHinge.localRotation * Quaternion.Inverse(this.ruralHingeHome);
@@ -118,7 +116,7 @@ namespace TorbeDor.Workshop
       float num2 = float.NegativeInfinity;
       foreach (MeshFilter componentsInChild in this.GetComponentsInChildren<MeshFilter>(true))
       {
-        if ((Object) componentsInChild.sharedMesh != (Object) null)
+        if (componentsInChild.sharedMesh != null)
         {
           Bounds bounds = componentsInChild.sharedMesh.bounds;
           Matrix4x4 matrix4x4 = this.transform.worldToLocalMatrix * componentsInChild.transform.localToWorldMatrix;
@@ -128,7 +126,7 @@ namespace TorbeDor.Workshop
             {
               for (int index3 = -1; index3 <= 1; index3 += 2)
               {
-                Vector3 point = matrix4x4.MultiplyPoint3x4(bounds.center + Vector3.Scale(bounds.extents, new Vector3((float) index1, (float) index2, (float) index3)));
+                Vector3 point = matrix4x4.MultiplyPoint3x4(bounds.center + Vector3.Scale(bounds.extents, new Vector3(index1, index2, index3)));
                 vector3List.Add(point);
                 num1 = Mathf.Min(num1, point.z);
                 num2 = Mathf.Max(num2, point.z);
@@ -176,12 +174,12 @@ namespace TorbeDor.Workshop
     /// </summary>
     internal void AnimateRuralParts(float reload, float phase)
     {
-      if ((Object) this.ruralHinge != (Object) null)
+      if (this.ruralHinge != null)
         this.ruralHinge.localRotation = this.ruralHingeHome * Quaternion.Euler(Mathf.Sin(Mathf.PI * reload) * 38f, 0.0f, 0.0f);
-      if (!((Object) this.ruralSlide != (Object) null))
+      if (this.ruralSlide == null)
         return;
       float num1 = Mathf.InverseLerp(0.44f, 0.93f, phase);
-      float num2 = (double) reload > 0.0 ? Mathf.Sin(Mathf.PI * reload) * 0.05f : Mathf.Sin(num1 * Mathf.PI) * 0.105f;
+      float num2 = reload > 0.0f ? Mathf.Sin(Mathf.PI * reload) * 0.05f : Mathf.Sin(num1 * Mathf.PI) * 0.105f;
       this.ruralSlide.localPosition = this.ruralSlideHome - Vector3.forward * num2;
     }
 
@@ -190,9 +188,9 @@ namespace TorbeDor.Workshop
     /// </summary>
     internal void Apply(float spin, float reload)
     {
-      if ((Object) this.disc != (Object) null && (Object) this.axle != (Object) null)
+      if (this.disc != null && this.axle != null)
         this.disc.localRotation = Quaternion.AngleAxis(spin, this.spinAxis) * this.discHome;
-      if ((Object) this.magazine == (Object) null)
+      if (this.magazine == null)
         return;
       // d goes 0 to 1 and back to 0 over the reload, peaking at 0.5. At that peak the magazine is
       // 0.2 lower and tilted 15 degrees.
@@ -200,7 +198,7 @@ namespace TorbeDor.Workshop
       this.magazine.SetLocalPositionAndRotation(this.magazinePosition + Vector3.down * (d * 0.2f), this.magazineRotation * Quaternion.AngleAxis(15f * d, Vector3.right));
       // Hidden only while reload is between 0.46 and 0.55 inclusive, around the bottom of the
       // drop.
-      this.magazine.gameObject.SetActive((double) reload < 0.460000008344650 || (double) reload > 0.550000011920929);
+      this.magazine.gameObject.SetActive(reload < 0.46f || reload > 0.55f);
     }
   }
 }
