@@ -194,7 +194,7 @@ namespace TorbeDor.Workshop
         return;
       // d goes 0 to 1 and back to 0 over the reload, peaking at 0.5. At that peak the magazine is
       // 0.2 lower and tilted 15 degrees.
-      float d = Mathf.SmoothStep(0.0f, 1f, Mathf.Sin(reload * 3.14159274f));
+      float d = Mathf.SmoothStep(0.0f, 1f, Mathf.Sin(reload * Mathf.PI));
       this.magazine.SetLocalPositionAndRotation(this.magazinePosition + Vector3.down * (d * 0.2f), this.magazineRotation * Quaternion.AngleAxis(15f * d, Vector3.right));
       // Hidden only while reload is between 0.46 and 0.55 inclusive, around the bottom of the
       // drop.
