@@ -60,12 +60,12 @@ namespace TorbeDor.Workshop
     /// </summary>
     internal void BindRuralParts(Transform visual)
     {
-      foreach (Transform componentsInChild in visual.GetComponentsInChildren<Transform>(true))
+      foreach (Transform part in visual.GetComponentsInChildren<Transform>(true))
       {
-        if (componentsInChild.name.StartsWith("ReloadHinge", System.StringComparison.Ordinal))
-          this.ruralHinge = componentsInChild;
-        if (componentsInChild.name.StartsWith("PumpSlide", System.StringComparison.Ordinal))
-          this.ruralSlide = componentsInChild;
+        if (part.name.StartsWith("ReloadHinge", System.StringComparison.Ordinal))
+          this.ruralHinge = part;
+        if (part.name.StartsWith("PumpSlide", System.StringComparison.Ordinal))
+          this.ruralSlide = part;
       }
       if (this.ruralHinge != null)
         this.ruralHingeHome = this.ruralHinge.localRotation;
@@ -96,12 +96,12 @@ namespace TorbeDor.Workshop
         return point + this.transform.InverseTransformVector(this.ruralSlide.parent.TransformVector(this.ruralSlide.localPosition - this.ruralSlideHome));
       if (this.ruralHinge == null)
         return point;
-      Vector3 vector3 = this.transform.InverseTransformPoint(this.ruralHinge.position);
-      Quaternion quaternion1 = this.ruralHinge.localRotation * Quaternion.Inverse(this.ruralHingeHome);
+      Vector3 pivot = this.transform.InverseTransformPoint(this.ruralHinge.position);
+      Quaternion turn = this.ruralHinge.localRotation * Quaternion.Inverse(this.ruralHingeHome);
       // Conjugating by the parent-to-weapon rotation expresses the hinge's local delta in weapon
       // space.
-      Quaternion quaternion2 = Quaternion.Inverse(this.transform.rotation) * this.ruralHinge.parent.rotation;
-      return vector3 + quaternion2 * quaternion1 * Quaternion.Inverse(quaternion2) * (point - vector3);
+      Quaternion toWeapon = Quaternion.Inverse(this.transform.rotation) * this.ruralHinge.parent.rotation;
+      return pivot + toWeapon * turn * Quaternion.Inverse(toWeapon) * (point - pivot);
     }
 
     /// <summary>
@@ -111,60 +111,60 @@ namespace TorbeDor.Workshop
     /// </summary>
     private Vector3[] MeasureClearance()
     {
-      List<Vector3> vector3List = new List<Vector3>(96);
-      float num1 = float.PositiveInfinity;
-      float num2 = float.NegativeInfinity;
-      foreach (MeshFilter componentsInChild in this.GetComponentsInChildren<MeshFilter>(true))
+      List<Vector3> corners = new List<Vector3>(96);
+      float minZ = float.PositiveInfinity;
+      float maxZ = float.NegativeInfinity;
+      foreach (MeshFilter filter in this.GetComponentsInChildren<MeshFilter>(true))
       {
-        if (componentsInChild.sharedMesh != null)
+        if (filter.sharedMesh != null)
         {
-          Bounds bounds = componentsInChild.sharedMesh.bounds;
-          Matrix4x4 matrix4x4 = this.transform.worldToLocalMatrix * componentsInChild.transform.localToWorldMatrix;
-          for (int index1 = -1; index1 <= 1; index1 += 2)
+          Bounds bounds = filter.sharedMesh.bounds;
+          Matrix4x4 toWeapon = this.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
+          for (int x = -1; x <= 1; x += 2)
           {
-            for (int index2 = -1; index2 <= 1; index2 += 2)
+            for (int y = -1; y <= 1; y += 2)
             {
-              for (int index3 = -1; index3 <= 1; index3 += 2)
+              for (int z = -1; z <= 1; z += 2)
               {
-                Vector3 point = matrix4x4.MultiplyPoint3x4(bounds.center + Vector3.Scale(bounds.extents, new Vector3(index1, index2, index3)));
-                vector3List.Add(point);
-                num1 = Mathf.Min(num1, point.z);
-                num2 = Mathf.Max(num2, point.z);
+                Vector3 point = toWeapon.MultiplyPoint3x4(bounds.center + Vector3.Scale(bounds.extents, new Vector3(x, y, z)));
+                corners.Add(point);
+                minZ = Mathf.Min(minZ, point.z);
+                maxZ = Mathf.Max(maxZ, point.z);
               }
             }
           }
         }
       }
-      Bounds[] boundsArray = new Bounds[7];
-      bool[] flagArray = new bool[7];
-      foreach (Vector3 vector3 in vector3List)
+      Bounds[] slices = new Bounds[7];
+      bool[] filled = new bool[7];
+      foreach (Vector3 corner in corners)
       {
         // The frontmost corner gives t = 1, which is slice 7, so Min clamps it to 6. If all
         // corners share one z, InverseLerp returns 0 and every corner lands in slice 0.
-        int index = Mathf.Min(6, (int) ((double) Mathf.InverseLerp(num1, num2, vector3.z) * 7.0));
+        int index = Mathf.Min(6, (int) ((double) Mathf.InverseLerp(minZ, maxZ, corner.z) * 7.0));
         // The first point seeds a zero-size box. Encapsulating into a default Bounds would stretch
         // the box to the origin.
-        if (flagArray[index])
-          boundsArray[index].Encapsulate(vector3);
+        if (filled[index])
+          slices[index].Encapsulate(corner);
         else
-          boundsArray[index] = new Bounds(vector3, Vector3.zero);
-        flagArray[index] = true;
+          slices[index] = new Bounds(corner, Vector3.zero);
+        filled[index] = true;
       }
-      List<Vector3> vector3List1 = new List<Vector3>(35);
+      List<Vector3> probes = new List<Vector3>(35);
       for (int index = 0; index < 7; ++index)
       {
-        if (flagArray[index])
+        if (filled[index])
         {
-          Bounds bounds = boundsArray[index];
+          Bounds bounds = slices[index];
           Vector3 center = bounds.center;
-          vector3List1.Add(new Vector3(center.x, center.y, bounds.min.z));
-          vector3List1.Add(new Vector3(bounds.min.x, center.y, center.z));
-          vector3List1.Add(new Vector3(bounds.max.x, center.y, center.z));
-          vector3List1.Add(new Vector3(center.x, bounds.min.y, center.z));
-          vector3List1.Add(new Vector3(center.x, bounds.max.y, center.z));
+          probes.Add(new Vector3(center.x, center.y, bounds.min.z));
+          probes.Add(new Vector3(bounds.min.x, center.y, center.z));
+          probes.Add(new Vector3(bounds.max.x, center.y, center.z));
+          probes.Add(new Vector3(center.x, bounds.min.y, center.z));
+          probes.Add(new Vector3(center.x, bounds.max.y, center.z));
         }
       }
-      return vector3List1.ToArray();
+      return probes.ToArray();
     }
 
     /// <summary>
@@ -178,9 +178,9 @@ namespace TorbeDor.Workshop
         this.ruralHinge.localRotation = this.ruralHingeHome * Quaternion.Euler(Mathf.Sin(Mathf.PI * reload) * 38f, 0.0f, 0.0f);
       if (this.ruralSlide == null)
         return;
-      float num1 = Mathf.InverseLerp(0.44f, 0.93f, phase);
-      float num2 = reload > 0.0f ? Mathf.Sin(Mathf.PI * reload) * 0.05f : Mathf.Sin(num1 * Mathf.PI) * 0.105f;
-      this.ruralSlide.localPosition = this.ruralSlideHome - Vector3.forward * num2;
+      float pump = Mathf.InverseLerp(0.44f, 0.93f, phase);
+      float travel = reload > 0.0f ? Mathf.Sin(Mathf.PI * reload) * 0.05f : Mathf.Sin(pump * Mathf.PI) * 0.105f;
+      this.ruralSlide.localPosition = this.ruralSlideHome - Vector3.forward * travel;
     }
 
     /// <summary>
