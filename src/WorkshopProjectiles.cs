@@ -76,7 +76,7 @@ namespace TorbeDor.Workshop
 
         public void Fire(Vector3 origin, Vector3 direction, bool rocket, float damage = 0f, ArmoryTool? style = null, string weaponName = null, bool secondary = false)
         {
-            Color impactColor = rocket ? Hot : Brass;
+            Color flashColor = rocket ? Hot : Brass;
             GameObject projectile = new GameObject(rocket ? "Atölye roketi" : "Atölye mermisi");
             projectile.transform.SetPositionAndRotation(origin, Quaternion.LookRotation(direction));
             projectile.AddComponent<MeshFilter>().sharedMesh = rocket ? rocketMesh : bulletMesh;
@@ -91,7 +91,7 @@ namespace TorbeDor.Workshop
             // The rocket just added is the last entry.
             if (rocket) { SmokePuff(active[active.Count - 1], origin, direction); comic.Pop("FİŞŞ!", origin + Vector3.up * 0.49f, WorkshopComic.Lemon, false); }
             Vector3 flash = origin + direction * 0.08f;
-            Emit("Namlu alevi", flash, direction, impactColor, rocket ? 0.53f : 0.30f, 0.12f, 0f, rocket ? 7 : 4, 1.55f, 0.49f, muzzleFire);
+            Emit("Namlu alevi", flash, direction, flashColor, rocket ? 0.53f : 0.30f, 0.12f, 0f, rocket ? 7 : 4, 1.55f, 0.49f, muzzleFire);
             // The light lasts 0.063 s. It is also listed as transient so Cancel can remove it
             // sooner.
             GameObject light = Transient("Namlu ışığı"); Light flashLight = light.AddComponent<Light>(); flashLight.transform.position = flash; flashLight.color = new Color(1f, 0.57f, 0.25f); flashLight.intensity = rocket ? 9.2f : 4.8f; flashLight.range = rocket ? 1.8f : 1.2f; Object.Destroy(flashLight.gameObject, 0.063f);
