@@ -276,10 +276,10 @@ namespace TorbeDor.Workshop
             // afterwards.
             result.SetPixels(pixels); result.Apply(false, true); return result;
         }
-        private void Hit(WorkshopSaw saw, bool wideImpact, bool slipper, RaycastHit hit, Vector3 incoming)
+        private void Hit(WorkshopSaw saw, bool explosion, bool slipper, RaycastHit hit, Vector3 incoming)
         {
             // The effect point is lifted slightly off the surface along the normal.
-            bool explosion = wideImpact; Vector3 impactPoint = hit.point + hit.normal * 0.024f; WorkshopCutTarget target = hit.collider.GetComponentInParent<WorkshopCutTarget>();
+            Vector3 impactPoint = hit.point + hit.normal * 0.024f; WorkshopCutTarget target = hit.collider.GetComponentInParent<WorkshopCutTarget>();
             Vector3 force = incoming * (explosion ? 3.1f : 0.48f) + Vector3.up * (explosion ? 0.94f : 0.055f);
             // Damage goes through the saw when one is given, otherwise straight to the target.
             if (target != null) { if (saw != null) saw.ProjectileImpact(target, explosion ? 1.65f : 0.21f, hit.point, force, explosion); else target.ReceiveImpact(explosion ? 1.65f : 0.21f, hit.point, force, explosion); }
@@ -309,7 +309,7 @@ namespace TorbeDor.Workshop
             colorOverLifetime.color = fade;
             system.Play();
             // Emission is disabled, so only these manual emits spawn particles.
-            for (int i = 0; i < count; i++) { Vector3 random = Random.insideUnitSphere; system.Emit(new ParticleSystem.EmitParams { position = center, velocity = forward * force + random * scatter }, 1); }
+            for (int i = 0; i < count; i++) system.Emit(new ParticleSystem.EmitParams { position = center, velocity = forward * force + Random.insideUnitSphere * scatter }, 1);
             Object.Destroy(effect, lifetime + 0.18f);
         }
 
