@@ -182,10 +182,10 @@ namespace TorbeDor.Workshop
             for (int index = 0; index < FloorNames.Length; index++)
             {
                 steps[index] = LoadVariants("step_" + FloorNames[index]);
-                landings[index] = Resources.Load<AudioClip>("MovementAudio/land_" + FloorNames[index]);
+                landings[index] = Resources.Load<AudioClip>(ResourceFolder + "land_" + FloorNames[index]);
             }
             crawls = LoadVariants("crawl");
-            splash = Resources.Load<AudioClip>("MovementAudio/step_water");
+            splash = Resources.Load<AudioClip>(ResourceFolder + "step_water");
         }
     }
 
