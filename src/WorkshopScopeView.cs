@@ -101,7 +101,7 @@ namespace TorbeDor.Workshop
                         float diameter = Mathf.Min(width, height) * Mathf.Lerp(.96f, .89f, Weight);
                         var frame = new Rect((width - diameter) * .5f, (height - diameter) * .5f,
                                 diameter, diameter);
-                        Color tip = GUI.color;
+                        Color previous = GUI.color;
                         // The surround mask reaches full opacity at 0.76 progress, before the
                         // weight does.
                         GUI.color = new Color(.026f, .032f, .029f, Mathf.SmoothStep(0f, 1f, progress / .76f));
@@ -112,7 +112,7 @@ namespace TorbeDor.Workshop
                         // The lens keeps the mask's alpha but has no tint, so it fades with it.
                         GUI.color = new Color(1f, 1f, 1f, GUI.color.a);
                         GUI.DrawTexture(frame, lens);
-                        GUI.color = tip;
+                        GUI.color = previous;
                 }
 
                 private static Texture2D BuildLens()
