@@ -295,20 +295,20 @@ namespace TorbeDor.Workshop
 
         private Voice Borrow()
         {
-            double now = AudioSettings.dspTime; Voice finished = null;
+            double now = AudioSettings.dspTime; Voice soonest = null;
             foreach (Voice voice in voices)
             {
                 // A voice counts as free only when both its scheduled end has passed and it has
                 // stopped playing.
                 if (voice.Until <= now && !voice.Source.isPlaying) return voice;
-                if (finished == null || voice.Until < finished.Until) finished = voice;
+                if (soonest == null || voice.Until < soonest.Until) soonest = voice;
             }
             if (voices.Count < VoiceLimit)
             {
                 Voice voice = new Voice(root, "Silah sesi kaynağı"); voices.Add(voice); return voice;
             }
-            // The pool is full here, so finished holds the voice with the earliest end.
-            finished.Source.Stop(); return finished;
+            // The pool is full here, so soonest holds the voice with the earliest end.
+            soonest.Source.Stop(); return soonest;
         }
 
         /// <summary>
