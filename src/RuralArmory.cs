@@ -20,7 +20,7 @@ namespace TorbeDor.Workshop
                 {
                         // Rifles are the last four tool values, 21 to 24, so every rifle also
                         // passes IsTool.
-                        return (int)tool >= 21 && (int)tool <= 24;
+                        return (int)tool >= 21 && (int)tool <= Last;
                 }
 
                 internal static bool IsStock(ArmoryTool tool)
