@@ -78,13 +78,13 @@ namespace TorbeDor
             }
             else if (touches.Count == 2 && touches[0].inProgress && touches[1].inProgress)
             {
-                var current = touches[0];
-                var previous = touches[1];
-                if (current.phase != TouchPhase.Began && previous.phase != TouchPhase.Began)
+                var first = touches[0];
+                var second = touches[1];
+                if (first.phase != TouchPhase.Began && second.phase != TouchPhase.Began)
                 {
-                    var currentDistance = Vector2.Distance(current.screenPosition, previous.screenPosition);
-                    var previousDistance = Vector2.Distance(current.screenPosition - current.delta,
-                        previous.screenPosition - previous.delta);
+                    var currentDistance = Vector2.Distance(first.screenPosition, second.screenPosition);
+                    var previousDistance = Vector2.Distance(first.screenPosition - first.delta,
+                        second.screenPosition - second.delta);
                     // Spreading the fingers gives a negative amount, zooming in.
                     Zoom((previousDistance - currentDistance) * pixelToGround);
                 }
