@@ -47,10 +47,10 @@ if(screen!=null)
 foreach(var control in screen.touches)
 {
 // Flips y to a top-left origin, then divides by scale to match the button rects.
-int id=control.touchId.ReadValue();Vector2 server=control.position.ReadValue();Vector2 point=new(server.x,Screen.height-server.y);point/=scale;
+int id=control.touchId.ReadValue();Vector2 pixel=control.position.ReadValue();Vector2 point=new(pixel.x,Screen.height-pixel.y);point/=scale;
 // A tap is a released, uncancelled Menu touch that moved under 18 units (324 squared).
 if(!control.press.isPressed)
-{if(control.press.wasReleasedThisFrame&&fingers.TryGetValue(id,out Finger nearby)&&nearby.Role==Role.Menu&&control.phase.ReadValue()!=UnityEngine.InputSystem.TouchPhase.Canceled&&(point-nearby.Start).sqrMagnitude<324f)taps.Add(point);continue;}
+{if(control.press.wasReleasedThisFrame&&fingers.TryGetValue(id,out Finger lifted)&&lifted.Role==Role.Menu&&control.phase.ReadValue()!=UnityEngine.InputSystem.TouchPhase.Canceled&&(point-lifted.Start).sqrMagnitude<324f)taps.Add(point);continue;}
 down.Add(id);
 if(!fingers.TryGetValue(id,out Finger current))
 {
