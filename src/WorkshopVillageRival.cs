@@ -76,7 +76,7 @@ namespace TorbeDor.Workshop
             bool visible = Sees(fighter, player, toward, memory > 0f);
             // The first sighting clears the patrol route so that Follow heads for lastSeen. Memory
             // lasts 6 s after the last sighting.
-            if (visible) { if (memory <= 0f) ClearPath(); lastSeen = player.transform.position; memory = 6f; }
+            if (visible) { if (memory <= 0f) ClearPath(); lastSeen = player.transform.position; memory = SearchTime; }
             else if (memory > 0f) { memory = Mathf.Max(0f, memory - dt); if (memory <= 0f) ClearPath(); }
             if (memory > 0f) { Combat(fighter, player, visible, forward, dt); return; }
             windup = blockedShot = 0f;
@@ -85,11 +85,11 @@ namespace TorbeDor.Workshop
         }
         static bool Sees(WorkshopArmoryFighter fighter, WorkshopArmoryFighter player, Vector3 delta, bool alert)
         {
-            // 841 is SightRange squared (29 * 29). Within 1.5 m (2.25 = 1.5 squared) or when
+            // Within 1.5 m (2.25 = 1.5 squared) or when
             // alert, facing is ignored; otherwise the planar dot of at least .45 limits sight to a
             // cone of roughly 63 degrees to either side. Either ray to the aim point or to the
             // centre is enough.
-            return delta.sqrMagnitude <= 841f && (alert || delta.sqrMagnitude <= 2.25f || Vector3.Dot(fighter.transform.forward, Planar(delta).normalized) >= 0.45f) &&
+            return delta.sqrMagnitude <= SightRange * SightRange && (alert || delta.sqrMagnitude <= 2.25f || Vector3.Dot(fighter.transform.forward, Planar(delta).normalized) >= 0.45f) &&
                 (WorkshopArmoryArena.Clear(fighter.EyePoint, player.AimPoint, fighter) || WorkshopArmoryArena.Clear(fighter.EyePoint, player.Center, fighter));
         }
         void Combat(WorkshopArmoryFighter fighter, WorkshopArmoryFighter player, bool visible, Vector3 facing, float dt)
@@ -144,7 +144,7 @@ namespace TorbeDor.Workshop
         {
             Vector3 position = fighter.transform.position;
             if (goal != null && (!goal.Available || !fighter.CanCarry(goal))) { ReleaseLoot(fighter, plan); ClearPath(); }
-            if (seekLoot && goal == null && weaponsFound < 3 && reacquire <= 0f) { reacquire = 1.3f; FindLoot(fighter, position, plan); }
+            if (seekLoot && goal == null && weaponsFound < LootLimit && reacquire <= 0f) { reacquire = 1.3f; FindLoot(fighter, position, plan); }
             if (goal != null)
             {
                 var previous = fighter.Slot;
