@@ -14,7 +14,7 @@ namespace TorbeDor.Workshop
         Vector3[] corners = System.Array.Empty<Vector3>();
         Vector3 destination, observed, lastSeen, stallSample, lootSample;
         int corner, patrolIndex, weaponsFound;
-        float reacquire, repath, memory, cooldown, windup, blockedShot, senseIn, chooseIn, flankIn, regroupIn, keepOpeningLoot;
+        float reacquire, repath, memory, cooldown, windup, blockedShot, senseIn, chooseIn, flankIn, regroupIn, lootAfter;
         float lastHealth, hurtFor, stationUntil, stationArrival, stationStallIn, lootStallIn, scanOffset, waitFor, jumpAfter;
         bool hasDestination;
         WorkshopArmoryPickup goal;
@@ -217,9 +217,9 @@ namespace TorbeDor.Workshop
             Role = role; Lane = lane;
             // Opening loot delay per role, staggered by member. For example Scout member 2 gets
             // .52 + 2 * .09 = .70 s.
-            keepOpeningLoot = role == WorkshopVillageBotRole.Support ? .13f : role == WorkshopVillageBotRole.Scout ? .52f : role == WorkshopVillageBotRole.Sentry ? 2.65f : 3.7f;
-            keepOpeningLoot += member * .09f;
-            Reset(patrolStart, keepOpeningLoot); team = plan; station = previousStation = null; seen = null;
+            lootAfter = role == WorkshopVillageBotRole.Support ? .13f : role == WorkshopVillageBotRole.Scout ? .52f : role == WorkshopVillageBotRole.Sentry ? 2.65f : 3.7f;
+            lootAfter += member * .09f;
+            Reset(patrolStart, lootAfter); team = plan; station = previousStation = null; seen = null;
             // Staggered first scans keep teammates from all sensing in the same frame.
             Order = WorkshopVillageBotOrder.Advance; senseIn = member * .021f; chooseIn = flankIn = regroupIn = hurtFor = jumpAfter = 0f;
             stationArrival = -1f; scanOffset = member * .89f; lastHealth = 100f; FlanksReached = RegroupsStarted = FlanksStarted = HoldsReached = 0;
@@ -280,8 +280,8 @@ namespace TorbeDor.Workshop
             // Looting waits until the team clock passes the role's opening delay, and is then
             // allowed only with fists, or for Support out of sight with fewer than 2 weapons
             // found.
-            bool armed = team.Time >= keepOpeningLoot && (actor.Slot == ArmoryTool.Fists || (Role == WorkshopVillageBotRole.Support && !canSee && weaponsFound < 2));
-            if (!canFight && (goal != null || armed && reacquire <= 0f) && TryLoot(actor, dt)) return;
+            bool mayLoot = team.Time >= lootAfter && (actor.Slot == ArmoryTool.Fists || (Role == WorkshopVillageBotRole.Support && !canSee && weaponsFound < 2));
+            if (!canFight && (goal != null || mayLoot && reacquire <= 0f) && TryLoot(actor, dt)) return;
             if (known && Role == WorkshopVillageBotRole.Flanker && !canFight && flankIn <= 0f && chooseIn <= 0f)
             {
                 flankIn = 8.5f + scanOffset * .37f;
