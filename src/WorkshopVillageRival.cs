@@ -265,10 +265,10 @@ namespace TorbeDor.Workshop
             {
                 // Flank and Hold keep their station even when the target is seen, unless it is
                 // within close range.
-                bool needsIndependentSight = (stationOrder == WorkshopVillageBotOrder.Flank || stationOrder == WorkshopVillageBotOrder.Hold) && !canFight;
+                bool keepPost = (stationOrder == WorkshopVillageBotOrder.Flank || stationOrder == WorkshopVillageBotOrder.Hold) && !canFight;
                 // Regroup is kept while reloading or while the target is not close.
-                bool skipReloadWhileReporting = stationOrder == WorkshopVillageBotOrder.Regroup && (!canFight || actor.Reloading);
-                if (canSee && !needsIndependentSight && !skipReloadWhileReporting && ((shot && !actor.Reloading) || canFight)) DropStation(actor);
+                bool keepRegroup = stationOrder == WorkshopVillageBotOrder.Regroup && (!canFight || actor.Reloading);
+                if (canSee && !keepPost && !keepRegroup && ((shot && !actor.Reloading) || canFight)) DropStation(actor);
                 else if (TickStation(actor, targetDirection, canSee, dt)) return;
             }
             if (canFight && Engage(actor, false, dt)) return;
