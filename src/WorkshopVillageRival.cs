@@ -6,7 +6,7 @@ namespace TorbeDor.Workshop
 {
     sealed class WorkshopVillageRival
     {
-        readonly NavMeshPath route = new NavMeshPath(), candidate = new NavMeshPath();
+        readonly NavMeshPath route = new NavMeshPath(), lootPath = new NavMeshPath();
         readonly List<(WorkshopArmoryPickup pickup, float score)> lootCandidates = new List<(WorkshopArmoryPickup, float)>();
         readonly IReadOnlyList<WorkshopArmoryPickup> pickups;
         readonly Vector3[] patrol;
@@ -198,8 +198,8 @@ namespace TorbeDor.Workshop
                 // The list is sorted by that lower bound, so once it reaches the best real score
                 // no later pickup can win and the remaining path queries are skipped.
                 if (item.score >= bestScore) break;
-                if (!TryPath(position, candidate.Approach, this.candidate)) continue;
-                var cornersToCheck = this.candidate.corners;
+                if (!TryPath(position, candidate.Approach, lootPath)) continue;
+                var cornersToCheck = lootPath.corners;
                 float routeLength = 0f;
                 for (int i = 1; i < cornersToCheck.Length; i++) routeLength += Vector3.Distance(cornersToCheck[i - 1], cornersToCheck[i]);
                 float score = routeLength - Preference(candidate.Tool) * preferenceValue;
@@ -312,8 +312,8 @@ namespace TorbeDor.Workshop
             if (known)
             {
                 Order = WorkshopVillageBotOrder.Search;
-                float distance = Role == WorkshopVillageBotRole.Flanker ? 5.187f : 4.212f;
-                Vector3 route = Follow(position, target, distance);
+                float speed = Role == WorkshopVillageBotRole.Flanker ? 5.187f : 4.212f;
+                Vector3 route = Follow(position, target, speed);
                 Step(actor, route, route.sqrMagnitude > .0025f ? route : Sweep(targetDirection), false, dt);
                 return;
             }
@@ -328,13 +328,13 @@ namespace TorbeDor.Workshop
             Vector3 position = actor.transform.position;
             for (int index = start; index < start + count; index++)
             {
-                var enemy = roster[index]; bool active = enemy == seen;
+                var enemy = roster[index]; bool current = enemy == seen;
                 // The current target or a recent hit makes sight checks alert.
-                if (!enemy.Alive || enemy.CoffeeProtected || !team.CanSee(actor, enemy, active || hurtFor > 0f)) continue;
+                if (!enemy.Alive || enemy.CoffeeProtected || !team.CanSee(actor, enemy, current || hurtFor > 0f)) continue;
                 team.Report(enemy);
                 // The current target gets a 2.5 m bonus, so a slightly nearer enemy does not make
                 // the bot switch targets every scan.
-                float candidateScore = Vector3.Distance(enemy.transform.position, position) - (active ? 2.5f : 0f);
+                float candidateScore = Vector3.Distance(enemy.transform.position, position) - (current ? 2.5f : 0f);
                 if (candidateScore < score) { score = candidateScore; best = enemy; }
             }
             // A new target restarts the windup, so a shot aimed at one enemy never fires at
