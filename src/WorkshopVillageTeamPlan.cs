@@ -94,14 +94,14 @@ namespace TorbeDor.Workshop
         {
             float best = float.PositiveInfinity;
             location = default;
-            foreach (KeyValuePair<WorkshopArmoryFighter, Contact> channel in contacts)
+            foreach (KeyValuePair<WorkshopArmoryFighter, Contact> entry in contacts)
             {
-                float age = Time - channel.Value.Time;
-                if (!channel.Key.Alive || age > ContactLifetime) continue;
+                float age = Time - entry.Value.Time;
+                if (!entry.Key.Alive || age > ContactLifetime) continue;
                 // Each second of age counts as 1.4 m. A 10 m sighting 3 s old scores 14.2 and
                 // loses to a fresh one at 13 m.
-                float score = Flat(channel.Value.Position - from).magnitude + age * 1.4f;
-                if (score < best) { best = score; location = channel.Value.Position; }
+                float score = Flat(entry.Value.Position - from).magnitude + age * 1.4f;
+                if (score < best) { best = score; location = entry.Value.Position; }
             }
             // This returns false when no living opponent was seen within the lifetime. Stale
             // entries are skipped but stay stored.
