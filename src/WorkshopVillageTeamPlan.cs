@@ -156,7 +156,7 @@ namespace TorbeDor.Workshop
                 float playerProgress = progress + stationProgress;
                 // Each lane step costs as much as 16 m of distance, so a West station for an East
                 // request adds 16.
-                float laneCost = distance * 0.5f + Mathf.Abs((int)station.Lane - (int)lane) * 8f;
+                float cost = distance * 0.5f + Mathf.Abs((int)station.Lane - (int)lane) * 8f;
                 if (order == WorkshopVillageBotOrder.Regroup)
                 {
                     // A positive gap means the station is farther from the focus than the actor is
@@ -165,10 +165,10 @@ namespace TorbeDor.Workshop
                     // Geride kalan veya temastan uzaklaşan bir nokta seçilir.
                     if (distance > 22f || (contact && playerGap < 1.8f) || (!contact && playerProgress > progress + 0.6f)) continue;
                     // Up to 8 m of retreat lowers the cost by up to 3.6.
-                    laneCost -= Mathf.Clamp(playerGap, 0f, 8f) * 0.45f;
+                    cost -= Mathf.Clamp(playerGap, 0f, 8f) * 0.45f;
                     // A borrowed Hold station costs 2.5 more than a Regroup station at the same
                     // spot.
-                    if (compatible) laneCost += 2.5f;
+                    if (compatible) cost += 2.5f;
                 }
                 else if (order == WorkshopVillageBotOrder.Flank && contact)
                 {
@@ -179,14 +179,14 @@ namespace TorbeDor.Workshop
                     float playerGap = Flat(station.Position - focus).magnitude;
                     if (playerGap < 2.7f) continue;
                     // Gerçekten yana açılsın.
-                    laneCost += Mathf.Abs(playerGap - 9f) * 0.82f - Mathf.Min(sideSeparation, 10f) * 0.64f;
+                    cost += Mathf.Abs(playerGap - 9f) * 0.82f - Mathf.Min(sideSeparation, 10f) * 0.64f;
                 }
                 else if (contact)
                 {
                     if (Flat(station.Position - focus).magnitude < 3.6f || distance > 27f) continue;
                     // With contact, stations about 8 m from the focus are preferred, and anything
                     // under 3.6 m is rejected.
-                    laneCost += Mathf.Abs(Flat(station.Position - focus).magnitude - 8f) * 0.65f;
+                    cost += Mathf.Abs(Flat(station.Position - focus).magnitude - 8f) * 0.65f;
                 }
                 else
                 {
@@ -194,11 +194,11 @@ namespace TorbeDor.Workshop
                     // stations less than 1.4 m forward are skipped, and stations about 12 m ahead
                     // are preferred.
                     if (stationProgress < 1.4f && Time < 24f) continue;
-                    laneCost += Mathf.Abs(stationProgress - 12f) * 0.6f;
+                    cost += Mathf.Abs(stationProgress - 12f) * 0.6f;
                 }
                 // The path term only adds cost, so stations already too expensive skip the path
                 // query.
-                if (laneCost >= best) continue;
+                if (cost >= best) continue;
                 if (!NavMesh.CalculatePath(start.position, station.Position, NavMesh.AllAreas, candidate)
                     || candidate.status != NavMeshPathStatus.PathComplete) continue;
                 Vector3[] path = candidate.corners;
@@ -206,9 +206,9 @@ namespace TorbeDor.Workshop
                 for (int i = 1; i < path.Length; i++) length += Vector3.Distance(path[i - 1], path[i]);
                 // The detour is charged at 0.44 per metre. A 20 m path over a 14 m straight line
                 // adds 2.64.
-                laneCost += Mathf.Max(0f, length - distance) * 0.44f;
-                if (laneCost >= best) continue;
-                best = laneCost;
+                cost += Mathf.Max(0f, length - distance) * 0.44f;
+                if (cost >= best) continue;
+                best = cost;
                 chosen = station;
             }
             // The chosen station is marked occupied here. The previous station's occupant is left
