@@ -145,9 +145,9 @@ namespace TorbeDor.Workshop
             {
                 Vector3 delta = Flat(station.Position - origin);
                 float distance = delta.magnitude;
-                bool compatible = order == WorkshopVillageBotOrder.Regroup && contact && station.Kind == WorkshopVillagePointKind.Hold && distance <= 13f;
+                bool borrowedHold = order == WorkshopVillageBotOrder.Regroup && contact && station.Kind == WorkshopVillagePointKind.Hold && distance <= 13f;
                 // Under Regroup with contact, Hold stations within 13 m also qualify.
-                if (station.Kind != kind && !(order == WorkshopVillageBotOrder.Regroup && contact && station.Kind == WorkshopVillagePointKind.Hold && distance <= 13f)) continue;
+                if (station.Kind != kind && !borrowedHold) continue;
                 if (station == previous) continue;
                 if (station.Occupant != null && station.Occupant.Alive) continue;
                 // Only stations 1.8 to 60 m away, measured flat, are considered.
@@ -168,7 +168,7 @@ namespace TorbeDor.Workshop
                     cost -= Mathf.Clamp(playerGap, 0f, 8f) * 0.45f;
                     // A borrowed Hold station costs 2.5 more than a Regroup station at the same
                     // spot.
-                    if (compatible) cost += 2.5f;
+                    if (borrowedHold) cost += 2.5f;
                 }
                 else if (order == WorkshopVillageBotOrder.Flank && contact)
                 {
