@@ -97,7 +97,7 @@ namespace TorbeDor.Workshop
                 ring.startColor = ring.endColor = color;
                 for (int i = 0; i < RippleSegments; i++)
                 {
-                    float angle = i * Mathf.PI * 2f / 32f;
+                    float angle = i * Mathf.PI * 2f / RippleSegments;
                     // Each ring sits 1 mm higher than the last so overlapping rings do not share a
                     // depth.
                     ring.SetPosition(i, pool + new Vector3(Mathf.Cos(angle) * radius, .008f + r * .001f, Mathf.Sin(angle) * radius));
