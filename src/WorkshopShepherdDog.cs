@@ -160,15 +160,15 @@ namespace TorbeDor.Workshop
             float cycle = Mathf.Sin(stridePhase * Mathf.PI * 4f);
             // Triangle weight that peaks at 1 when bite is 0.46 and is zero below 0.03 or above
             // 0.89. For example, bite 0.25 gives about 0.51.
-            float muzzleRest = bite > 0f ? Mathf.Clamp01(1f - Mathf.Abs(bite - 0.46f) / 0.43f) : 0f;
+            float biteWeight = bite > 0f ? Mathf.Clamp01(1f - Mathf.Abs(bite - 0.46f) / 0.43f) : 0f;
             float breath = Mathf.Sin(age * 3.6f);
             float lift = (0.01f * cycle - 0.045f) * activity;
-            body.Bone.position = body.Bone.parent.TransformPoint(body.RestPosition) + Transform.TransformDirection(new Vector3(0f, height * (lift + 0.003f * breath - 0.021f * muzzleRest), height * 0.064f * muzzleRest));
-            body.Turn(Transform.right, 2.8f * cycle * activity + 5.4f * muzzleRest);
-            head.Turn(Transform.right, -2.0f * cycle * activity - 8f * muzzleRest + 0.8f * breath);
-            jaw.Turn(Transform.right, 20f * muzzleRest + 2.3f * Mathf.Sin(age * 7f) * activity);
-            tongue.Turn(Transform.forward, Mathf.Sin(tonguePhase) * (4f + activity * 7f), Transform.right, 6f * muzzleRest);
-            tongueTip.Turn(Transform.forward, Mathf.Sin(tonguePhase - 0.75f) * (8f + activity * 12f), Transform.right, Mathf.Sin(tonguePhase - 0.42f) * (4f + activity * 7f) - 8f * muzzleRest);
+            body.Bone.position = body.Bone.parent.TransformPoint(body.RestPosition) + Transform.TransformDirection(new Vector3(0f, height * (lift + 0.003f * breath - 0.021f * biteWeight), height * 0.064f * biteWeight));
+            body.Turn(Transform.right, 2.8f * cycle * activity + 5.4f * biteWeight);
+            head.Turn(Transform.right, -2.0f * cycle * activity - 8f * biteWeight + 0.8f * breath);
+            jaw.Turn(Transform.right, 20f * biteWeight + 2.3f * Mathf.Sin(age * 7f) * activity);
+            tongue.Turn(Transform.forward, Mathf.Sin(tonguePhase) * (4f + activity * 7f), Transform.right, 6f * biteWeight);
+            tongueTip.Turn(Transform.forward, Mathf.Sin(tonguePhase - 0.75f) * (8f + activity * 12f), Transform.right, Mathf.Sin(tonguePhase - 0.42f) * (4f + activity * 7f) - 8f * biteWeight);
             tail.Turn(Transform.up, Mathf.Sin(age * (5.2f + activity * 3f)) * (7f + activity * 9f));
             tailTip.Turn(Transform.up, Mathf.Sin(age * (5.2f + activity * 3f) - 0.8f) * (5f + activity * 6f));
         }
