@@ -150,8 +150,8 @@ namespace TorbeDor.Workshop
             {
                 // Walk offsets give four separate footfalls. Trot offsets pair Fore.L with Hind.R
                 // and Fore.R with Hind.L as diagonals.
-                float leg = Mathf.Repeat(stridePhase + Mathf.Lerp(WalkPhases[index], TrotPhases[index], runBlend), 1f);
-                paws[index].Pose(leg, stance, stride, travelDirection, height, speed, dt, Surface);
+                float legPhase = Mathf.Repeat(stridePhase + Mathf.Lerp(WalkPhases[index], TrotPhases[index], runBlend), 1f);
+                paws[index].Pose(legPhase, stance, stride, travelDirection, height, speed, dt, Surface);
             }
         }
 
