@@ -47,8 +47,7 @@ namespace TorbeDor.Workshop
                 string leg = LegNames[i];
                 paws[i] = new Paw(Transform, bones["Upper." + leg], bones["Lower." + leg], bones["Paw." + leg], bones["Sole." + leg]);
             }
-            var renderers = model.GetComponentsInChildren<Renderer>();
-            materials = WorkshopRosterModel.BindMetallicSmoothness("ahmet-kangali", renderers);
+            materials = WorkshopRosterModel.BindMetallicSmoothness("ahmet-kangali", model.GetComponentsInChildren<Renderer>());
         }
 
         internal static WorkshopShepherdDog Create(Transform parent, GameObject asset)
