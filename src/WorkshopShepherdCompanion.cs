@@ -174,12 +174,12 @@ namespace TorbeDor.Workshop
                 // just above the feet and the target's centre.
                 private Vector3 BitePoint()
                 {
-                        Vector3 center = target.transform.position;
-                        float up = Mathf.Max(center.y + .29f, target.Center.y);
+                        Vector3 point = target.transform.position;
+                        float up = Mathf.Max(point.y + .29f, target.Center.y);
                         // For example, with feet at 0, centre 0.9 and muzzle 0.1, the bite lands
                         // at 0.28.
-                        center.y = Mathf.Clamp(dog.Muzzle.y, center.y + .28f, up);
-                        return center;
+                        point.y = Mathf.Clamp(dog.Muzzle.y, point.y + .28f, up);
+                        return point;
                 }
 
                 private bool WithinLeash(Vector3 point)
