@@ -1,9 +1,4 @@
-using System.IO.Compression;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.OnScreen;
-using UnityEngine.Networking;
-using UnityEngine.Rendering;
 
 namespace TorbeDor.Workshop
 {

@@ -1,11 +1,4 @@
 using System;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.Events;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.UI;
-using UnityEngine.UI;
-using UnityEngine.InputSystem.LowLevel;
 
 namespace TorbeDor
 {
