@@ -245,7 +245,7 @@ namespace TorbeDor.Workshop
             var coverProtected = !result && !fighter.IsTraversing && fighter.UpdateWallCover(fresh && (command.flags & OnlineCover) != 0, dash || prone || aiming || burst, forward, ref heading, ref ducked);
             // Speeds: cover 0.95, prone 0.72, ducked 1.22. Sprint 5.7 applies only when not
             // aiming, firing or reloading, otherwise 3.6, the same speeds the warmup uses.
-            var speed = coverProtected ? 0.95f : prone ? 0.72f : ducked ? 1.22f : !aiming && !burst && !fighter.Reloading && (command.flags & OnlineSprint) != 0 ? 5.7f : 3.6f;
+            var speed = coverProtected ? WorkshopArmoryFighter.WallCoverSpeed : prone ? 0.72f : ducked ? 1.22f : !aiming && !burst && !fighter.Reloading && (command.flags & OnlineSprint) != 0 ? WorkshopArmoryFighter.SprintSpeed : WorkshopArmoryFighter.WalkSpeed;
             var facing = coverProtected ? fighter.WallCoverFacing : aiming || burst || heading.sqrMagnitude < 0.01f ? forward : heading;
             var aim = Quaternion.Euler(command.pitch, command.yaw, 0);
             // Default target is 30 units along the aim. It is replaced below when aiming or

@@ -541,7 +541,7 @@ namespace TorbeDor.Workshop
                 (fire || scoped || jump && direction.sqrMagnitude < .01f ?
                     aim * Vector3.forward : direction);
             Vector3 target = UserTarget(rival);
-            float speed = coverAdjusted ? .95f : crawl ? .72f : crouch ? 1.22f : sprint ? 5.7f : 3.6f;
+            float speed = coverAdjusted ? WorkshopArmoryFighter.WallCoverSpeed : crawl ? .72f : crouch ? 1.22f : sprint ? WorkshopArmoryFighter.SprintSpeed : WorkshopArmoryFighter.WalkSpeed;
             user.Step(Vector3.ClampMagnitude(direction, 1) * speed, shoot, jump, crouch,
                 scoped, fire, target, GamePitch(), dt, manual, crawl);
             TickBattle(dt, cameraControlled);
