@@ -4,10 +4,6 @@ namespace DG.Tweening { internal static class NamespaceMarker { } }
 namespace Spine.Unity { internal static class NamespaceMarker { } }
 namespace Cinemachine { internal static class NamespaceMarker { } }
 namespace UnityEngine.UI { internal static class NamespaceMarker { } }
-namespace UnityEngine.EventSystems { internal static class NamespaceMarker { } }
-namespace UnityEngine.Events { internal static class NamespaceMarker { } }
 namespace UnityEngine.Serialization { internal static class NamespaceMarker { } }
-namespace UnityEngine.InputSystem.UI { internal static class NamespaceMarker { } }
-namespace UnityEngine.InputSystem.LowLevel { internal static class NamespaceMarker { } }
 namespace UnityEngine.InputSystem.OnScreen { internal static class NamespaceMarker { } }
 namespace UnityEditor { internal static class NamespaceMarker { } }
