@@ -169,7 +169,7 @@ namespace TorbeDor.Workshop
                 enemy = null;
             // Crates along the stroke are cut once each, however many of their colliders it meets.
             hitCrates.Clear();
-            int count = Physics.OverlapCapsuleNonAlloc(fighter.Center, tip, .16f, overlap, ~(1 << 2),
+            int count = Physics.OverlapCapsuleNonAlloc(fighter.Center, tip, .16f, overlap, Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore);
             for (int i = 0; i < count; i++)
                 if (overlap[i].GetComponentInParent<WorkshopCutTarget>() is WorkshopCutTarget crate && hitCrates.Add(crate))
@@ -341,7 +341,7 @@ namespace TorbeDor.Workshop
         private Vector3 ClipCameraOffset(Vector3 eye, Vector3 offset)
         {
             float length = offset.magnitude;
-            int hits = Physics.SphereCastNonAlloc(eye, .17f, offset / length, sight, length, ~(1 << 2),
+            int hits = Physics.SphereCastNonAlloc(eye, .17f, offset / length, sight, length, Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hits; i++)
                 if (IsStaticScenery(sight[i].collider)) length = Mathf.Min(length, Mathf.Max(.2f, sight[i].distance - .05f));
@@ -386,7 +386,7 @@ namespace TorbeDor.Workshop
         private static RaycastHit? FindSightHit(Ray ray, float distance, WorkshopArmoryFighter ignore)
         {
             RaycastHit? nearest = null;
-            foreach (RaycastHit hit in Physics.RaycastAll(ray.origin, ray.direction, distance, ~(1 << 2),
+            foreach (RaycastHit hit in Physics.RaycastAll(ray.origin, ray.direction, distance, Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore))
                 if ((nearest == null || hit.distance < nearest.Value.distance) &&
                     (ignore == null || !hit.collider.transform.IsChildOf(ignore.transform)))
@@ -399,7 +399,7 @@ namespace TorbeDor.Workshop
         /// objects do.
         /// </summary>
         internal static bool Clear(Vector3 from, Vector3 to, WorkshopArmoryFighter ignore) =>
-            !Array.Exists(Physics.RaycastAll(from, (to - from).normalized, Vector3.Distance(from, to), ~(1 << 2),
+            !Array.Exists(Physics.RaycastAll(from, (to - from).normalized, Vector3.Distance(from, to), Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore), hit => IsStaticScenery(hit.collider));
 
         [Serializable]

@@ -590,7 +590,7 @@ namespace TorbeDor.Workshop
             // Layer 2 is excluded and triggers are ignored. Hits on the table or on fighters do
             // not pull the camera in.
             int hitCount = Physics.SphereCastNonAlloc(focus, 0.085f, from / distance,
-                coffeeCameraHits, distance, ~(1 << 2), QueryTriggerInteraction.Ignore);
+                coffeeCameraHits, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             for (int index = 0; index < hitCount; index++)
             {
                 RaycastHit hit = coffeeCameraHits[index];

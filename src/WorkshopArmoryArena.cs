@@ -537,9 +537,9 @@ namespace TorbeDor.Workshop
         private void AddStone(int kind, Vector3 position)
         {
             // This snaps the stone to ground found between .75 above and 1.05 below it. The mask
-            // ~4 skips layer 2. With no hit, the stone keeps the given height.
+            // Physics.DefaultRaycastLayers skips layer 2. With no hit, the stone keeps the given height.
             if (Physics.Raycast(position + Vector3.up * .75f, Vector3.down, out RaycastHit ground,
-                1.8f, ~4, QueryTriggerInteraction.Ignore))
+                1.8f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 position.y = ground.point.y;
             NewArcana(kind, position, 23f);
         }

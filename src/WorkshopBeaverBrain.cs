@@ -169,8 +169,8 @@ namespace TorbeDor.Workshop
       Vector3 point0 = this.owner.position + Vector3.up * 0.84f;
       Vector3 point1 = this.player.transform.position + Vector3.up * 0.84f;
       RaycastHit hitInfo;
-      // Mask -5 covers every layer but 2. Any first hit that is not part of this player blocks.
-      return !Physics.Linecast(point0, point1, out hitInfo, -5, QueryTriggerInteraction.Ignore) || hitInfo.collider.GetComponentInParent<WorkshopPlayer>() == this.player;
+      // The mask covers every layer but 2. Any first hit that is not part of this player blocks.
+      return !Physics.Linecast(point0, point1, out hitInfo, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) || hitInfo.collider.GetComponentInParent<WorkshopPlayer>() == this.player;
     }
 
     /// <summary>
@@ -192,7 +192,7 @@ namespace TorbeDor.Workshop
       {
         Vector3 probe = Quaternion.AngleAxis(angle, Vector3.up) * heading;
         float reach = travel + 0.34f;
-        int hitCount = Physics.CapsuleCastNonAlloc(start - halfSpan, start + halfSpan, radius, probe, this.obstacles, reach, -5, QueryTriggerInteraction.Ignore);
+        int hitCount = Physics.CapsuleCastNonAlloc(start - halfSpan, start + halfSpan, radius, probe, this.obstacles, reach, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         int index = 0;
         for (; index < hitCount; ++index)
         {

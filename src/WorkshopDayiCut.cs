@@ -60,7 +60,7 @@ namespace TorbeDor.Workshop
                     var b = Vector3.Lerp(lastTip, tipPoint, amount);
                     // Layer 2 holds the flying fragments and is skipped. Only 24 overlaps fit per
                     // sample.
-                    int found = Physics.OverlapCapsuleNonAlloc(a, b, .031f, overlaps, ~(1 << 2),
+                    int found = Physics.OverlapCapsuleNonAlloc(a, b, .031f, overlaps, Physics.DefaultRaycastLayers,
                         QueryTriggerInteraction.Ignore);
                     var contact = Vector3.Lerp(a, b, .56f);
                     for (int index = 0; index < found; index++)

@@ -192,7 +192,7 @@ namespace TorbeDor.Workshop
         private bool FirstHit(Projectile shot, Vector3 direction, float length, out RaycastHit nearest)
         {
             // Layer 2 and triggers are ignored. Hits beyond the 16-slot buffer are dropped.
-            int count = Physics.SphereCastNonAlloc(shot.Position, shot.Slipper ? 0.092f : (shot.Rocket ? 0.044f : 0.013f), direction, contacts, length, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            int count = Physics.SphereCastNonAlloc(shot.Position, shot.Slipper ? 0.092f : (shot.Rocket ? 0.044f : 0.013f), direction, contacts, length, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             nearest = new RaycastHit(); float best = float.PositiveInfinity;
             // Results come unsorted, so the nearest is searched for. The wielder's own colliders
             // never count as a hit.
@@ -289,7 +289,7 @@ namespace TorbeDor.Workshop
                 // Each region is hurt at most once, and the direct target is excluded from splash.
                 // Splash reaches colliders within 1.12 unless a line to them first hits something
                 // outside that region.
-                HashSet<WorkshopCutTarget> hurt = new HashSet<WorkshopCutTarget> { target }; foreach (Collider nearby in Physics.OverlapSphere(impactPoint, 1.12f, ~(1 << 2), QueryTriggerInteraction.Ignore)) { WorkshopCutTarget region = nearby.GetComponentInParent<WorkshopCutTarget>(); if (region == null || hurt.Contains(region)) continue; if (Physics.Linecast(impactPoint, nearby.ClosestPoint(impactPoint), out RaycastHit wall, ~(1 << 2), QueryTriggerInteraction.Ignore) && wall.collider.GetComponentInParent<WorkshopCutTarget>() != region) continue; hurt.Add(region); Vector3 splash = (nearby.bounds.center - impactPoint).normalized * 1.75f + Vector3.up * 0.42f; if (saw != null) saw.ProjectileImpact(region, 0.43f, nearby.ClosestPoint(impactPoint), splash, true); else region.ReceiveImpact(0.43f, nearby.ClosestPoint(impactPoint), splash, true); }
+                HashSet<WorkshopCutTarget> hurt = new HashSet<WorkshopCutTarget> { target }; foreach (Collider nearby in Physics.OverlapSphere(impactPoint, 1.12f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) { WorkshopCutTarget region = nearby.GetComponentInParent<WorkshopCutTarget>(); if (region == null || hurt.Contains(region)) continue; if (Physics.Linecast(impactPoint, nearby.ClosestPoint(impactPoint), out RaycastHit wall, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) && wall.collider.GetComponentInParent<WorkshopCutTarget>() != region) continue; hurt.Add(region); Vector3 splash = (nearby.bounds.center - impactPoint).normalized * 1.75f + Vector3.up * 0.42f; if (saw != null) saw.ProjectileImpact(region, 0.43f, nearby.ClosestPoint(impactPoint), splash, true); else region.ReceiveImpact(0.43f, nearby.ClosestPoint(impactPoint), splash, true); }
                 if (spatialAudio == null) audio.PlayOneShot(impactSound, 0.66f);
                 comic.Pop(slipper ? "ŞLAP!" : "GÜM!", impactPoint + Vector3.up * 0.57f, slipper ? SlipperFlash : WorkshopComic.Coral, slipper && spatialAudio == null);
             }

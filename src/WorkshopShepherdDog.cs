@@ -177,7 +177,7 @@ namespace TorbeDor.Workshop
             // The ray starts 0.42 heights above the root and reaches 0.44 below it, and the mask
             // skips the Ignore Raycast layer the dog sits on. Ground steeper than a normal y of
             // 0.53 is rejected, and the paw then falls back to root height.
-            if (Physics.Raycast(new Vector3(point.x, Transform.position.y + height * 0.42f, point.z), Vector3.down, out var hit, height * 0.86f, ~4, QueryTriggerInteraction.Ignore) && hit.normal.y > 0.53f)
+            if (Physics.Raycast(new Vector3(point.x, Transform.position.y + height * 0.42f, point.z), Vector3.down, out var hit, height * 0.86f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) && hit.normal.y > 0.53f)
                 point.y = hit.point.y + 0.008f * height;
             else
                 point.y = Transform.position.y;

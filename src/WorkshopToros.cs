@@ -22,10 +22,10 @@ BoxCollider body=Root.gameObject.AddComponent<BoxCollider>();body.center=new Vec
 internal void Board(WorkshopArmoryFighter fighter){Driver=fighter;fighter.EnterToros(index,Root);}
 /// <summary>
 /// Exit is refused above 2.2 speed. The left side is tried first, and a side needs ground plus a
-/// clear capsule. ~4 skips only layer 2.
+/// clear capsule. Physics.DefaultRaycastLayers skips only layer 2.
 /// </summary>
 internal bool Leave(){if(Driver==null||Mathf.Abs(speed)>2.2f)return false;foreach(float side in new[]{-1f,1f}){Vector3 probe=Root.TransformPoint(side*1.47f,.28f,.35f);
-if(FindGround(probe,out Vector3 ground)&&!Physics.CheckCapsule(ground+Vector3.up*.31f,ground+Vector3.up*1.47f,.27f,~4,QueryTriggerInteraction.Ignore)){Driver.ExitToros(ground+Vector3.up*.035f,Root.rotation);Driver=null;return true;}}return false;}
+if(FindGround(probe,out Vector3 ground)&&!Physics.CheckCapsule(ground+Vector3.up*.31f,ground+Vector3.up*1.47f,.27f,Physics.DefaultRaycastLayers,QueryTriggerInteraction.Ignore)){Driver.ExitToros(ground+Vector3.up*.035f,Root.rotation);Driver=null;return true;}}return false;}
 /// <summary>
 /// Unlike Leave, this drops the driver 1.6 to the right with no ground or space check.
 /// </summary>
@@ -41,7 +41,7 @@ float target=throttle>0?11.0f:4.5f;speed=Mathf.MoveTowards(speed,brake?0:target*
 float yaw=Steering*speed*Mathf.Lerp(9f,5.4f,Mathf.Abs(speed)/11f)*dt;Quaternion heading=Quaternion.Euler(0,Root.eulerAngles.y+yaw,0);Vector3 delta=heading*Vector3.forward*speed*dt;float distance=delta.magnitude;
 // The cast reaches .08 past the move and ignores the car's own parts and its driver. If the move
 // is cut by more than .008, speed drops to zero.
-if(distance>.0001f){int cast=Physics.BoxCastNonAlloc(Root.position+Vector3.up*.89f,new Vector3(.80f,.5f,2.03f),delta/distance,hits,heading,distance+.08f,~4,QueryTriggerInteraction.Ignore);for(int i=0;i<cast;i++){RaycastHit hit=hits[i];if(!hit.transform.IsChildOf(Root)&&hit.transform.GetComponentInParent<WorkshopArmoryFighter>()!=Driver)distance=Mathf.Min(distance,Mathf.Max(0,hit.distance-.08f));}if(distance<delta.magnitude-.008f)this.speed=0f;Vector3 next=Root.position+delta.normalized*distance;
+if(distance>.0001f){int cast=Physics.BoxCastNonAlloc(Root.position+Vector3.up*.89f,new Vector3(.80f,.5f,2.03f),delta/distance,hits,heading,distance+.08f,Physics.DefaultRaycastLayers,QueryTriggerInteraction.Ignore);for(int i=0;i<cast;i++){RaycastHit hit=hits[i];if(!hit.transform.IsChildOf(Root)&&hit.transform.GetComponentInParent<WorkshopArmoryFighter>()!=Driver)distance=Mathf.Min(distance,Mathf.Max(0,hit.distance-.08f));}if(distance<delta.magnitude-.008f)this.speed=0f;Vector3 next=Root.position+delta.normalized*distance;
 // A move is accepted only if the ground height is within .63; otherwise the car stops where it is.
 // At dt=1/60 the tilt blend is about .28 per frame. Travel is signed by direction.
 if(TrySuspension(next,heading,out Pose settle)&&Mathf.Abs(settle.position.y-Root.position.y)<.63f){next.y=Mathf.MoveTowards(Root.position.y,settle.position.y,dt*3.4f);Vector3 old=Root.eulerAngles,contact=settle.rotation.eulerAngles;float blend=1-Mathf.Exp(-dt*20);Quaternion tilt=Quaternion.Euler(Mathf.LerpAngle(old.x,contact.x,blend),heading.eulerAngles.y,Mathf.LerpAngle(old.z,contact.z,blend));Root.SetPositionAndRotation(next,tilt);Travel=Mathf.Repeat(Travel+distance*(Vector3.Dot(delta,Root.forward)>0?1:-1),TyreCircumference);}else this.speed=0f;}PoseTyres();if(Driver!=null)Driver.PlaceTorosRider(Root);}
@@ -70,7 +70,7 @@ Vector3 longitudinal=(grounds[0]+grounds[1]-grounds[2]-grounds[3]).normalized,la
 /// The ray starts 1 above and reaches 1.7 below. It skips own parts, fighters and surfaces with
 /// normal.y below .71, and keeps the nearest hit.
 /// </summary>
-bool FindGround(Vector3 position,out Vector3 ground){ground=default;int count=Physics.RaycastNonAlloc(position+Vector3.up,Vector3.down,hits,2.7f,~4,QueryTriggerInteraction.Ignore);bool found=false;float nearest=float.PositiveInfinity;for(int i=0;i<count;i++){var hit=hits[i];if(hit.transform.IsChildOf(Root)||hit.normal.y<.71f||hit.distance>=nearest||hit.transform.GetComponentInParent<WorkshopArmoryFighter>()!=null)continue;nearest=hit.distance;ground=hit.point;found=true;}return found;}
+bool FindGround(Vector3 position,out Vector3 ground){ground=default;int count=Physics.RaycastNonAlloc(position+Vector3.up,Vector3.down,hits,2.7f,Physics.DefaultRaycastLayers,QueryTriggerInteraction.Ignore);bool found=false;float nearest=float.PositiveInfinity;for(int i=0;i<count;i++){var hit=hits[i];if(hit.transform.IsChildOf(Root)||hit.normal.y<.71f||hit.distance>=nearest||hit.transform.GetComponentInParent<WorkshopArmoryFighter>()!=null)continue;nearest=hit.distance;ground=hit.point;found=true;}return found;}
 void Build()
 {
 // The model is turned 180° if its TorosFront marker sits behind the root. Renderers share one

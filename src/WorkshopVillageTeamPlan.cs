@@ -237,7 +237,7 @@ namespace TorbeDor.Workshop
             float range = line.magnitude;
             if (range < 0.001f) return true;
             // Layer 2, Unity's Ignore Raycast layer, and triggers are excluded.
-            int hits = Physics.RaycastNonAlloc(from, line / range, rays, range, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            int hits = Physics.RaycastNonAlloc(from, line / range, rays, range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             // Tampon dolduysa hattın açık olup olmadığı bilinmez; kapalı sayılır.
             if (hits == rays.Length) return false;
             for (int h = 0; h < hits; h++)

@@ -260,7 +260,7 @@ namespace TorbeDor.Workshop
             if (distance < 2.5f) return false;
             Vector3 direction = (point - listener.position) / distance;
             // Işın kaynağın biraz önünde sonlanır.
-            int hitCount = Physics.RaycastNonAlloc(listener.position + direction * 0.2f, direction, barriers, distance - 0.42f, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            int hitCount = Physics.RaycastNonAlloc(listener.position + direction * 0.2f, direction, barriers, distance - 0.42f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hitCount; i++)
             {
                 Collider barrier = barriers[i].collider;
